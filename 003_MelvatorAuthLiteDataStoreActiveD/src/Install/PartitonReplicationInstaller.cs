@@ -1,0 +1,104 @@
+using System;
+using System.Collections;
+using System.Configuration.Install;
+using System.DirectoryServices;
+using System.DirectoryServices.ActiveDirectory;
+using Melvator.AuthLite.DataStore.ActiveDirectory.Configuration;
+
+namespace Melvator.AuthLite.DataStore.ActiveDirectory.Install
+{
+    /// <summary>
+    /// Makes the target DC a replica of the partition by adding that DC's NTDS Settings DN to
+    /// msDS-NC-Replica-Locations on the partition's entry under CN=Partitions.
+    /// </summary>
+    public class PartitonReplicationInstaller : InstallerBase
+    {
+        public PartitonReplicationInstaller()
+            : base()
+        {
+        }
+
+        public override String HelpText
+        {
+            get
+            {
+                String s =
+                  "AuthLite Partition Replication Options:\r\n" +
+                  "/{0}=<target dcname>\r\n" +
+                  " The name or IP address of the domain controller which will be the target of\r\n" +
+                  " the replication.\r\n\r\n" +
+                  "/{1}=<target dcusername>\r\n" +
+                  " The username used to log into the domain controller.  The user must have the\r\n" +
+                  " permissions necessary to administrate the domain controller.\r\n\r\n" +
+                  "/{2}=<target dcpassword>\r\n" +
+                  " The password of the user logging into the domain controller.\r\n\r\n";
+
+                return String.Format(s, PARAM_DC_NAME, PARAM_DC_USERNAME, PARAM_DC_PASSWORD);
+            }
+        }
+
+        public override void Install(IDictionary stateSaver)
+        {
+            try
+            {
+                base.Install(stateSaver);
+
+                if (Skip == false)
+                {
+                    // Determine the name of the partition.
+                    String partitionName = Context.Parameters[PARAM_DC_PARTITION];
+                    // As in PartitionInstaller, a missing or empty parameter falls back to the
+                    // configured partition name.
+                    if (partitionName == null || partitionName == "")
+                    {
+                        ActiveDirectoryDataStoreConfiguration config = new ActiveDirectoryDataStoreConfiguration();
+                        partitionName = config.PartitionName;
+                    }
+
+                    // Create a DirectoryContext to the domain controller
+                    DirectoryContext dc = GetDirectoryContext();
+
+                    // Find the target DC and its directory entry.
+                    DomainController targetDC = DomainController.GetDomainController(dc);
+
+                    // Find the NTDS Settings directory entry.
+                    string ntdsDN = targetDC.GetDirectoryEntry().Children.Find("CN=NTDS Settings").Properties["distinguishedName"].Value.ToString();
+                    // The replica list takes the DN of the NTDS Settings child, not the DN of the
+                    // server object itself.
+                    Context.LogMessage("NTDS: " + ntdsDN);
+
+                    // Find the configuration directory entry.
+                    DirectoryEntry configEntry = targetDC.GetDirectoryEntry();
+                    while (configEntry.Name != "CN=Configuration") configEntry = configEntry.Parent;
+                    // The walk climbs parent by parent from the server object until the entry
+                    // named CN=Configuration.
+                    Context.LogMessage("Config: " + configEntry.Properties["distinguishedName"].Value.ToString());
+
+                    // Go through the list of application partitions to find the one we're looking for.
+                    DirectoryEntry partitionsEntry = configEntry.Children.Find("CN=Partitions");
+
+                    // nCName is compared as an exact, case-sensitive string. A partition DN that
+                    // differs in case or spacing matches nothing, and the loop ends without adding
+                    // a replica or reporting an error.
+                    foreach (DirectoryEntry child in partitionsEntry.Children)
+                    {
+                        if (child.Properties["nCName"].Value.ToString() == partitionName)
+                        {
+                            // Add our ntds to the ms-DS-NC-Replica-Locations
+                            child.Properties["msDS-NC-Replica-Locations"].Add(ntdsDN);
+                            child.CommitChanges();
+                            // Only the first matching entry is updated.
+                            break;
+                        }
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                Context.LogMessage(e.Message);
+                Context.LogMessage(e.StackTrace.ToString());
+                throw;
+            }
+        }
+    }
+}
