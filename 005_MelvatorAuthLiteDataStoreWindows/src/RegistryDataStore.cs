@@ -88,11 +88,15 @@ namespace Melvator.AuthLite.DataStore.WindowsRegistry
 			this.hashKey = baseKey.CreateSubKey(hashPath, RegistryKeyPermissionCheck.ReadWriteSubTree, security);
 			this.settingsKey = baseKey.CreateSubKey(settingsPath, RegistryKeyPermissionCheck.ReadWriteSubTree);
 
-			// We may be working with existing keys, so force Access Control
-			this.storeKey.SetAccessControl(security);
-			// The security argument to CreateSubKey only applies to a key it creates, so both keys
-			// are reset here. The settings key keeps whatever rights it already has.
-			this.hashKey.SetAccessControl(security);
+			// We may be working with existing keys, so force Access Control where the platform has
+			// registry ACLs (Mono's registry has none).
+			if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+			{
+				this.storeKey.SetAccessControl(security);
+				// The security argument to CreateSubKey only applies to a key it creates, so both keys
+				// are reset here. The settings key keeps whatever rights it already has.
+				this.hashKey.SetAccessControl(security);
+			}
 		}
 
 		/// <summary>
@@ -566,8 +570,9 @@ namespace Melvator.AuthLite.DataStore.WindowsRegistry
 
 				case AuthLiteKey.Fields.PublicId:
 					// PublicId is never stored as a value. It is the last segment of the key's
-					// full name, which is the subkey name used as the ID.
-					data.PublicId = Path.GetFileNameWithoutExtension(key.Name);
+					// full name, which is the subkey name used as the ID. The name's backslashes are
+					// made the platform's separator, which is '/' under Mono.
+					data.PublicId = Path.GetFileNameWithoutExtension(key.Name.Replace('\\', Path.DirectorySeparatorChar));
 					break;
 
 				case AuthLiteKey.Fields.SecretId:
