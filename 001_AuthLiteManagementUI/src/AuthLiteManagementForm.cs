@@ -1024,7 +1024,7 @@ namespace AuthLiteManagementUI {
                     dialog.ShowDialog();
                 }
             }
-            if (operation != null && operation.OperationType == AuthLiteManagementUI.Task.ImportExportOperation.Type.Import) {
+            if (operation != null && operation.OperationType == ImportExportOperationType.Import) {
                 RefreshData();
             } else {
                 EnableEverything(true);

@@ -207,6 +207,36 @@ namespace Melvator.AuthLite.DataStore.ActiveDirectory {
 			return AuthLiteKey;
 		}
 
+		/// <summary>
+		/// Every key entry whose username and domain attributes equal the given values (the
+		/// directory compares them without case), with the requested fields.
+		/// </summary>
+		public virtual IList<AuthLiteKey> RetrieveAuthLiteKeys(string username, string domain,
+			AuthLiteKey.Fields requestedFields) {
+			log.InfoFormat("Retrieving data for: {0}\\{1}", domain, username);
+
+			List<AuthLiteKey> keys;
+
+			string filter = string.Format("(&(objectClass={0})({1}={2})({3}={4}))",
+				SCHEMA_KEY_CLASS, SCHEMA_PROP_USERNAME, EscapeFilterValue(username),
+				SCHEMA_PROP_DOMAIN, EscapeFilterValue(domain));
+
+			using (DirectoryEntry searchRoot = GetAuthLiteKeyContainerEntry())
+			using (DirectorySearcher searcher = new DirectorySearcher(searchRoot, filter)) {
+				searcher.PageSize = 1000;
+				searcher.PropertiesToLoad.AddRange(BuildPropertyNames(requestedFields));
+				searcher.PropertiesToLoad.Add(SCHEMA_PROP_MODIFY_TIMESTAMP);
+
+				using (SearchResultCollection results = searcher.FindAll()) {
+					keys = new List<AuthLiteKey>(results.Count);
+					foreach (SearchResult result in results) {
+						keys.Add(SearchResult2Key(result));
+					}
+				}
+			}
+			return keys;
+		}
+
 		public virtual void StoreAuthLiteKey(string publicId, AuthLiteKey keyToStore,
 			AuthLiteKey.Fields fieldsToStore) {
 			log.InfoFormat("Storing data with ID: {0}", publicId);

@@ -565,7 +565,8 @@ namespace Melvator.AuthLite.PowerShell
                 {
                     DataStore.AuthLiteSetting settingEntry = (this.PSDriveInfo as AuthLiteDriveInfo).Store.RetrieveSetting(setting);
                     string spath = path + "\\" + setting;
-                    if (NameIncluded(settingEntry.Name) || NameIncluded(settingEntry.Value))
+                    // The store reads a value that is not a string (e.g. a DWORD) as no setting.
+                    if (settingEntry != null && (NameIncluded(settingEntry.Name) || NameIncluded(settingEntry.Value)))
                     {
                         ret.Add(op(settingEntry, spath, false));
                     }
@@ -869,6 +870,8 @@ namespace Melvator.AuthLite.PowerShell
 
                     foreach (PropertyInfo pi in type.GetProperties())
                     {
+                        // An indexer (AuthLiteKey's) has no value without an index.
+                        if (pi.GetIndexParameters().Length > 0) continue;
                         System.Collections.IList values = op(pi.Name, pi.GetValue(item, null) as string, path);
                         if (values != null) ret.AddRange(values);
                     }

@@ -28,8 +28,11 @@ namespace Melvator.AuthLite.Service {
 		}
 
 		protected override void OnStart(string[] args) {
-			// Asks for 30 seconds more before the service control manager gives up on startup.
-			RequestAdditionalTime(30 * 1000);
+			// Asks for 30 seconds more before the service control manager gives up on startup
+			// (Windows only: Mono's service host does not implement the request).
+			if(Environment.OSVersion.Platform == PlatformID.Win32NT) {
+				RequestAdditionalTime(30 * 1000);
+			}
 			// The real startup runs on a separate thread so that OnStart returns at once and slow
 			// startup does not hold up the service control manager.
 			Thread startThread = new Thread(new ParameterizedThreadStart(StartServiceCore));

@@ -196,9 +196,12 @@ namespace Melvator.AuthLite.Service
             // Merge two reg keys, one for policie, one for config.
             IConfiguration combinedConfig;
             // The policy key is opened read-only and may be missing. The settings key is created
-            // if absent, so settingsConfig is never null.
+            // if absent, so settingsConfig is never null. An existing one is opened read-only:
+            // Mono's CreateSubKey ignores ReadSubTree, and closing a writable key there cuts off
+            // the data store's open handle to the same key.
             RegistryKey policyKey = Registry.LocalMachine.OpenSubKey(@"Software\Policies\Melvator Software\AuthLite", false);
-            RegistryConfiguration settingsConfig = new RegistryConfiguration(Registry.LocalMachine.CreateSubKey(SETTINGS_REGISTRY_PATH, RegistryKeyPermissionCheck.ReadSubTree));
+            RegistryConfiguration settingsConfig = new RegistryConfiguration(Registry.LocalMachine.OpenSubKey(SETTINGS_REGISTRY_PATH, false)
+                ?? Registry.LocalMachine.CreateSubKey(SETTINGS_REGISTRY_PATH, RegistryKeyPermissionCheck.ReadSubTree));
             if (policyKey == null)
             {
                 combinedConfig = settingsConfig;

@@ -14,17 +14,17 @@ namespace Melvator.AuthLite.Protocol
 
 	public enum AuthLiteKeyStatus
 	{
-		Success,
-		UnknownPublicId,
 		AuthenticationFailure,
+		UnknownPublicId,
+		Success,
 	}
 
 	public enum AuthLiteProvisionStatus
 	{
-		Success,
 		BadState,
 		UserAssociationMismatch,
 		BadOtp,
+		Success,
 	}
 
 	public enum AuthLiteProvisionSubType
@@ -49,13 +49,17 @@ namespace Melvator.AuthLite.Protocol
 		MsChapV2,
 	}
 
+	/// <summary>
+	/// As in every status here, the default (0) is a failure, so a status never set never reads as
+	/// success.
+	/// </summary>
 	public enum AuthLiteValidationStatus
 	{
-		Success,
 		BadOtp,
 		ReplayDetected,
 		UnknownPublicId,
 		NotMyUser,
+		Success,
 		[XmlIgnore] Ok = Success,
 	}
 
@@ -79,13 +83,10 @@ namespace Melvator.AuthLite.Protocol
 		All,
 	}
 
-	/// <summary>
-	/// Success is 0, the value LSA reports for a matching hash.
-	/// </summary>
 	public enum AuthLiteHashValidationStatus
 	{
-		Success,
 		Failure,
+		Success,
 		RecordNotFound,
 		[XmlIgnore] Good = Success,
 		[XmlIgnore] Bad = Failure,
@@ -93,8 +94,8 @@ namespace Melvator.AuthLite.Protocol
 
 	public enum AuthLiteMsChap2ValidationStatus
 	{
-		Success,
 		Failure,
+		Success,
 		[XmlIgnore] Ok = Success,
 	}
 }

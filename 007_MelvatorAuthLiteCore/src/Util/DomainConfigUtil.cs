@@ -1,6 +1,7 @@
 namespace Melvator.Util
 {
 	using System;
+	using System.DirectoryServices;
 	using System.DirectoryServices.ActiveDirectory;
 	using log4net;
 
@@ -28,6 +29,11 @@ namespace Melvator.Util
 		public class DomainInfo
 		{
 			public DSROLE_MACHINE_ROLE MachineRole;
+
+			/// <summary>
+			/// The NetBIOS name of the computer domain; null on a standalone machine.
+			/// </summary>
+			public string DomainNameFlat;
 		}
 
 		/// <summary>
@@ -53,6 +59,7 @@ namespace Melvator.Util
 			using (domain)
 			{
 				info.MachineRole = DSROLE_MACHINE_ROLE.DsRole_RoleMemberWorkstation;
+				info.DomainNameFlat = FindNetbiosName(domain);
 				foreach (DomainController controller in domain.DomainControllers)
 				{
 					using (controller)
@@ -71,6 +78,23 @@ namespace Melvator.Util
 			}
 
 			return info;
+		}
+
+		/// <summary>
+		/// The NetBIOS name is kept on the domain's cross-reference object in the configuration
+		/// partition.
+		/// </summary>
+		private static string FindNetbiosName(Domain domain)
+		{
+			using (DirectoryEntry domainEntry = domain.GetDirectoryEntry())
+			using (DirectoryEntry rootDse = new DirectoryEntry("LDAP://" + domain.Name + "/RootDSE"))
+			using (DirectoryEntry partitions = new DirectoryEntry("LDAP://" + domain.Name + "/CN=Partitions," + rootDse.Properties["configurationNamingContext"].Value))
+			using (DirectorySearcher searcher = new DirectorySearcher(partitions,
+				"(&(objectClass=crossRef)(nCName=" + domainEntry.Properties["distinguishedName"].Value + "))", new[] { "nETBIOSName" }))
+			{
+				SearchResult result = searcher.FindOne();
+				return result == null ? null : (string)result.Properties["nETBIOSName"][0];
+			}
 		}
 
 		private static bool IsThisMachine(string dnsName)

@@ -1282,7 +1282,7 @@ namespace Melvator.AuthLite.SimpleSetup.UI.View.WinForms
             // Cancel always comes back once the worker ends. Previous comes back only on failure.
             // Next appears only on success.
             activationPage.HasCancelButton = true;
-            if (result.Status == ActivationResultCode.OK)
+            if (result.Status == ActivationStatus.Success)
             {
                 activationProgressLabel.Text = "AuthLite has been successfully activated.";
                 activationProgressBar.Style = ProgressBarStyle.Blocks;

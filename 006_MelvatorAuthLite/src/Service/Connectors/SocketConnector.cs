@@ -4,7 +4,6 @@ using Melvator.Configuration;
 using log4net;
 using System.Net;
 using System.Net.Sockets;
-using Clutch.Radius.Common;
 using Melvator.AuthLite.Protocol;
 using System.Threading;
 using Melvator.AuthLite.Logging;

@@ -187,6 +187,8 @@ namespace Melvator.AuthLite.Service.Install
     /// </list>
     private void SetParameters(object sender, InstallEventArgs args)
     {
+      // Mono's installutil sets no context: take the parameters from its command line.
+      if (Context == null) { Context = new InstallContext(null, Array.ConvertAll(Environment.GetCommandLineArgs(), a => a.TrimStart('/', '-'))); }
 
       // IsParameterTrue is false when Verbose is absent, so verbose output is off unless
       // explicitly asked for.

@@ -54,16 +54,16 @@ namespace Melvator.AuthLite.Service.MessageHandlers
         public virtual void Dispose()
         {
             // The null checks and resets make Dispose safe to call more than once, including from
-            // the finalizer.
+            // the finalizer. Only COM objects are released; the stand-in's objects under Mono are not.
             if (lsaHandle != null)
             {
-                Marshal.ReleaseComObject(lsaHandle);
+                if (Marshal.IsComObject(lsaHandle)) Marshal.ReleaseComObject(lsaHandle);
                 lsaHandle = null;
             }
 
             if (csaClient != null)
             {
-                Marshal.ReleaseComObject(csaClient);
+                if (Marshal.IsComObject(csaClient)) Marshal.ReleaseComObject(csaClient);
                 csaClient = null;
             }
         }

@@ -9,7 +9,6 @@ using Melvator.AuthLite.Interop;
 using Melvator.AuthLite.DataStore;
 using Melvator.AuthLite.SSPI;
 using Melvator.AuthLite.Audit;
-using Melvator.AuthLite.UserManagement;
 using log4net;
 
 namespace Melvator.AuthLite.Service.MessageHandlers

@@ -4,7 +4,6 @@ using log4net;
 using Melvator.Security;
 using Melvator.Configuration;
 using System.Security.Cryptography;
-using Melvator.Configuration.InfoSets;
 using Melvator.YubiAuth;
 using Melvator.Util;
 using Melvator.AuthLite.DataStore;

@@ -7,7 +7,6 @@ using Mono.Security.Cryptography;
 using Melvator.AuthLite.Audit;
 using Melvator.AuthLite.DataStore;
 using Melvator.AuthLite.Protocol;
-using Melvator.AuthLite.RegistryDataStore;
 using Melvator.AuthLite.Service;
 using Melvator.Util;
 using Melvator.YubiAuth;

@@ -1,7 +1,6 @@
 using Melvator.AuthLite.Audit;
 using Melvator.AuthLite.DataStore;
 using Melvator.AuthLite.Protocol;
-using Melvator.AuthLite.RegistryDataStore;
 using Melvator.AuthLite.Service;
 using Melvator.Util;
 using Melvator.YubiAuth;

@@ -5,7 +5,6 @@ using Melvator.AuthLite.Protocol;
 using log4net;
 using Melvator.Configuration;
 using System.Security.Cryptography;
-using Melvator.Configuration.InfoSets;
 using Melvator.YubiAuth;
 using Melvator.Util;
 using Microsoft.Win32;

@@ -7,7 +7,6 @@ using Melvator.AuthLite.DataStore;
 using Melvator.AuthLite.Audit;
 using Melvator.Security;
 using Melvator.Util;
-using Melvator.AuthLite.UserManagement;
 
 namespace Melvator.AuthLite.Service.MessageHandlers
 {

@@ -9,7 +9,6 @@ using Melvator.YubiAuth;
 using Melvator.Security;
 using log4net;
 using Melvator.Configuration;
-using Melvator.Configuration.InfoSets;
 using Melvator.Util;
 using Melvator.AuthLite.Audit;
 using System.Threading;
@@ -253,7 +252,7 @@ namespace Melvator.AuthLite.Service.MessageHandlers {
 
 				log.DebugFormat("Received OTP counter: {0}; Stored OTP counter: {1}", receivedCounter, storedCounter);
 
-				if(receivedCounter <= storedCounter) {
+				if(receivedCounter < storedCounter) {
 					bool allowReplay;
 
 					if(strategy == AuthLiteValidationStrategy.Aggressive) {

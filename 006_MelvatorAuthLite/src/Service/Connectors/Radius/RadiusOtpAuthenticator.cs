@@ -4,7 +4,6 @@ using log4net;
 using Clutch.Radius;
 using Clutch.Radius.Common;
 using Melvator.AuthLite.Audit;
-using Melvator.AuthLite.Configuration;
 using Melvator.AuthLite.Protocol;
 using Melvator.Configuration;
 using Melvator.YubiAuth;

@@ -8,13 +8,14 @@ using Clutch.Radius;
 using Clutch.Radius.Common;
 using Melvator.AuthLite.Audit;
 using Melvator.AuthLite.Protocol;
+using Melvator.Configuration;
 
 namespace Melvator.AuthLite.Service.Connectors.Radius {
 	/// <summary>
 	/// Forwards a sign-in to one remote RADIUS server, but only when that server's matcher accepts
 	/// the request; otherwise the chain moves on.
 	/// </summary>
-	internal class RemoteRadiusAuthenticator : Authenticator, IDisposable {
+	internal class RemoteRadiusAuthenticator : Authenticator, IDisposable, IConfigurable {
 
 #region Logging
 
@@ -30,6 +31,17 @@ namespace Melvator.AuthLite.Service.Connectors.Radius {
 
 		public RemoteRadiusAuthenticator(RemoteRadiusServer server) : base(null) {
 			this.server = server;
+		}
+
+		public RemoteRadiusAuthenticator(ClutchRadiusConnector parentConnector) : base(parentConnector) {
+			server = new RemoteRadiusServer();
+		}
+
+		/// <summary>
+		/// Reads the remote server's settings (ServerName, ServerPort, PresharedKey, MatcherType, timeouts).
+		/// </summary>
+		public void Configure(IConfiguration config) {
+			server.Configure(config);
 		}
 
 		public void Dispose() {
@@ -56,7 +68,10 @@ namespace Melvator.AuthLite.Service.Connectors.Radius {
 		private AuthenticatorResult RemoteAuthenticate(RadiusAuthenticationContext localContext) {
 			RadiusAuthenticationContext remoteContext = new RadiusAuthenticationContext();
 			remoteContext.SharedSecret = Encoding.ASCII.GetBytes(server.PresharedKey);
+			localContext.User.Password = RadiusUtil.DecryptPassword(RadiusUtil.GetDataAttribute(localContext.RequestPacket, RadiusAttributeType.UserPassword),
+				localContext.RequestPacket.Authenticator, localContext.SharedSecret);
 			remoteContext.RequestPacket = CreateRemoteRequestPacket(localContext, remoteContext);
+			remoteContext.ResponsePacket = new RadiusPacketBuffer();
 			SendAndReceive(remoteContext);
 			ValidateResponse(remoteContext);
 			// A validated response that is anything but Accept stops the chain with a failure

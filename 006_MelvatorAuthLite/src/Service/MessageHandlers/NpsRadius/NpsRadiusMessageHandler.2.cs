@@ -729,7 +729,7 @@ namespace Melvator.AuthLite.Service.MessageHandlers.NpsRadius
 			liteMessage.HashValidationRequestMessage.Domain = realDomain;
 			liteMessage.HashValidationRequestMessage.PasswordHash = hashBytes;
 			// The userType argument is only logged. The request always asks for every user type.
-			liteMessage.HashValidationRequestMessage.ValidateUserType = AuthLiteUserType.All;
+			liteMessage.HashValidationRequestMessage.ValidateUserType = AuthLiteHashValidationUserType.All;
 			AuthLiteMessage result = Context.ProcessMessage(liteMessage);
 
 			AuthLiteHashValidationResponse hashValidationResponse = result.HashValidationResponseMessage;

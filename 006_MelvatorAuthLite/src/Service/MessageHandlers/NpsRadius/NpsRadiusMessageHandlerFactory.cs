@@ -1,4 +1,3 @@
-using Melvator.AuthLite.BusinessLogic;
 using Melvator.Configuration;
 
 namespace Melvator.AuthLite.Service.MessageHandlers.NpsRadius {
