@@ -165,8 +165,8 @@ namespace GNWizardFrameWork
 		private void AddButton(Button button, string text, int slot, System.EventHandler click)
 		{
 			button.Text = text;
-			button.SetBounds(244 + slot * 81, 9, 75, 23);
-			button.Anchor = AnchorStyles.Top | AnchorStyles.Right;
+			button.Size = new Size(75, 23);
+			button.Tag = slot;
 			button.Click += click;
 			this.buttonBar.Controls.Add(button);
 		}
@@ -200,11 +200,17 @@ namespace GNWizardFrameWork
 		}
 
 		/// <summary>
-		/// The page shown fills the space between the header (when shown) and the button bar.
+		/// The buttons line up at the right of the button bar; the page shown fills the space
+		/// between the header (when shown) and the button bar.
 		/// </summary>
 		protected override void OnLayout(LayoutEventArgs e)
 		{
 			base.OnLayout(e);
+			foreach (Control button in this.buttonBar.Controls)
+			{
+				button.Location = new Point(this.buttonBar.Width - (4 - (int)button.Tag) * (button.Width + 6) - 6,
+					(this.buttonBar.Height - button.Height) / 2);
+			}
 			if (this.current != null)
 			{
 				int top = this.header.Visible ? this.header.Height : 0;

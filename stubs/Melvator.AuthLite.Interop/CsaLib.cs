@@ -97,7 +97,7 @@ namespace Melvator.AuthLite.Interop
 			{
 				return;
 			}
-			if (ntHash == null)
+			if (ntHash == null || challengeLength != 8 || !AreEqual(Desl(ntHash, challenge), response, responseLength))
 			{
 				outcome = STATUS_LOGON_FAILURE;
 			}

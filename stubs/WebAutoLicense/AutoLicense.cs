@@ -20,7 +20,7 @@ namespace Melvator.AuthLite.SimpleSetup.UI.Task.WebAutoLicense
 		/// </summary>
 		public string ActivateOrder(string licenseId, string orderNumber)
 		{
-			throw Refuse(licenseId, "order number " + orderNumber);
+			throw Refuse(licenseId);
 		}
 
 		/// <summary>
@@ -28,14 +28,12 @@ namespace Melvator.AuthLite.SimpleSetup.UI.Task.WebAutoLicense
 		/// </summary>
 		public string ActivateEvaluation(string licenseId, string name, string email, string phone)
 		{
-			throw Refuse(licenseId, string.Format("evaluation for {0} <{1}>, {2}", name, email, phone));
+			throw Refuse(licenseId);
 		}
 
-		private static WebException Refuse(string licenseId, string request)
+		private static WebException Refuse(string licenseId)
 		{
-			return new WebException(string.Format(
-				"The licence server refused activation of licence ID {0} ({1}): this build has no licence server.",
-				licenseId, request));
+			return new WebException(string.Format("No licence server: activation of {0} refused.", licenseId));
 		}
 	}
 }

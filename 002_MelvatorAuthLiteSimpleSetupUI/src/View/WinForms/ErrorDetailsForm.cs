@@ -22,8 +22,7 @@ namespace Melvator.AuthLite.SimpleSetup.UI.View.WinForms
 
             detailsTextBox.Multiline = true;
             detailsTextBox.ReadOnly = true;
-            detailsTextBox.ScrollBars = ScrollBars.Both;
-            detailsTextBox.WordWrap = false;
+            detailsTextBox.ScrollBars = ScrollBars.Vertical;
             detailsTextBox.SetBounds(8, 8, 504, 252);
             detailsTextBox.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
 

@@ -252,7 +252,7 @@ namespace Melvator.AuthLite.Service.MessageHandlers {
 
 				log.DebugFormat("Received OTP counter: {0}; Stored OTP counter: {1}", receivedCounter, storedCounter);
 
-				if(receivedCounter < storedCounter) {
+				if(receivedCounter <= storedCounter) {
 					bool allowReplay;
 
 					if(strategy == AuthLiteValidationStrategy.Aggressive) {

@@ -57,6 +57,12 @@ namespace Melvator.AuthLite.Service.Install.Tests
     {
       Store(s => { s.RemoveAuthLiteKey(id); s.RemoveHash(user, Environment.MachineName); });
       Setting(oldValue);
+      using (RegistryKey hashes = Registry.LocalMachine.OpenSubKey(RegistryDataStore.HASH_PATH, true))
+      using (RegistryKey domain = hashes.OpenSubKey(Environment.MachineName))
+      {
+        // RemoveHash leaves the domain key behind.
+        if (domain != null && domain.SubKeyCount == 0) { hashes.DeleteSubKey(Environment.MachineName); }
+      }
     }
 
     [Test]
