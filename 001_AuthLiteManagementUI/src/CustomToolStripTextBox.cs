@@ -1,10 +1,15 @@
+using System.Drawing;
 using System.Windows.Forms;
 
 namespace AuthLiteManagementUI {
     /// <summary>
-    /// The tool strip text box the form's search boxes are made of.
+    /// The tool strip text box the form's search boxes are made of.  It keeps the width it is
+    /// given, where the platform (Mono) would size it to its text, to nothing when empty.
     /// </summary>
     public class CustomToolStripTextBox : ToolStripTextBox {
+        public override Size GetPreferredSize(Size constrainingSize) {
+            return new Size(Width, base.GetPreferredSize(constrainingSize).Height);
+        }
     }
 
     /// <summary>

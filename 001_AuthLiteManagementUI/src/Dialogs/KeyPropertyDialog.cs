@@ -19,7 +19,6 @@ namespace AuthLiteManagementUI {
             AddField("OTP Counter:", Convert.ToString(item.Data.OtpCounter), true);
             AddField("Timestamp:", Convert.ToString(item.Data.Timestamp), true);
             AddField("Last Modified:", item.SubItems[(int)AuthLiteColumns.LastModified].Text, true);
-            AddField("Notes:", item.Data.Notes, true);
             AddButtons(false);
         }
     }
