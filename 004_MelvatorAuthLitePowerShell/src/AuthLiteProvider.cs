@@ -565,8 +565,7 @@ namespace Melvator.AuthLite.PowerShell
                 {
                     DataStore.AuthLiteSetting settingEntry = (this.PSDriveInfo as AuthLiteDriveInfo).Store.RetrieveSetting(setting);
                     string spath = path + "\\" + setting;
-                    // The store reads a value that is not a string (e.g. a DWORD) as no setting.
-                    if (settingEntry != null && (NameIncluded(settingEntry.Name) || NameIncluded(settingEntry.Value)))
+                    if (NameIncluded(settingEntry.Name) || NameIncluded(settingEntry.Value))
                     {
                         ret.Add(op(settingEntry, spath, false));
                     }

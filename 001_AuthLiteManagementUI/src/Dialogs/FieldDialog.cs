@@ -7,7 +7,8 @@ namespace AuthLiteManagementUI {
     /// the form the program's dialogs take.
     /// </summary>
     public class FieldDialog : Form {
-        protected const int FieldLeft = 112;
+        protected const int FieldLeft = 130;
+        protected const int FieldWidth = 300;
         protected int nextTop = 12;
         protected readonly Button okButton = new Button();
 
@@ -36,7 +37,7 @@ namespace AuthLiteManagementUI {
             Label l = new Label();
             l.Text = label;
             l.SetBounds(12, nextTop + 3, FieldLeft - 16, 16);
-            control.SetBounds(FieldLeft, nextTop, 260, height);
+            control.SetBounds(FieldLeft, nextTop, FieldWidth, height);
             Controls.Add(l);
             Controls.Add(control);
             nextTop += height + 6;
@@ -47,7 +48,7 @@ namespace AuthLiteManagementUI {
         /// fields and sizes the dialog to fit.
         /// </summary>
         protected void AddButtons(bool withCancel) {
-            int right = FieldLeft + 260;
+            int right = FieldLeft + FieldWidth;
             if (withCancel) {
                 Button cancelButton = new Button();
                 cancelButton.Text = "Cancel";
@@ -59,7 +60,7 @@ namespace AuthLiteManagementUI {
             }
             okButton.SetBounds(right - 75, nextTop + 6, 75, 23);
             Controls.Add(okButton);
-            ClientSize = new Size(FieldLeft + 272, nextTop + 41);
+            ClientSize = new Size(FieldLeft + FieldWidth + 12, nextTop + 41);
         }
     }
 }

@@ -47,7 +47,9 @@ namespace AuthLiteManagementUI.Task
 
         private AuthLiteHash[] FindHashesForKeys()
         {
-            IDictionary<string, IList<string>> hashes = DataStore.ListHashes();
+            // Names are matched ignoring case, as the registry matches them (Mono's registry lists
+            // them in lower case).
+            IDictionary<string, IList<string>> hashes = new Dictionary<string, IList<string>>(DataStore.ListHashes(), System.StringComparer.OrdinalIgnoreCase);
             Dictionary<string, AuthLiteHash> keyHashMap = new Dictionary<string, AuthLiteHash>();
 
             foreach (AuthLiteKey key in keys)
@@ -59,7 +61,7 @@ namespace AuthLiteManagementUI.Task
                 if (hashes.ContainsKey(key.Domain))
                 {
                     IList<string> usernames = hashes[key.Domain];
-                    if (usernames.Contains(key.Username))
+                    if (new List<string>(usernames).Exists(delegate(string u) { return string.Equals(u, key.Username, System.StringComparison.OrdinalIgnoreCase); }))
                     {
                         // Several keys can belong to one user; for example, two keys for
                         // CORP\alice give a single entry, so each hash is retrieved and written

@@ -41,8 +41,6 @@ namespace Melvator.AuthLite.PowerShell.Tests
             store.CreateAuthLiteKey(BobId, new AuthLiteKey { Domain = "CORP", Username = "bob" }, AuthLiteKey.Fields.All);
             store.CreateHash(new AuthLiteHash { Domain = "corp", Username = "alice", PasswordHash = "8846f7eaee8fb117ad06bdd830b7586c" });
             store.CreateSetting(new AuthLiteSetting("NonAuthLiteUsers", "D:(A;;GA;;;BA)"));
-            // The service's settings hold DWORDs too, which the store does not read as settings.
-            Registry.CurrentUser.CreateSubKey(this.basePath + @"\Settings").SetValue("AccessControlCacheTimeout", 1200000);
 
             this.host = new AuthLiteHost.Program(typeof(AuthLiteProvider).Assembly.Location);
             AuthLiteDriveInfo drive = (AuthLiteDriveInfo)this.host.GetDrive("AUTHLITE");
