@@ -73,14 +73,14 @@ namespace Melvator.AuthLite.DataStore.WindowsRegistry.Tests
 		[Test]
 		public void SettingsMustNotExistToCreateAndMustExistToStore()
 		{
-			Assert.Throws<DataStoreException>(() => this.store.StoreSetting(new AuthLiteSetting("License", "x")));
-			this.store.CreateSetting(new AuthLiteSetting("License", "x"));
-			Assert.Throws<DataStoreException>(() => this.store.CreateSetting(new AuthLiteSetting("License", "y")));
-			this.store.StoreSetting(new AuthLiteSetting("License", "z"));
+			Assert.Throws<DataStoreException>(() => this.store.StoreSetting(new AuthLiteSetting("NonAuthLiteUsers", "x")));
+			this.store.CreateSetting(new AuthLiteSetting("NonAuthLiteUsers", "x"));
+			Assert.Throws<DataStoreException>(() => this.store.CreateSetting(new AuthLiteSetting("NonAuthLiteUsers", "y")));
+			this.store.StoreSetting(new AuthLiteSetting("NonAuthLiteUsers", "z"));
 
-			Assert.AreEqual("z", this.store.RetrieveSetting("License").Value);
+			Assert.AreEqual("z", this.store.RetrieveSetting("NonAuthLiteUsers").Value);
 			Assert.IsNull(this.store.RetrieveSetting("Missing"));
-			Assert.AreEqual(new[] { "License" }, this.store.ListSettings().ToArray());
+			Assert.AreEqual(new[] { "NonAuthLiteUsers" }, this.store.ListSettings().ToArray());
 		}
 	}
 }

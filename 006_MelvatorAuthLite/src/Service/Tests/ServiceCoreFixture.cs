@@ -156,26 +156,7 @@ namespace Melvator.AuthLite.Service.Tests
 		protected static byte[] Otp(byte[] aesKey, byte[] publicId, int counter, int sessionUse)
 		{
 			byte[] token = { 1, 2, 3, 4, 5, 6, (byte)counter, (byte)(counter >> 8), 0x56, 0x34, 0x12, (byte)sessionUse, 0x11, 0x22, 0, 0 };
-			int crc = 0xFFFF;
-			for (int i = 0; i < 14; i++)
-			{
-				crc ^= token[i];
-				for (int bit = 0; bit < 8; bit++)
-				{
-					crc = (crc & 1) != 0 ? crc >> 1 ^ 0x8408 : crc >> 1;
-				}
-			}
-			token[14] = (byte)~crc;
-			token[15] = (byte)(~crc >> 8);
-			byte[] otp = new byte[32];
-			Buffer.BlockCopy(publicId, 0, otp, 0, 16);
-			using (Aes aes = Aes.Create())
-			{
-				aes.Mode = CipherMode.ECB;
-				aes.Padding = PaddingMode.None;
-				aes.CreateEncryptor(aesKey, null).TransformBlock(token, 0, 16, otp, 16);
-			}
-			return otp;
+			return Melvator.YubiAuth.Tests.YubiTokenDecoderTests.MakeOtp(aesKey, publicId, token);
 		}
 
 		protected static byte[] Otp(byte device, int counter, int sessionUse)

@@ -13,12 +13,13 @@ namespace Melvator.YubiAuth.Tests
 		private static readonly byte[] PUBLIC_ID = Hex.Decode("00000000000000000000ba9876543210");
 
 		/// <summary>
-		/// A Yubico token: UID 010203040506, use counter 0x0102 (LE), timestamp 0x0a0b0c (LE),
-		/// session use 7, random, CRC-16 complement (LE); encrypted with AES_KEY after PUBLIC_ID.
+		/// A Yubico OTP: the 14 <paramref name="token"/> bytes (UID, use counter, timestamp, session
+		/// use, random) with their CRC-16 complement (LE), encrypted with the <paramref name="aesKey"/>
+		/// after the <paramref name="publicId"/>. The service tests make their devices' OTPs with it.
 		/// </summary>
-		private static byte[] MakeOtp()
+		internal static byte[] MakeOtp(byte[] aesKey, byte[] publicId, byte[] token)
 		{
-			byte[] token = Hex.Decode("0102030405060201" + "0c0b0a" + "07" + "beef" + "0000");
+			token = (byte[])token.Clone();
 			int crc = 0xFFFF;
 			for (int i = 0; i < 14; i++)
 			{
@@ -32,16 +33,23 @@ namespace Melvator.YubiAuth.Tests
 			token[14] = (byte)~crc;
 			token[15] = (byte)(~crc >> 8);
 			byte[] otp = new byte[32];
-			Buffer.BlockCopy(PUBLIC_ID, 0, otp, 0, 16);
+			Buffer.BlockCopy(publicId, 0, otp, 0, 16);
 			using (Aes aes = Aes.Create())
 			{
 				aes.Mode = CipherMode.ECB;
 				aes.Padding = PaddingMode.None;
-				aes.Key = AES_KEY;
-				aes.CreateEncryptor().TransformBlock(token, 0, 16, otp, 16);
+				aes.CreateEncryptor(aesKey, null).TransformBlock(token, 0, 16, otp, 16);
 			}
 
 			return otp;
+		}
+
+		/// <summary>
+		/// UID 010203040506, use counter 0x0102 (LE), timestamp 0x0a0b0c (LE), session use 7, random.
+		/// </summary>
+		private static byte[] MakeOtp()
+		{
+			return MakeOtp(AES_KEY, PUBLIC_ID, Hex.Decode("0102030405060201" + "0c0b0a" + "07" + "beef" + "0000"));
 		}
 
 		/// <summary>
