@@ -7,7 +7,7 @@ namespace Melvator.AuthLite.Interop
 	using System.IO;
 	using System.Security.Cryptography;
 	using Melvator.AuthLite.Protocol;
-	using Mono.Security.Cryptography;
+	using Melvator.Util;
 
 	public interface lsaHandle
 	{
@@ -84,7 +84,7 @@ namespace Melvator.AuthLite.Interop
 			out uint status, out uint ntStatus)
 		{
 			byte[] ntHash = ((lsaHandleClass)handle).FindNtHash(domain, username, out ntStatus);
-			status = (uint)(ntHash != null && AreEqual(Md4(ntHash), hashHash, hashHashLength)
+			status = (uint)(ntHash != null && AreEqual(AuthUtil.NtPasswordHash(ntHash), hashHash, hashHashLength)
 				? AuthLiteHashValidationStatus.Success : AuthLiteHashValidationStatus.Failure);
 		}
 
@@ -107,16 +107,8 @@ namespace Melvator.AuthLite.Interop
 			}
 			else
 			{
-				Buffer.BlockCopy(Md4(ntHash), 0, sessionKey, 0, 16);
+				Buffer.BlockCopy(AuthUtil.NtPasswordHash(ntHash), 0, sessionKey, 0, 16);
 				sessionKeyLength = 16;
-			}
-		}
-
-		private static byte[] Md4(byte[] data)
-		{
-			using (HashAlgorithm md4 = MD4.Create())
-			{
-				return md4.ComputeHash(data);
 			}
 		}
 
