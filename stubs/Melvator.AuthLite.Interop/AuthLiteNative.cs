@@ -2,7 +2,7 @@
 // so that the AuthLite LSA package can tell a two-factor sign-in from a plain one.
 namespace Melvator.AuthLite.Interop
 {
-	using System.Text;
+	using Melvator.YubiAuth;
 
 	public static class AuthLiteNative
 	{
@@ -19,12 +19,7 @@ namespace Melvator.AuthLite.Interop
 			{
 				return ERROR_INVALID_PARAMETER;
 			}
-			StringBuilder builder = new StringBuilder(password);
-			foreach (byte b in privateId)
-			{
-				builder.Append(b.ToString("x2"));
-			}
-			augmentedPassword = builder.ToString();
+			augmentedPassword = password + Hex.Encode(privateId);
 			return 0;
 		}
 	}

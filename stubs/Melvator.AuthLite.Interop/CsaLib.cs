@@ -8,6 +8,7 @@ namespace Melvator.AuthLite.Interop
 	using System.Security.Cryptography;
 	using Melvator.AuthLite.Protocol;
 	using Melvator.Util;
+	using Melvator.YubiAuth;
 
 	public interface lsaHandle
 	{
@@ -62,13 +63,7 @@ namespace Melvator.AuthLite.Interop
 				int colon = line.LastIndexOf(':');
 				if (colon > 0 && string.Equals(line.Substring(0, colon).Trim(), account, StringComparison.OrdinalIgnoreCase))
 				{
-					string hex = line.Substring(colon + 1).Trim();
-					byte[] hash = new byte[hex.Length / 2];
-					for (int i = 0; i < hash.Length; i++)
-					{
-						hash[i] = Convert.ToByte(hex.Substring(2 * i, 2), 16);
-					}
-					return hash;
+					return Hex.Decode(line.Substring(colon + 1).Trim());
 				}
 			}
 			return null;
@@ -114,18 +109,7 @@ namespace Melvator.AuthLite.Interop
 
 		private static bool AreEqual(byte[] expected, byte[] given, uint givenLength)
 		{
-			if (given == null || givenLength != expected.Length || given.Length < givenLength)
-			{
-				return false;
-			}
-			for (int i = 0; i < expected.Length; i++)
-			{
-				if (expected[i] != given[i])
-				{
-					return false;
-				}
-			}
-			return true;
+			return given != null && givenLength == expected.Length && ByteUtil.StartsWith(given, expected);
 		}
 
 		/// <summary>
