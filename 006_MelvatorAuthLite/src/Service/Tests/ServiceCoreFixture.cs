@@ -11,6 +11,7 @@ namespace Melvator.AuthLite.Service.Tests
 	using Melvator.AuthLite.Service.MessageHandlers;
 	using Melvator.AuthLite.Service.MessageHandlers.NpsRadius;
 	using Melvator.Configuration;
+	using Melvator.YubiAuth;
 	using Microsoft.Win32;
 	using NUnit.Framework;
 
@@ -26,8 +27,8 @@ namespace Melvator.AuthLite.Service.Tests
 		/// <summary>
 		/// NT hash of "Password" and of "clientPass" (RFC 2759).
 		/// </summary>
-		protected static readonly byte[] PasswordHash = Hex("a4f49c406510bdcab6824ee7c30fd852");
-		protected static readonly byte[] ClientPassHash = Hex("44ebba8d5312b8d611474411f56989ae");
+		protected static readonly byte[] PasswordHash = Hex.Decode("a4f49c406510bdcab6824ee7c30fd852");
+		protected static readonly byte[] ClientPassHash = Hex.Decode("44ebba8d5312b8d611474411f56989ae");
 
 		private string basePath;
 		private string accountsFile;
@@ -40,7 +41,7 @@ namespace Melvator.AuthLite.Service.Tests
 		{
 			basePath = @"Software\AuthLiteTests\" + Guid.NewGuid().ToString("N");
 			accountsFile = Path.GetTempFileName();
-			File.WriteAllText(accountsFile, DOMAIN + @"\bob:" + BitConverter.ToString(ClientPassHash).Replace("-", "") + "\n");
+			File.WriteAllText(accountsFile, DOMAIN + @"\bob:" + Hex.Encode(ClientPassHash) + "\n");
 			Environment.SetEnvironmentVariable("AUTHLITE_LSA_ACCOUNTS", accountsFile);
 			Store = new RegistryDataStore(Registry.CurrentUser, basePath + @"\Keys", basePath + @"\Hashes", basePath + @"\Settings");
 			Connector = new TestConnector();
@@ -85,18 +86,24 @@ namespace Melvator.AuthLite.Service.Tests
 		/// </summary>
 		protected void Register(Type messageType, object factory, params object[] namesAndValues)
 		{
-			using (RegistryKey key = Registry.CurrentUser.CreateSubKey(basePath + @"\Config\" + messageType.Name))
-			{
-				for (int i = 0; i < namesAndValues.Length; i += 2)
-				{
-					key.SetValue((string)namesAndValues[i], namesAndValues[i + 1]);
-				}
-			}
+			SetValues(Registry.CurrentUser.CreateSubKey(basePath + @"\Config\" + messageType.Name), namesAndValues);
 			using (IConfiguration config = new RegistryConfiguration(Registry.CurrentUser.OpenSubKey(basePath + @"\Config\" + messageType.Name)))
 			{
 				ConfigUtil.Configure(config, factory);
 			}
 			Core.AddHandlerFactory(messageType, (IMessageHandlerFactory)factory);
+		}
+
+		/// <summary>
+		/// Sets the name/value pairs on the <paramref name="key"/>, then closes it.
+		/// </summary>
+		protected static void SetValues(RegistryKey key, params object[] namesAndValues)
+		{
+			for (int i = 0; i < namesAndValues.Length; i += 2)
+			{
+				key.SetValue((string)namesAndValues[i], namesAndValues[i + 1]);
+			}
+			key.Close();
 		}
 
 		protected AuthLiteMessage Send(AuthLiteMessage request)
@@ -162,16 +169,6 @@ namespace Melvator.AuthLite.Service.Tests
 		protected static byte[] Otp(byte device, int counter, int sessionUse)
 		{
 			return Otp(AesKey(device), PublicId(device), counter, sessionUse);
-		}
-
-		protected static byte[] Hex(string hex)
-		{
-			byte[] bytes = new byte[hex.Length / 2];
-			for (int i = 0; i < bytes.Length; i++)
-			{
-				bytes[i] = Convert.ToByte(hex.Substring(2 * i, 2), 16);
-			}
-			return bytes;
 		}
 
 		/// <summary>

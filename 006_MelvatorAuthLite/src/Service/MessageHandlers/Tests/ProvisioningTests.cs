@@ -2,6 +2,7 @@ namespace Melvator.AuthLite.Service.MessageHandlers.Tests
 {
 	using Melvator.AuthLite.Protocol;
 	using Melvator.AuthLite.Service.Tests;
+	using Melvator.YubiAuth;
 	using NUnit.Framework;
 
 	[TestFixture]
@@ -103,7 +104,7 @@ namespace Melvator.AuthLite.Service.MessageHandlers.Tests
 				Otp = Otp(8, 1, 0), PasswordHash = PasswordHash,
 			});
 			Assert.AreEqual(AuthLiteProvisionStatus.Success, response.Status);
-			Assert.AreEqual(Hex("010203040506"), response.PrivateId);
+			Assert.AreEqual(Hex.Decode("010203040506"), response.PrivateId);
 			Assert.IsNotNull(Store.RetrieveHash("gina", DOMAIN));
 		}
 

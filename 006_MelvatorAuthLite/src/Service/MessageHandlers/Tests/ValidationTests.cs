@@ -3,6 +3,7 @@ namespace Melvator.AuthLite.Service.MessageHandlers.Tests
 	using System.Threading;
 	using Melvator.AuthLite.Protocol;
 	using Melvator.AuthLite.Service.Tests;
+	using Melvator.YubiAuth;
 	using NUnit.Framework;
 
 	[TestFixture]
@@ -17,7 +18,7 @@ namespace Melvator.AuthLite.Service.MessageHandlers.Tests
 			Assert.AreEqual(AuthLiteValidationStatus.Success, response.Status);
 			Assert.AreEqual("alice", response.Username);
 			Assert.AreEqual(DOMAIN, response.Domain);
-			Assert.AreEqual(Hex("010203040506"), response.PrivateId);
+			Assert.AreEqual(Hex.Decode("010203040506"), response.PrivateId);
 			Assert.AreEqual(AuthLiteUserType.Enterprise, response.UserType);
 			Assert.AreEqual(AuthLiteValidationStatus.ReplayDetected, Validate(Otp(1, 1, 0)).Status);
 		}

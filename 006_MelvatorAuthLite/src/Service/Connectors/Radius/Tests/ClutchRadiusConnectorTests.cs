@@ -90,15 +90,15 @@ namespace Melvator.AuthLite.Service.Connectors.Radius.Tests
 		public void MsChap2WithTheOtpAsUserNameGetsSuccessAndMppeKeys()
 		{
 			NewToken(2, "carol", true);
-			byte[] challenge = Hex("5b5d7c7d7b3f2f3e3c2c602132262628");
+			byte[] challenge = Hex.Decode("5b5d7c7d7b3f2f3e3c2c602132262628");
 
 			RadiusPacketBuffer request = MsChap2Request(ModHex.Encode(Otp(2, 1, 0)), challenge, PasswordHash);
 			RadiusPacketBuffer accept = Exchange(request);
 			Assert.AreEqual(RadiusCodeType.AccessAccept, accept.CodeType);
 			Assert.IsTrue(ByteUtil.StartsWith(Microsoft(accept, 26), Encoding.ASCII.GetBytes("\u0007S=")));
 			Assert.AreEqual(DOMAIN, Encoding.UTF8.GetString(Microsoft(accept, 10)));
-			Assert.AreEqual(Hex("00000002"), Microsoft(accept, 7));
-			Assert.AreEqual(Hex("0000000c"), Microsoft(accept, 8));
+			Assert.AreEqual(Hex.Decode("00000002"), Microsoft(accept, 7));
+			Assert.AreEqual(Hex.Decode("0000000c"), Microsoft(accept, 8));
 			byte[][] keys = new byte[2][];
 			for (int i = 0; i < 2; i++)
 			{
@@ -143,7 +143,7 @@ namespace Melvator.AuthLite.Service.Connectors.Radius.Tests
 		[Test]
 		public void PasswordEncryptionRoundTripsAndChainsBlocks()
 		{
-			byte[] authenticator = Hex("0102030405060708090a0b0c0d0e0f10");
+			byte[] authenticator = Hex.Decode("0102030405060708090a0b0c0d0e0f10");
 			byte[] encrypted = RadiusUtil.EncryptPassword("seventeen-chars!!", authenticator, Secret);
 			Assert.AreEqual(32, encrypted.Length);
 			// Second block: plaintext XOR MD5(secret + first cipher block) (RFC 2865 5.2).
@@ -161,8 +161,8 @@ namespace Melvator.AuthLite.Service.Connectors.Radius.Tests
 		[Test]
 		public void MppeKeyEncryptionRoundTripsUnderItsSalt()
 		{
-			byte[] authenticator = Hex("0102030405060708090a0b0c0d0e0f10");
-			byte[] key = Hex("00112233445566778899aabbccddeeff");
+			byte[] authenticator = Hex.Decode("0102030405060708090a0b0c0d0e0f10");
+			byte[] key = Hex.Decode("00112233445566778899aabbccddeeff");
 			byte[] encrypted = RadiusUtil.EncryptMppeKey(key, authenticator, Secret, -32000);
 			Assert.AreEqual(32, encrypted.Length);
 			Assert.AreEqual(key, RadiusUtil.DecryptMppeKey(encrypted, authenticator, Secret, -32000));
@@ -172,18 +172,9 @@ namespace Melvator.AuthLite.Service.Connectors.Radius.Tests
 			Assert.Throws<ArgumentException>(() => RadiusUtil.DecryptMppeKey(truncated, authenticator, Secret, -32000));
 		}
 
-		private static void SetValues(RegistryKey key, params object[] namesAndValues)
-		{
-			for (int i = 0; i < namesAndValues.Length; i += 2)
-			{
-				key.SetValue((string)namesAndValues[i], namesAndValues[i + 1]);
-			}
-			key.Close();
-		}
-
 		private RadiusPacketBuffer Pap(string user, byte[] otp, string nasPortType)
 		{
-			return Exchange(Request(user, ModHex.Encode(otp), nasPortType, null));
+			return Exchange(Request(user, otp, nasPortType, null));
 		}
 
 		private RadiusPacketBuffer Pap(string user, string password, string nasPortType, string proxyState)
@@ -220,7 +211,7 @@ namespace Melvator.AuthLite.Service.Connectors.Radius.Tests
 		/// </summary>
 		private static RadiusPacketBuffer MsChap2Request(string otp, byte[] challenge, byte[] ntHash)
 		{
-			byte[] peerChallenge = Hex("21402324255e262a28295f2b3a337c7e");
+			byte[] peerChallenge = Hex.Decode("21402324255e262a28295f2b3a337c7e");
 			byte[] challengeHash = SHA1.Create().ComputeHash(peerChallenge.Concat(challenge).Concat(Encoding.ASCII.GetBytes(otp)).ToArray()).Take(8).ToArray();
 			byte[] key = new byte[21];
 			Buffer.BlockCopy(ntHash, 0, key, 0, 16);
