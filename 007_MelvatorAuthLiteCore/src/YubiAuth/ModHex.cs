@@ -1,7 +1,5 @@
 namespace Melvator.YubiAuth
 {
-	using System.Text;
-
 	/// <summary>
 	/// The YubiKey's keyboard-layout-safe hex: the digits 0..f are written as
 	/// <c>cbdefghijklnrtuv</c>.
@@ -15,13 +13,7 @@ namespace Melvator.YubiAuth
 		/// </summary>
 		public static string Encode(byte[] data)
 		{
-			StringBuilder builder = new StringBuilder(data.Length * 2);
-			foreach (byte b in data)
-			{
-				builder.Append(ALPHABET[b >> 4]).Append(ALPHABET[b & 0xF]);
-			}
-
-			return builder.ToString();
+			return Hex.Encode(data, ALPHABET);
 		}
 
 		/// <summary>
@@ -31,18 +23,7 @@ namespace Melvator.YubiAuth
 		/// outside the ModHex alphabet.</exception>
 		public static byte[] Decode(string modHex)
 		{
-			if (modHex.Length % 2 != 0)
-			{
-				throw new ModHexEncodingException("ModHex text must have an even length: " + modHex.Length);
-			}
-
-			byte[] result = new byte[modHex.Length / 2];
-			for (int i = 0; i < result.Length; i++)
-			{
-				result[i] = (byte)(Digit(modHex[2 * i]) << 4 | Digit(modHex[2 * i + 1]));
-			}
-
-			return result;
+			return Hex.Decode(modHex, ALPHABET, "ModHex", message => new ModHexEncodingException(message));
 		}
 
 		/// <summary>
@@ -69,17 +50,6 @@ namespace Melvator.YubiAuth
 			}
 
 			return ModHexClass.YubikeyModHex;
-		}
-
-		private static int Digit(char c)
-		{
-			int value = ALPHABET.IndexOf(char.ToLowerInvariant(c));
-			if (value < 0)
-			{
-				throw new ModHexEncodingException("Not a ModHex character: " + c);
-			}
-
-			return value;
 		}
 	}
 }
