@@ -548,9 +548,7 @@ namespace Melvator.AuthLite.PowerShell
                     foreach (string domain in hashItems[daydate])
                     {
                         DataStore.AuthLiteHash hash = (this.PSDriveInfo as AuthLiteDriveInfo).Store.RetrieveHash(domain, daydate);
-                        // This path joins daydate and domain with ':', but GetItemHelper splits
-                        // record names on '+'.
-                        string hpath = path + "\\" + daydate + ":" + domain;
+                        string hpath = path + "\\" + daydate + "+" + domain;
                         if (NameIncluded(hash.Domain + "\\" + hash.Username))
                         {
                             ret.Add(op(hash, hpath, false));
@@ -845,8 +843,8 @@ namespace Melvator.AuthLite.PowerShell
         protected delegate System.Collections.IList PropertyOperation(string name, string value, string path);
         /// <summary>
         /// With an empty pick list, every public field and property of the item is passed to op as
-        /// a string; values that are not strings become null. With names given, only the first name
-        /// that resolves is processed, and the method returns right away.
+        /// its invariant text. With names given, each name that resolves is processed; null when
+        /// none does.
         /// </summary>
         protected System.Collections.IList GetPropertyHelper(string path, Collection<string> providerSpecificPickList, PropertyOperation op)
         {
@@ -863,7 +861,7 @@ namespace Melvator.AuthLite.PowerShell
 
                     foreach (FieldInfo fi in type.GetFields())
                     {
-                        System.Collections.IList values = op(fi.Name, fi.GetValue(item) as string, path);
+                        System.Collections.IList values = op(fi.Name, PropertyText(fi.GetValue(item)), path);
                         if (values != null) ret.AddRange(values);
                     }
 
@@ -871,7 +869,7 @@ namespace Melvator.AuthLite.PowerShell
                     {
                         // An indexer (AuthLiteKey's) has no value without an index.
                         if (pi.GetIndexParameters().Length > 0) continue;
-                        System.Collections.IList values = op(pi.Name, pi.GetValue(item, null) as string, path);
+                        System.Collections.IList values = op(pi.Name, PropertyText(pi.GetValue(item, null)), path);
                         if (values != null) ret.AddRange(values);
                     }
 
@@ -879,39 +877,50 @@ namespace Melvator.AuthLite.PowerShell
                 }
                 else
                 {
+                    System.Collections.ArrayList ret = null;
                     foreach (string s in providerSpecificPickList)
                     {
                         FieldInfo fi = type.GetField(s);
                         PropertyInfo pi = type.GetProperty(s);
+                        System.Collections.IList values;
                         try
                         {
                             // An unknown name leaves fi null, so the call throws and the property
                             // is tried next. If both lookups fail, an error record is written and
                             // the loop moves on to the next name.
-                            return op(s,
-                                fi.GetValue(item) as string,
+                            values = op(s,
+                                PropertyText(fi.GetValue(item)),
                                 path);
                         }
                         catch (Exception)
                         {
                             try
                             {
-                                return op(s,
-                                    pi.GetValue(item, null) as string,
+                                values = op(s,
+                                    PropertyText(pi.GetValue(item, null)),
                                     path);
                             }
                             catch (Exception e)
                             {
                                 //fieldinfo and propertyinfo are null
                                 WriteError(new ErrorRecord(new Exception(s + " not found"), e.Message, ErrorCategory.InvalidArgument, item));
+                                continue;
                             }
                         }
+                        if (ret == null) ret = new System.Collections.ArrayList();
+                        if (values != null) ret.AddRange(values);
                     }
+                    return ret;
                 }
             }
             // Also returned when the path matches no item, which ItemExists reads as "no such
             // property".
             return null;
+        }
+
+        private static string PropertyText(object value)
+        {
+            return value == null ? null : Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture);
         }
 
         public object GetPropertyDynamicParameters(string path, System.Collections.ObjectModel.Collection<string> providerSpecificPickList)

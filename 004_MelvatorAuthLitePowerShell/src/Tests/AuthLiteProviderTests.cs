@@ -37,7 +37,7 @@ namespace Melvator.AuthLite.PowerShell.Tests
             }
 
             RegistryDataStore store = new RegistryDataStore(Registry.CurrentUser, this.basePath + @"\Keys", this.basePath + @"\Hashes", this.basePath + @"\Settings");
-            store.CreateAuthLiteKey(AliceId, new AuthLiteKey { Domain = "CORP", Username = "alice", AesKey = "00112233445566778899aabbccddeeff", SecretId = "a1b2c3d4e5f6" }, AuthLiteKey.Fields.All);
+            store.CreateAuthLiteKey(AliceId, new AuthLiteKey { Domain = "CORP", Username = "alice", AesKey = "00112233445566778899aabbccddeeff", SecretId = "a1b2c3d4e5f6", OtpCounter = 5, Timestamp = 1234 }, AuthLiteKey.Fields.All);
             store.CreateAuthLiteKey(BobId, new AuthLiteKey { Domain = "CORP", Username = "bob" }, AuthLiteKey.Fields.All);
             store.CreateHash(new AuthLiteHash { Domain = "corp", Username = "alice", PasswordHash = "8846f7eaee8fb117ad06bdd830b7586c" });
             store.CreateSetting(new AuthLiteSetting("NonAuthLiteUsers", "D:(A;;GA;;;BA)"));
@@ -169,6 +169,18 @@ namespace Melvator.AuthLite.PowerShell.Tests
             var hash = Objects("Get-ItemProperty", this.machine + @"\Hashes\corp+alice", "-Name", "PasswordHash")[0];
             CollectionAssert.AreEquivalent(new[] { "PSPath", "PasswordHash" }, hash.Keys);
             Assert.AreEqual("D:(A;;GA;;;BA)", Objects("Get-ItemProperty", this.machine + @"\Settings\NonAuthLiteUsers", "-Name", "Value")[0]["Value"]);
+        }
+
+        [Test]
+        public void ListedHashResolvesAndPropertiesShowEveryValueAndName()
+        {
+            string listed = Objects("Get-ChildItem", this.machine + @"\Hashes")[0]["PSPath"];
+            Assert.AreEqual("8846f7eaee8fb117ad06bdd830b7586c", Objects("Get-Item", listed.Substring(listed.IndexOf("::") + 2))[0]["PasswordHash"]);
+            var key = Objects("Get-ItemProperty", this.machine + @"\Keys\" + AliceId)[0];
+            Assert.AreEqual("5 1234", key["OtpCounter"] + " " + key["Timestamp"]);
+            var named = Objects("Get-ItemProperty", this.machine + @"\Keys\" + AliceId, "-Name", "Username,Domain,OtpCounter")[0];
+            CollectionAssert.AreEquivalent(new[] { "PSPath", "Username", "Domain", "OtpCounter" }, named.Keys);
+            Assert.AreEqual("alice CORP 5", named["Username"] + " " + named["Domain"] + " " + named["OtpCounter"]);
         }
 
         [Test]
