@@ -2,8 +2,10 @@ namespace Melvator.AuthLite.Service.Tests
 {
 	using System;
 	using System.IO;
+	using System.Linq;
 	using System.Reflection;
 	using System.Security.Cryptography;
+	using System.Text;
 	using Melvator.AuthLite.Auth;
 	using Melvator.AuthLite.DataStore;
 	using Melvator.AuthLite.DataStore.WindowsRegistry;
@@ -169,6 +171,35 @@ namespace Melvator.AuthLite.Service.Tests
 		protected static byte[] Otp(byte device, int counter, int sessionUse)
 		{
 			return Otp(AesKey(device), PublicId(device), counter, sessionUse);
+		}
+
+		/// <summary>
+		/// The MS-CHAP2-Response (RFC 2548, 2759; Ident 7) of a client whose user name is the OTP, for
+		/// the password with the given NT hash. Its own DES code checks the service's computation.
+		/// </summary>
+		protected static byte[] MsChap2Response(string otp, byte[] challenge, byte[] ntHash)
+		{
+			byte[] peerChallenge = Hex.Decode("21402324255e262a28295f2b3a337c7e");
+			byte[] challengeHash = SHA1.Create().ComputeHash(peerChallenge.Concat(challenge).Concat(Encoding.ASCII.GetBytes(otp)).ToArray()).Take(8).ToArray();
+			byte[] key = new byte[21];
+			Buffer.BlockCopy(ntHash, 0, key, 0, 16);
+			byte[] response = new byte[50];
+			response[0] = 7;
+			Buffer.BlockCopy(peerChallenge, 0, response, 2, 16);
+			using (DES des = DES.Create())
+			{
+				des.Mode = CipherMode.ECB;
+				des.Padding = PaddingMode.None;
+				for (int k = 0; k < 3; k++)
+				{
+					ulong bits = 0;
+					for (int i = 0; i < 7; i++) bits = bits << 8 | key[7 * k + i];
+					byte[] desKey = new byte[8];
+					for (int i = 0; i < 8; i++) desKey[i] = (byte)(bits >> (49 - 7 * i) << 1);
+					des.CreateEncryptor(desKey, null).TransformBlock(challengeHash, 0, 8, response, 26 + 8 * k);
+				}
+			}
+			return response;
 		}
 
 		/// <summary>

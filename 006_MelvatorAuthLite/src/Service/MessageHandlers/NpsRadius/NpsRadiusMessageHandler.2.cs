@@ -479,12 +479,11 @@ namespace Melvator.AuthLite.Service.MessageHandlers.NpsRadius
 				log.DebugFormat("MS-CHAPv2 response: {0}", ByteUtil.ToSafeHexString(mschapv2Response));
 			}
 
-			// Only the OTP in the User-Name is validated here. On success the reply is left as
-			// unknown rather than accepted.
+			// The OTP in the User-Name is validated first, then the challenge and response.
 			ValidateOtp(otp, AuthLiteValidationStrategy.MsChapV2);
 			if (otpStatus == AuthLiteValidationStatus.Success)
 			{
-				UnknownResponse();
+				ValidateMsChapV2ChallengeResponse(mschapChallenge, mschapv2Response);
 			}
 		}
 		
@@ -527,9 +526,10 @@ namespace Melvator.AuthLite.Service.MessageHandlers.NpsRadius
 			// This sets MS-CHAP2-Success to:
 			//   "S=5369C759E7A32E40B4C0730279EC4BC51560C9CF"
 			string responseSet = "S=" + YubiAuth.Hex.Encode(msChap2ValidationResult.AuthenticatorResponse).ToUpperInvariant();
-			// The buffer is 43 bytes. The first byte stays zero, followed by "S=" and 40 hex
-			// characters (a 20-byte authenticator response), which makes 42 ASCII bytes.
+			// The buffer is 43 bytes. The first byte is the Ident of the MS-CHAP2-Response, followed
+			// by "S=" and 40 hex characters (a 20-byte authenticator response), which makes 42 ASCII bytes.
 			byte[] responseAttribute = new byte[1 + 42];
+			responseAttribute[0] = identifier;
 			Encoding.ASCII.GetBytes(responseSet, 0, responseSet.Length, responseAttribute, 1);
 			response.Response.SetValue(MS_CHAP2_SUCCESS, responseAttribute);
 

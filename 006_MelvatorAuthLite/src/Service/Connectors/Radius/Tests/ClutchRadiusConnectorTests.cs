@@ -211,29 +211,9 @@ namespace Melvator.AuthLite.Service.Connectors.Radius.Tests
 		/// </summary>
 		private static RadiusPacketBuffer MsChap2Request(string otp, byte[] challenge, byte[] ntHash)
 		{
-			byte[] peerChallenge = Hex.Decode("21402324255e262a28295f2b3a337c7e");
-			byte[] challengeHash = SHA1.Create().ComputeHash(peerChallenge.Concat(challenge).Concat(Encoding.ASCII.GetBytes(otp)).ToArray()).Take(8).ToArray();
-			byte[] key = new byte[21];
-			Buffer.BlockCopy(ntHash, 0, key, 0, 16);
-			byte[] response = new byte[50];
-			response[0] = 7;
-			Buffer.BlockCopy(peerChallenge, 0, response, 2, 16);
-			using (DES des = DES.Create())
-			{
-				des.Mode = CipherMode.ECB;
-				des.Padding = PaddingMode.None;
-				for (int k = 0; k < 3; k++)
-				{
-					ulong bits = 0;
-					for (int i = 0; i < 7; i++) bits = bits << 8 | key[7 * k + i];
-					byte[] desKey = new byte[8];
-					for (int i = 0; i < 8; i++) desKey[i] = (byte)(bits >> (49 - 7 * i) << 1);
-					des.CreateEncryptor(desKey, null).TransformBlock(challengeHash, 0, 8, response, 26 + 8 * k);
-				}
-			}
 			RadiusPacketBuffer request = NewRequest(otp);
 			request.Attributes.Add(new VendorSpecificAttribute(11, VendorId.Microsoft, challenge));
-			request.Attributes.Add(new VendorSpecificAttribute(25, VendorId.Microsoft, response));
+			request.Attributes.Add(new VendorSpecificAttribute(25, VendorId.Microsoft, MsChap2Response(otp, challenge, ntHash)));
 			return request;
 		}
 

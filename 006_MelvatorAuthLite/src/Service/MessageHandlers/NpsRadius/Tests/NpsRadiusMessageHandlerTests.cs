@@ -1,10 +1,13 @@
 namespace Melvator.AuthLite.Service.MessageHandlers.NpsRadius.Tests
 {
 	using System.Collections.Generic;
+	using System.Linq;
+	using System.Security.Cryptography;
 	using System.Text;
 	using Melvator.AuthLite.DataStore;
 	using Melvator.AuthLite.Protocol;
 	using Melvator.AuthLite.Service.Tests;
+	using Melvator.Util;
 	using Melvator.YubiAuth;
 	using NUnit.Framework;
 
@@ -54,17 +57,23 @@ namespace Melvator.AuthLite.Service.MessageHandlers.NpsRadius.Tests
 		}
 
 		[Test]
-		public void MsChapV2RequestOnlyHasItsOtpChecked()
+		public void MsChapV2RequestHasItsOtpThenItsResponseChecked()
 		{
-			List<NpsRadiusAttribute> attributes = new List<NpsRadiusAttribute> { Attribute(NpsRadiusAttributeType.UserName, NextOtp()) };
-			new NpsRadiusAttributes(attributes).SetValue(NpsRadiusMessageHandler.MS_CHAP_CHALLENGE, new byte[16]);
-			new NpsRadiusAttributes(attributes).SetValue(NpsRadiusMessageHandler.MS_CHAP2_RESPONSE, new byte[50]);
+			byte[] challenge = Hex.Decode("5b5d7c7d7b3f2f3e3c2c602132262628");
+			string otp = NextOtp();
+			byte[] right = MsChap2Response(otp, challenge, PasswordHash);
 
-			AuthLiteNpsRadiusMessage response = Nps(attributes.ToArray());
-			Assert.AreEqual(NpsRadiusCode.AccessChallenge, response.MessageType);
-			Assert.IsEmpty(response.ResponseRadiusAttributes);
+			AuthLiteNpsRadiusMessage response = MsChapV2(otp, challenge, right);
+			Assert.AreEqual(NpsRadiusCode.AccessAccept, response.MessageType);
 			Assert.AreEqual(ALICE, Text(response.Request, NpsRadiusAttributeType.FullyQualifiedUserName));
-			Assert.AreEqual(NpsRadiusCode.AccessReject, Nps(attributes.ToArray()).MessageType);
+			byte[] success = ByteUtil.ExtractSegment(response.Response[NpsRadiusMessageHandler.MS_CHAP2_SUCCESS].VendorAttributeData);
+			Assert.AreEqual(7, success[0]);
+			Assert.AreEqual(AuthenticatorResponse(otp, challenge, right), Encoding.ASCII.GetString(success, 1, success.Length - 1));
+			Assert.IsNotNull(response.Response[NpsRadiusMessageHandler.MS_MPPE_SEND_KEY]);
+			Assert.IsNotNull(response.Response[NpsRadiusMessageHandler.MS_MPPE_RECV_KEY]);
+
+			otp = NextOtp();
+			Assert.AreEqual(NpsRadiusCode.AccessReject, MsChapV2(otp, challenge, MsChap2Response(otp, challenge, ClientPassHash)).MessageType);
 		}
 
 		[Test]
@@ -141,6 +150,26 @@ namespace Melvator.AuthLite.Service.MessageHandlers.NpsRadius.Tests
 		private string NextOtp()
 		{
 			return ModHex.Encode(Otp(2, ++counter, 0));
+		}
+
+		private AuthLiteNpsRadiusMessage MsChapV2(string otp, byte[] challenge, byte[] mschapv2Response)
+		{
+			List<NpsRadiusAttribute> attributes = new List<NpsRadiusAttribute> { Attribute(NpsRadiusAttributeType.UserName, otp) };
+			new NpsRadiusAttributes(attributes).SetValue(NpsRadiusMessageHandler.MS_CHAP_CHALLENGE, challenge);
+			new NpsRadiusAttributes(attributes).SetValue(NpsRadiusMessageHandler.MS_CHAP2_RESPONSE, mschapv2Response);
+			return Nps(attributes.ToArray());
+		}
+
+		/// <summary>
+		/// "S=" and the authenticator response (RFC 2759, 8.7) to a client's response for "Password".
+		/// </summary>
+		private static string AuthenticatorResponse(string otp, byte[] challenge, byte[] mschapv2Response)
+		{
+			SHA1 sha1 = SHA1.Create();
+			byte[] challengeHash = sha1.ComputeHash(mschapv2Response.Skip(2).Take(16).Concat(challenge).Concat(Encoding.ASCII.GetBytes(otp)).ToArray()).Take(8).ToArray();
+			byte[] digest = sha1.ComputeHash(AuthUtil.NtPasswordHash(PasswordHash).Concat(mschapv2Response.Skip(26).Take(24)).Concat(Encoding.ASCII.GetBytes("Magic server to client signing constant")).ToArray());
+			digest = sha1.ComputeHash(digest.Concat(challengeHash).Concat(Encoding.ASCII.GetBytes("Pad to make it do more than one iteration")).ToArray());
+			return "S=" + Hex.Encode(digest).ToUpperInvariant();
 		}
 
 		private AuthLiteNpsRadiusMessage Pap(string userName, string password)
