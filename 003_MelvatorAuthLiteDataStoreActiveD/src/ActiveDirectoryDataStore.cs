@@ -350,9 +350,8 @@ namespace Melvator.AuthLite.DataStore.ActiveDirectory {
 					searcher.PropertiesToLoad.Add(SCHEMA_PROP_SETTINGVALUE);
 					SearchResult result = searcher.FindOne();
 					if (result != null) {
-						// The value attribute must be present, because [0] on an empty collection
-						// throws.
-						setting = new AuthLiteSetting(name, result.Properties[SCHEMA_PROP_SETTINGVALUE][0].ToString());
+						// A setting without the value attribute reads as null.
+						setting = new AuthLiteSetting(name, GetPropertyString(result, SCHEMA_PROP_SETTINGVALUE));
 					}
 				}
 			}
@@ -477,10 +476,9 @@ namespace Melvator.AuthLite.DataStore.ActiveDirectory {
 		public virtual IDictionary<string, IList<string>> ListHashes() {
 			log.InfoFormat("Listing hashes.");
 
-			// Maps each domain to its usernames. The dictionary compares keys with case, so
-			// domains differing only in case become separate keys, and an entry with no domain
-			// attribute makes ContainsKey throw.
-			Dictionary<String, IList<string>> settingNames = new Dictionary<string, IList<string>>();
+			// Maps each domain to its usernames. Domains compare ignoring case, as CreateHash
+			// compares them; an entry with no domain attribute is listed under "".
+			Dictionary<String, IList<string>> settingNames = new Dictionary<string, IList<string>>(StringComparer.OrdinalIgnoreCase);
 
 			const string SCHEMA_HASH_CLASS = "melvatorAuthLiteHash";
 
@@ -492,7 +490,7 @@ namespace Melvator.AuthLite.DataStore.ActiveDirectory {
 				foreach (SearchResult result in results) {
 					var hash = new AuthLiteHash();
 					hash.Username = GetPropertyString(result, SCHEMA_PROP_USERNAME);
-					hash.Domain = GetPropertyString(result, SCHEMA_PROP_DOMAIN);
+					hash.Domain = GetPropertyString(result, SCHEMA_PROP_DOMAIN) ?? "";
 					hash.PasswordHash = GetPropertyString(result, SCHEMA_PROP_PASSWORDHASH);
 					if (settingNames.ContainsKey(hash.Domain)) {
 						settingNames[hash.Domain].Add(hash.Username);

@@ -326,9 +326,8 @@ namespace Melvator.AuthLite.DataStore.WindowsRegistry
 		public AuthLiteSetting RetrieveSetting(string name)
 		{
 			AuthLiteSetting result;
-			// A value stored with a non-string kind reads as null. RetrieveSetting then returns
-			// null, even though CreateSetting and StoreSetting treat that name as existing.
-			string value = this.settingsKey.GetValue(name) as string;
+			// A value of any registry kind reads as its invariant text.
+			string value = this.ConvertToStringOrNull(this.settingsKey.GetValue(name));
 			if (value == null)
 			{
 				result = null;
@@ -631,7 +630,7 @@ namespace Melvator.AuthLite.DataStore.WindowsRegistry
 		{
 			return value == null
 				? null
-				: Convert.ToString(value);
+				: Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture);
 		}
 
 		/// <summary>

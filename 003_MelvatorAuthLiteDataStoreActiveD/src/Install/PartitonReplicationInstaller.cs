@@ -77,12 +77,12 @@ namespace Melvator.AuthLite.DataStore.ActiveDirectory.Install
                     // Go through the list of application partitions to find the one we're looking for.
                     DirectoryEntry partitionsEntry = configEntry.Children.Find("CN=Partitions");
 
-                    // nCName is compared as an exact, case-sensitive string. A partition DN that
-                    // differs in case or spacing matches nothing, and the loop ends without adding
-                    // a replica or reporting an error.
+                    // nCName is compared ignoring case, as distinguished names compare. A partition DN
+                    // that differs in spacing matches nothing, and the loop ends without adding a
+                    // replica or reporting an error.
                     foreach (DirectoryEntry child in partitionsEntry.Children)
                     {
-                        if (child.Properties["nCName"].Value.ToString() == partitionName)
+                        if (string.Equals(child.Properties["nCName"].Value.ToString(), partitionName, StringComparison.OrdinalIgnoreCase))
                         {
                             // Add our ntds to the ms-DS-NC-Replica-Locations
                             child.Properties["msDS-NC-Replica-Locations"].Add(ntdsDN);

@@ -82,5 +82,13 @@ namespace Melvator.AuthLite.DataStore.WindowsRegistry.Tests
 			Assert.IsNull(this.store.RetrieveSetting("Missing"));
 			Assert.AreEqual(new[] { "NonAuthLiteUsers" }, this.store.ListSettings().ToArray());
 		}
+
+		[Test]
+		public void ADwordSettingReadsAsItsDecimalText()
+		{
+			// Left open: under Mono, closing a second handle on the key closes the store's too.
+			Registry.CurrentUser.OpenSubKey(this.basePath + @"\Settings", true).SetValue("AccessControlCacheTimeout", 1200000, RegistryValueKind.DWord);
+			Assert.AreEqual("1200000", this.store.RetrieveSetting("AccessControlCacheTimeout").Value);
+		}
 	}
 }
