@@ -47,9 +47,8 @@ namespace Melvator.AuthLite.SimpleSetup.UI.Task
 		
 		public bool IsLicenseActivated
 		{
-			// A key of any value, even empty, counts as activated; only a missing setting leaves
-			// this false.
-			get { return this.licenseKey != null; }
+			// A missing or empty key is not activated.
+			get { return !string.IsNullOrEmpty(this.licenseKey); }
 		}
 		
 		public bool IsActivatableMachine

@@ -52,5 +52,26 @@ namespace Melvator.AuthLite.SimpleSetup.UI.Task.Tests
 			}
 			Assert.IsFalse(new WebServiceActivationTask().IsLicenseActivated);
 		}
+
+		[Test]
+		public void AnEmptyLicenseSettingIsNoActivation()
+		{
+			using (RegistryKey settings = Registry.LocalMachine.CreateSubKey(VENDOR_KEY + @"\AuthLite\Settings"))
+			{
+				settings.SetValue("License", "");
+			}
+
+			try
+			{
+				Assert.IsFalse(new WebServiceActivationTask().IsLicenseActivated);
+			}
+			finally
+			{
+				using (RegistryKey settings = Registry.LocalMachine.OpenSubKey(VENDOR_KEY + @"\AuthLite\Settings", true))
+				{
+					settings.DeleteValue("License");
+				}
+			}
+		}
 	}
 }

@@ -1445,10 +1445,11 @@ namespace Melvator.AuthLite.SimpleSetup.UI.View.WinForms
             programKeyAlreadyProgrammedPanel.Visible = false;
             programCredentialsPanel.Visible = false;
             programInProgressPanel.Visible = false;
+            programAlreadyProgrammedPanel.Visible = true;
 
             programSkipButton.Visible = false;
-            // Every input panel is hidden and Skip is removed. The user can only move on with
-            // Next.
+            // Only the already-programmed panel shows and Skip is removed. The user can only move
+            // on with Next.
             programKeyPage.HasNextButton = true;
         }
 
