@@ -58,9 +58,11 @@ namespace AuthLiteManagementUI
                 case AuthLiteColumns.Username:
                     // Text is also SubItems[0], so the default branch would give the same order.
                     return delegate(ListViewItem left, ListViewItem right) { return string.Compare(left.Text, right.Text, true); };
+                case AuthLiteColumns.OtpCounter:
+                    // The counter compares by its number, so 9 sorts before 10.
+                    return delegate(ListViewItem left, ListViewItem right) { return Nullable.Compare(((AuthLiteKeyListViewItem)left).Data.OtpCounter, ((AuthLiteKeyListViewItem)right).Data.OtpCounter); };
                 default:
-                    // Every column, the counter included, is compared as case-insensitive text, so
-                    // a counter of 10 sorts before 9.
+                    // Every other column is compared as case-insensitive text.
                     return delegate(ListViewItem left, ListViewItem right) { return string.Compare(left.SubItems[(int)columnNumber].Text, right.SubItems[(int)columnNumber].Text, true); };
             }
         }

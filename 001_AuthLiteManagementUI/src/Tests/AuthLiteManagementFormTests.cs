@@ -18,6 +18,8 @@ namespace AuthLiteManagementUI.Tests {
     public class AuthLiteManagementFormTests {
         const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;
         const string Otp = "ccccccccccccccccccccvvccccbbcdejdteffujehknhfjbrjnlnldnhcujvddbi";
+        // The ID of a key is the MD5 of its OTP's first 16 bytes, as the service computes it.
+        static readonly string DaveId = CryptoUtil.ComputeMd5HashString(ModHex.Decode(Otp.Substring(0, 32)));
 
         string basePath;
         RegistryDataStore store;
@@ -30,8 +32,7 @@ namespace AuthLiteManagementUI.Tests {
             AddKey("k1", "alice", "CORP", 12);
             AddKey("k2", "alice", "CORP", 3);
             AddKey("k3", "bob", "CORP", 9);
-            // The ID of a key is the MD5 of its OTP's first 16 bytes, as the service computes it.
-            AddKey(CryptoUtil.ComputeMd5HashString(ModHex.Decode(Otp.Substring(0, 32))), "dave", "LAB", 250);
+            AddKey(DaveId, "dave", "LAB", 250);
             store.CreateHash(new AuthLiteHash { Username = "alice", Domain = "CORP", PasswordHash = "h1" });
             store.CreateHash(new AuthLiteHash { Username = "bob", Domain = "CORP", PasswordHash = "h2" });
 
@@ -123,6 +124,15 @@ namespace AuthLiteManagementUI.Tests {
 
             Call("DoneWithSearch");
             Assert.AreEqual(4, Listed().Length);
+        }
+
+        [Test]
+        public void OtpCounterColumnSortsByNumberAndClickedAgainReverses() {
+            ColumnClickEventArgs counterColumn = new ColumnClickEventArgs((int)AuthLiteColumns.OtpCounter);
+            Call("usersListView_ColumnClick", null, counterColumn);
+            Assert.AreEqual(new[] { "k2", "k3", "k1", DaveId }, Listed());
+            Call("usersListView_ColumnClick", null, counterColumn);
+            Assert.AreEqual(new[] { DaveId, "k1", "k3", "k2" }, Listed());
         }
 
         [Test]
