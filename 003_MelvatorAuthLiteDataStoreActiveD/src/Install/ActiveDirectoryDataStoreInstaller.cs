@@ -72,10 +72,10 @@ specifying over and over.
 		
 		
 		public override void Install(IDictionary stateSaver) {
-			// Skip must be set before base.Install runs the children. The children use the
-			// parent's Context, so a parameter given once reaches every step.
 			// Mono's installutil sets no context: take the parameters from its command line.
 			if (Context == null) { Context = new InstallContext(null, Array.ConvertAll(Environment.GetCommandLineArgs(), a => a.TrimStart('/', '-'))); }
+			// Skip must be set before base.Install runs the children. The children use the
+			// parent's Context, so a parameter given once reaches every step.
 			partitionInstaller.Skip = ! Context.IsParameterTrue(PARM_RUN_PARTITION_INSTALLER);
 			schemaInstaller.Skip = ! Context.IsParameterTrue(PARM_RUN_SCHEMA_INSTALLER);
 			replicationInstaller.Skip = ! Context.IsParameterTrue(PARM_RUN_REPLICATION_INSTALLER);
