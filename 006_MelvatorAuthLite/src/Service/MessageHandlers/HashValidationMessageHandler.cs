@@ -188,8 +188,9 @@ namespace Melvator.AuthLite.Service.MessageHandlers
         }
 
         /// <summary>
-        /// Returns true only for equal lengths and identical bytes, and stops at the first
-        /// difference. The callers above have already rejected null or empty arrays.
+        /// Returns true only for equal lengths and identical bytes. Every byte is compared, so the
+        /// time taken does not depend on where the first difference is. The callers above have
+        /// already rejected null or empty arrays.
         /// </summary>
         private bool HashesAreEqual(byte[] a, byte[] b)
         {
@@ -197,16 +198,14 @@ namespace Melvator.AuthLite.Service.MessageHandlers
 
             if (a.Length == b.Length)
             {
-                valueReturn = true;
+                int diff = 0;
 
                 for (int i = 0; i < a.Length; i++)
                 {
-                    if (a[i] != b[i])
-                    {
-                        valueReturn = false;
-                        break;
-                    }
+                    diff |= a[i] ^ b[i];
                 }
+
+                valueReturn = (diff == 0);
             }
 
             return valueReturn;

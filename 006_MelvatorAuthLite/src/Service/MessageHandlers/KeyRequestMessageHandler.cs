@@ -137,8 +137,8 @@ namespace Melvator.AuthLite.Service.MessageHandlers
 			log.DebugFormat("Checking identity of request against retrieved user data: {0}/{1} vs. {2}/{3}",
 				domain, username, userData.Domain, userData.Username);
 
-			if (String.Compare(username, userData.Username, StringComparison.CurrentCultureIgnoreCase) != 0
-				|| String.Compare(domain, userData.Domain, StringComparison.CurrentCultureIgnoreCase) != 0)
+			if (String.Compare(username, userData.Username, StringComparison.InvariantCultureIgnoreCase) != 0
+				|| String.Compare(domain, userData.Domain, StringComparison.InvariantCultureIgnoreCase) != 0)
 			{
 				throw new AuthenticationException(
 					"Identity does not match that associated with key.");

@@ -68,8 +68,10 @@ namespace Melvator.AuthLite.Service.MessageHandlers
 
             AuthLiteMsChap2ValidationStatus status;
             byte[] passwordHash;
+            var hash = Context.DataStore.RetrieveHash(request.Username, request.Domain);
 
-            if (allowSingleFactorAuthentication)
+            // One factor applies only to users without a stored hash.
+            if (allowSingleFactorAuthentication && hash == null)
             {
                 log.DebugFormat("Performing one-factor authentication.");
                 status = ValidateNtResponse(request, HASH_EMPTY_PASSWORD, out passwordHash);
@@ -77,7 +79,6 @@ namespace Melvator.AuthLite.Service.MessageHandlers
             else
             {
                 log.DebugFormat("Performing two-factor authentication.");
-                var hash = Context.DataStore.RetrieveHash(request.Username, request.Domain);
                 if (hash != null)
                 {
                     log.DebugFormat("Hash for user {0}\\{1} found.  Validating challenge/response.", hash.Domain, hash.Username);

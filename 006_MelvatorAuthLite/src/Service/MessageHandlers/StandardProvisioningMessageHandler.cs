@@ -125,8 +125,6 @@ namespace Melvator.AuthLite.Service.MessageHandlers
 				userData.Domain = request.Domain;
 				userData.Username = request.Username;
 
-				StoreUserData(AuthLiteKey.Fields.Username | AuthLiteKey.Fields.Domain);
-
 				response = new AuthLiteProvisionResponse();
 				response.Status = AuthLiteProvisionStatus.Success;
 
@@ -144,7 +142,6 @@ namespace Melvator.AuthLite.Service.MessageHandlers
 						hashData.Domain = request.Domain;
 						hashData.PasswordHash = Hex.Encode(request.PasswordHash);
 
-						CreateHashData();
 						ProtectedBytes otp;
 						byte[] privateId;
 
@@ -152,7 +149,11 @@ namespace Melvator.AuthLite.Service.MessageHandlers
 
 						log.DebugFormat("Decrypting user AES key.");
 						byte[] storedEncryptedAesKey = Hex.Decode(userData.AesKey);
-						AesKey aesKey = CryptoUtil.DecryptAesKey(storedEncryptedAesKey, GetAesProtectionKey());
+						AesKey aesKey;
+						using (AesKey aesProtectionKey = GetAesProtectionKey())
+						{
+							aesKey = CryptoUtil.DecryptAesKey(storedEncryptedAesKey, aesProtectionKey);
+						}
 
 						log.DebugFormat("Decrypting and decoding OTP.");
 						YubiTokenDecoder decoder = new YubiTokenDecoder(aesKey, true);
@@ -173,6 +174,9 @@ namespace Melvator.AuthLite.Service.MessageHandlers
 							response.PrivateId = new byte[6];
 							Array.ConstrainedCopy(tokenUniqueId, 2, response.PrivateId, 0, response.PrivateId.Length);
 						}
+
+						// Stored only once the OTP has decoded under the key.
+						CreateHashData();
 					}
 					else
 					{
@@ -180,6 +184,10 @@ namespace Melvator.AuthLite.Service.MessageHandlers
 							"This operation requires an OTP and plain password hash");
 					}
 				}
+
+				// The association is stored only after the request has passed every check above,
+				// so a failed request leaves the key free for a retry.
+				StoreUserData(AuthLiteKey.Fields.Username | AuthLiteKey.Fields.Domain);
 
 				if (response.Status == AuthLiteProvisionStatus.Success)
 				{
@@ -358,9 +366,9 @@ namespace Melvator.AuthLite.Service.MessageHandlers
 			{
 				// Makes sure this account matches the public ID
 				if (String.Compare(request.Username, userData.Username,
-					StringComparison.CurrentCultureIgnoreCase) != 0
+					StringComparison.InvariantCultureIgnoreCase) != 0
 					|| String.Compare(request.Domain, userData.Domain,
-					StringComparison.CurrentCultureIgnoreCase) != 0)
+					StringComparison.InvariantCultureIgnoreCase) != 0)
 				{
 					AuditLog.Failure(AUDIT_SUBSYSTEM, request.Username, request.Domain,
 						"Login did not match token public ID.");
@@ -500,8 +508,11 @@ namespace Melvator.AuthLite.Service.MessageHandlers
 					}
 
 					userData.PublicId = publicIdHash;
-					userData.AesKey = Hex.Encode(
-						CryptoUtil.EncryptAesKey(request.AesKey, new AesKey(request.AesProtectionKey)));
+					using (AesKey aesProtectionKey = GetAesProtectionKey())
+					{
+						userData.AesKey = Hex.Encode(
+							CryptoUtil.EncryptAesKey(request.AesKey, aesProtectionKey));
+					}
 					userData.Username = request.Username;
 					userData.Domain = request.Domain;
 
@@ -549,10 +560,16 @@ namespace Melvator.AuthLite.Service.MessageHandlers
 
 			try
 			{
+				// A public ID with no stored token matches no login.
+				if (userData == null)
+				{
+					throw new AuthenticationException("No token for public ID.");
+				}
+
 				if (String.Compare(request.Username, userData.Username,
-					StringComparison.CurrentCultureIgnoreCase) != 0
+					StringComparison.InvariantCultureIgnoreCase) != 0
 					|| String.Compare(request.Domain, userData.Domain,
-					StringComparison.CurrentCultureIgnoreCase) != 0)
+					StringComparison.InvariantCultureIgnoreCase) != 0)
 				{
 					AuditLog.Failure(AUDIT_SUBSYSTEM, request.Username, request.Domain,
 						"Login did not match token public ID.");
@@ -582,9 +599,17 @@ namespace Melvator.AuthLite.Service.MessageHandlers
 					AuthLiteHash existingData = Context.DataStore.RetrieveHash(
 						userData.Username, userData.Domain);
 
-					existingData.PasswordHash = passwordHash;
+					// A token whose user has no hash record yet gets a new one.
+					if (existingData == null)
+					{
+						Context.DataStore.CreateHash(new AuthLiteHash { Username = userData.Username, Domain = userData.Domain, PasswordHash = passwordHash });
+					}
+					else
+					{
+						existingData.PasswordHash = passwordHash;
 
-					Context.DataStore.StoreHash(existingData);
+						Context.DataStore.StoreHash(existingData);
+					}
 
 					AuditLog.Success(AUDIT_SUBSYSTEM, request.Username, request.Domain,
 						"Updated password hash record.");

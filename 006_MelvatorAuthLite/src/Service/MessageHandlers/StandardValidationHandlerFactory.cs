@@ -198,20 +198,24 @@ namespace Melvator.AuthLite.Service.MessageHandlers
                     int originalSize, currentSize;
                     try
                     {
-                        // Rebuilt with only the unexpired windows and swapped in while the writer
-                        // lock is held, so readers never see a half-filtered map.
-                        Dictionary<String, ReplayWindow> newMap = new Dictionary<string, ReplayWindow>(replayWindows.Count);
+                        // The expired windows are removed from the one dictionary that every
+                        // handler holds, while the writer lock is held, so readers never see a
+                        // half-filtered map.
+                        List<String> expiredKeys = new List<String>();
                         foreach (KeyValuePair<String, ReplayWindow> entry in replayWindows)
                         {
-                            if (!entry.Value.IsExpired)
+                            if (entry.Value.IsExpired)
                             {
-                                newMap[entry.Key] = entry.Value;
+                                expiredKeys.Add(entry.Key);
                             }
                         }
 
                         originalSize = replayWindows.Count;
-                        currentSize = newMap.Count;
-                        replayWindows = newMap;
+                        foreach (String key in expiredKeys)
+                        {
+                            replayWindows.Remove(key);
+                        }
+                        currentSize = replayWindows.Count;
                     }
                     finally
                     {

@@ -71,6 +71,27 @@ namespace Melvator.AuthLite.Service.MessageHandlers.Tests
 		}
 
 		[Test]
+		public void ExistingTokenWithoutProtectionKeyIsWrappedUnderItsPublicId()
+		{
+			Assert.AreEqual(AuthLiteProvisionStatus.Success, Provision(new AuthLiteProvisionRequest
+			{
+				PublicId = PublicId(5), AesKey = AesKey(5), Otp = Otp(5, 7, 3), Username = "dave", Domain = DOMAIN,
+			}).Status);
+			Assert.AreEqual("dave", Validate(Otp(5, 7, 4)).Username);
+		}
+
+		[Test]
+		public void PasswordUpdateNeedsAStoredTokenAndCreatesAMissingHash()
+		{
+			AuthLiteProvisionRequest request = new AuthLiteProvisionRequest { PublicId = PublicId(1), Otp = Otp(1, 1, 0), Username = "alice", Domain = DOMAIN, PasswordHash = ClientPassHash };
+			Assert.AreEqual(AuthLiteProvisionStatus.UserAssociationMismatch, Provision(request).Status);
+
+			NewToken(1, "alice", false);
+			Assert.AreEqual(AuthLiteProvisionStatus.Success, Provision(request).Status);
+			Assert.AreEqual("44ebba8d5312b8d611474411f56989ae", Store.RetrieveHash("alice", DOMAIN).PasswordHash.ToLowerInvariant());
+		}
+
+		[Test]
 		public void PasswordHashIsUpdatedAndWiped()
 		{
 			NewToken(1, "alice", true);
@@ -106,6 +127,22 @@ namespace Melvator.AuthLite.Service.MessageHandlers.Tests
 			Assert.AreEqual(AuthLiteProvisionStatus.Success, response.Status);
 			Assert.AreEqual(Hex.Decode("010203040506"), response.PrivateId);
 			Assert.IsNotNull(Store.RetrieveHash("gina", DOMAIN));
+		}
+
+		[Test]
+		public void FailedAssociationLeavesTheKeyFreeForARetry()
+		{
+			Provision(new AuthLiteProvisionRequest { PublicId = PublicId(8), AesKey = AesKey(8) });
+			AuthLiteProvisionRequest associate = new AuthLiteProvisionRequest
+			{
+				SubType = AuthLiteProvisionSubType.AssociateTokenAndSetPassword, PublicId = PublicId(8), Username = "gina", Domain = DOMAIN,
+				Otp = Otp(AesKey(1), PublicId(8), 1, 0), PasswordHash = PasswordHash,
+			};
+			Assert.IsNotNull(Send(new AuthLiteMessage { ProvisionRequestMessage = associate }).ErrorMessage);
+			Assert.IsNull(Store.RetrieveHash("gina", DOMAIN));
+
+			associate.Otp = Otp(8, 1, 0);
+			Assert.AreEqual(AuthLiteProvisionStatus.Success, Provision(associate).Status);
 		}
 
 		[Test]

@@ -1,6 +1,9 @@
 namespace Melvator.AuthLite.Service.MessageHandlers.Tests
 {
 	using System.Threading;
+	using Melvator.AuthLite.AccessControl;
+	using Melvator.AuthLite.Auth;
+	using Melvator.AuthLite.DataStore;
 	using Melvator.AuthLite.Protocol;
 	using Melvator.AuthLite.Service.Tests;
 	using Melvator.YubiAuth;
@@ -62,6 +65,22 @@ namespace Melvator.AuthLite.Service.MessageHandlers.Tests
 		}
 
 		[Test]
+		public void CleanupKeepsTheWindowsOfHandlersMadeBeforeIt()
+		{
+			StandardValidationHandlerFactory factory = new StandardValidationHandlerFactory();
+			Register(typeof(AuthLiteValidationRequest), factory, "OtpReplayWindow", 60000, "OtpReplayWindowCleanupInterval", 20);
+			NewToken(1, "alice", false);
+			byte[] otp = Otp(1, 1, 0);
+			IMessageHandler early = factory.CreateNewMessageHandler(null);
+			Thread.Sleep(200);
+
+			AuthLiteMessage request = new AuthLiteMessage { ValidationRequestMessage = new AuthLiteValidationRequest { Otp = otp, Strategy = AuthLiteValidationStrategy.Aggressive } };
+			Assert.AreEqual(AuthLiteValidationStatus.Success, early.HandleMessage(request, new StoreContext { DataStore = Store }).ValidationResponseMessage.Status);
+			Assert.AreEqual(AuthLiteValidationStatus.Success, Validate(otp, AuthLiteValidationStrategy.Aggressive).Status);
+			factory.Dispose();
+		}
+
+		[Test]
 		public void CounterComparesTheUseCounterBeforeTheSessionUse()
 		{
 			NewToken(1, "alice", false);
@@ -72,6 +91,20 @@ namespace Melvator.AuthLite.Service.MessageHandlers.Tests
 			Assert.AreEqual(AuthLiteValidationStatus.Success, Validate(Otp(1, 0x00FF, 10)).Status);
 			Assert.AreEqual(AuthLiteValidationStatus.Success, Validate(Otp(1, 0x0100, 0)).Status);
 			Assert.AreEqual(AuthLiteValidationStatus.ReplayDetected, Validate(Otp(1, 0x00FF, 255)).Status);
+		}
+
+		/// <summary>
+		/// The data store alone, for a handler called outside the core.
+		/// </summary>
+		private class StoreContext : IAuthContext
+		{
+			public IDataStore DataStore { get; set; }
+
+			public ISecurity Security => null;
+
+			public string PrimaryDomainName => null;
+
+			public AuthLiteMessage ProcessMessage(AuthLiteMessage request) => null;
 		}
 	}
 }
