@@ -20,7 +20,8 @@ namespace Clutch.Radius.Common
 		ReplyMessage = 18,
 		VendorSpecific = 26,
 		ProxyState = 33,
-		NasPortType = 61
+		NasPortType = 61,
+		MessageAuthenticator = 80
 	}
 
 	/// <summary>SMI network management private enterprise codes.</summary>

@@ -16,6 +16,7 @@ namespace Melvator.AuthLite.Service {
 		private const string EVENT_SOURCE = "AuthLite";
 
 		private AuthLiteServiceCore serviceCore;
+		private Thread startThread;
 
 		public static readonly string AuthLiteVersion = typeof(AuthLiteService).Assembly.GetName().Version.ToString();
 
@@ -35,13 +36,15 @@ namespace Melvator.AuthLite.Service {
 			}
 			// The real startup runs on a separate thread so that OnStart returns at once and slow
 			// startup does not hold up the service control manager.
-			Thread startThread = new Thread(new ParameterizedThreadStart(StartServiceCore));
+			startThread = new Thread(new ParameterizedThreadStart(StartServiceCore));
 			startThread.Start();
 		}
 
 		protected override void OnStop() {
 			EventLog.WriteEntry(EVENT_SOURCE, "Stopping AuthLite Service.", EventLogEntryType.Information);
-			// serviceCore stays null if a stop comes before the start thread has created it.
+			// A stop waits for the start thread, so the core it starts is stopped too. serviceCore
+			// stays null if the start thread failed before creating it.
+			startThread.Join();
 			if(serviceCore != null) {
 				serviceCore.StopService();
 			}

@@ -251,17 +251,20 @@ namespace Melvator.AuthLite.Service
                 // Configure message handlers
                 log.Debug("Configuring message handlers.");
                 // MessageHandlers is read with GetChild, not GetRequiredChild, unlike Connectors.
-                foreach (IConfiguration handlerConfig in config.GetChild("MessageHandlers").Children)
+                using (IConfiguration handlerConfigs = config.GetChild("MessageHandlers"))
                 {
-                    string messageTypeStr = handlerConfig["MessageType"];
-                    string factoryTypeStr = handlerConfig["FactoryType"];
-                    log.DebugFormat("Creating message handler: {0} -> {1}", messageTypeStr, factoryTypeStr);
-                    Type messageType = Type.GetType(messageTypeStr, true);
-                    Type factoryType = Type.GetType(factoryTypeStr, true);
-                    IMessageHandlerFactory factory = Activator.CreateInstance(factoryType) as IMessageHandlerFactory;
-                    ConfigUtil.Configure(handlerConfig, factory);
-                    this.AddHandlerFactory(messageType, factory);
-                    handlerConfig.Dispose();
+                    foreach (IConfiguration handlerConfig in handlerConfigs.Children)
+                    {
+                        string messageTypeStr = handlerConfig["MessageType"];
+                        string factoryTypeStr = handlerConfig["FactoryType"];
+                        log.DebugFormat("Creating message handler: {0} -> {1}", messageTypeStr, factoryTypeStr);
+                        Type messageType = Type.GetType(messageTypeStr, true);
+                        Type factoryType = Type.GetType(factoryTypeStr, true);
+                        IMessageHandlerFactory factory = Activator.CreateInstance(factoryType) as IMessageHandlerFactory;
+                        ConfigUtil.Configure(handlerConfig, factory);
+                        this.AddHandlerFactory(messageType, factory);
+                        handlerConfig.Dispose();
+                    }
                 }
 
                 log.Debug("Configuring security.");

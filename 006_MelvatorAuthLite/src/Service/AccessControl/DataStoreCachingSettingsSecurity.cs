@@ -58,10 +58,19 @@ namespace Melvator.AuthLite.Service.AccessControl
         public virtual void Dispose()
         {
             // A timeout of -1 is Timeout.Infinite, which stops the timer before the security it
-            // refreshes is disposed.
+            // refreshes is disposed. The writer lock waits for a refresh that is still running.
             SetTimeout(-1);
-            DisposeUtil.SafeDispose(security);
-            security = null;
+            cacheTimer.Dispose();
+            securityLock.AcquireWriterLock(Timeout.Infinite);
+            try
+            {
+                DisposeUtil.SafeDispose(security);
+                security = null;
+            }
+            finally
+            {
+                securityLock.ReleaseWriterLock();
+            }
 		}
 
 
@@ -139,7 +148,16 @@ namespace Melvator.AuthLite.Service.AccessControl
 
         private void OnTimer(object state)
         {
-            ReadSetting();
+            // Runs on a thread-pool thread, where an exception would end the process: a failed
+            // refresh keeps the current DACL until the next one.
+            try
+            {
+                ReadSetting();
+            }
+            catch (Exception e)
+            {
+                log.Error("Unable to refresh the access control setting.", e);
+            }
         }
 
 

@@ -171,7 +171,15 @@ namespace Melvator.AuthLite.Service.Connectors
             IPEndPoint endpoint = new IPEndPoint(IPAddress.Loopback, AUTH_LITE_PORT);
             log.InfoFormat("Creating socket and binding to address: {0}", endpoint);
             listenSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            listenSocket.Bind(endpoint);
+            try
+            {
+                listenSocket.Bind(endpoint);
+            }
+            catch
+            {
+                listenSocket.Close();
+                throw;
+            }
         }
 
         /// <summary>
@@ -208,6 +216,11 @@ namespace Melvator.AuthLite.Service.Connectors
                     // Handled on the thread pool so that a slow client does not hold up the next
                     // accept.
                     ThreadPool.QueueUserWorkItem(HandleConnection, clientConnection);
+                }
+                catch (Exception e)
+                {
+                    // An exception left in this I/O callback would end the process.
+                    log.Error("Unable to accept a connection.", e);
                 }
                 finally
                 {

@@ -128,8 +128,10 @@ namespace Melvator.AuthLite.Service.Install
       // Only add the service dependency if the computer is joined to a domain.
       try
       {
-        System.DirectoryServices.ActiveDirectory.Domain domain = System.DirectoryServices.ActiveDirectory.Domain.GetComputerDomain();
-        prelog += string.Format("Domain is {0}\r\n", domain.Name);
+        using (System.DirectoryServices.ActiveDirectory.Domain domain = System.DirectoryServices.ActiveDirectory.Domain.GetComputerDomain())
+        {
+          prelog += string.Format("Domain is {0}\r\n", domain.Name);
+        }
         // On a domain-joined computer the service depends on netlogon, so it starts after that
         // service.
         serviceInstaller.ServicesDependedOn = new string[] { "netlogon" };

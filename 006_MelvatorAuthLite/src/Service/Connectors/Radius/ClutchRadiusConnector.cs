@@ -43,7 +43,9 @@ namespace Melvator.AuthLite.Service.Connectors.Radius {
 			authenticatorChain.Clear();
 			using(IConfiguration authenticatorConfig = config.GetChild("Authenticators")) {
 				if(authenticatorConfig != null) {
-					foreach(IConfiguration child in authenticatorConfig.Children) {
+					// Each child configuration is disposed whether it was enabled or not, and when it
+					// fails to load.
+					foreach(IConfiguration child in authenticatorConfig.Children) using(child) {
 						string authenticatorType = ConfigUtil.GetRequiredValue(child, "AuthenticatorType");
 						bool enabled = ConfigUtil.GetBool(child, "Enabled", true);
 						if(!enabled) {
@@ -65,8 +67,6 @@ namespace Melvator.AuthLite.Service.Connectors.Radius {
 								throw new ConfigurationException(string.Format("Could not load authenticator: {0}", authenticatorType), e);
 							}
 						}
-						// Each child configuration is disposed whether it was enabled or not.
-						child.Dispose();
 					}
 				}
 				if(authenticatorChain.Count <= 0) {

@@ -13,7 +13,12 @@ namespace Melvator.AuthLite.Service.Connectors.Radius
     public abstract class ProxyGuardingRadiusServer : RadiusServer
     {
         private static readonly ILog log = LogManager.GetLogger(typeof(ProxyGuardingRadiusServer));
-        IList<RadiusAttribute> proxyStateAttributes = null;
+        /// <summary>
+        /// Per thread: each packet is processed, and its reply sent, on one thread, and several
+        /// packets may be processed at once.
+        /// </summary>
+        [ThreadStatic]
+        static IList<RadiusAttribute> proxyStateAttributes;
 
         /// <summary>
         /// Initializes a new instance of the <see cref="ProxyGuardingRadiusServer"/> class.
@@ -25,7 +30,7 @@ namespace Melvator.AuthLite.Service.Connectors.Radius
         }
 
         /// <summary>
-        /// The Proxy-State attributes of the current Radius packet
+        /// The Proxy-State attributes of the Radius packet this thread is processing
         /// </summary>
         protected IList<RadiusAttribute> ProxyStateAttributes
         {

@@ -15,6 +15,10 @@ namespace Melvator.AuthLite.Service.Connectors.Radius {
 	/// </summary>
 	internal class RadiusOtpAuthenticator : Authenticator, IConfigurable {
 		private const string AUDIT_SUBSYSTEM = "RadiusOtpAuthenticator";
+		/// <summary>
+		/// NAS-Port-Type "Virtual" (RFC 2865 5.41), the port type a VPN server sends.
+		/// </summary>
+		private const int NAS_PORT_TYPE_VIRTUAL = 5;
 		private bool laxDomainHandling = false;
 
 #region Logging
@@ -36,7 +40,7 @@ namespace Melvator.AuthLite.Service.Connectors.Radius {
 		}
 
 		public override AuthenticatorResult Authenticate(RadiusAuthenticationContext context) {
-			string nasPortType = RadiusUtil.GetTextAttribute(context.RequestPacket, RadiusAttributeType.NasPortType, "");
+			RadiusAttribute nasPortType = context.RequestPacket.Attributes.Find(RadiusAttributeType.NasPortType);
 			byte[] encryptedData = RadiusUtil.GetDataAttribute(context.RequestPacket, RadiusAttributeType.UserPassword);
 			string password;
 			if(encryptedData == null) {
@@ -47,8 +51,8 @@ namespace Melvator.AuthLite.Service.Connectors.Radius {
 				log.DebugFormat("Received zero-length User-Password for user: {0}", context.User.UserName);
 				password = null;
 			}
-			else if(nasPortType.ToLowerInvariant().Contains("vpn")) {
-				log.DebugFormat("NAS-Port-Type indicates a VPN.  Failing to authenticate this dangerous scenario: {0}", nasPortType);
+			else if(nasPortType != null && nasPortType.IntegerValue == NAS_PORT_TYPE_VIRTUAL) {
+				log.DebugFormat("NAS-Port-Type indicates a VPN.  Failing to authenticate this dangerous scenario: {0}", nasPortType.IntegerValue);
 				password = null;
 			}
 			else {

@@ -147,22 +147,25 @@ namespace Melvator.AuthLite.Service.Connectors.Radius {
 			RadiusPacketBuffer packet = new RadiusPacketBuffer();
 			packet.CodeType = RadiusCodeType.AccessRequest;
 			packet.Identifier = nextPacketId++;
-			RandomNumberGenerator rng = new RNGCryptoServiceProvider();
 			byte[] authenticator = new byte[16];
-			rng.GetBytes(authenticator);
+			using(RandomNumberGenerator rng = new RNGCryptoServiceProvider()) {
+				rng.GetBytes(authenticator);
+			}
 			packet.Authenticator = authenticator;
 			packet.Attributes.Add(new RadiusAttribute(RadiusAttributeType.UserName, localContext.User.UserName));
 			byte[] encryptedPassword = RadiusUtil.EncryptPassword(localContext.User.Password, authenticator, remoteContext.SharedSecret);
 			packet.Attributes.Add(new RadiusAttribute(RadiusAttributeType.UserPassword, encryptedPassword));
 			// Every other attribute from the local request is copied across; the name and password
 			// are rebuilt because the password must be encrypted under this server's secret and
-			// new authenticator.
+			// new authenticator. A Message-Authenticator is left out: it was made with the local
+			// secret and authenticator, so the remote server would discard the request.
 			packet.Attributes.AddRange(
 				localContext.RequestPacket.Attributes.FindAll(
 					delegate(RadiusAttribute a) {
 						return (
 							a.AttributeType != RadiusAttributeType.UserName &&
-							a.AttributeType != RadiusAttributeType.UserPassword);
+							a.AttributeType != RadiusAttributeType.UserPassword &&
+							a.AttributeType != RadiusAttributeType.MessageAuthenticator);
 					}));
 			return packet;
 		}

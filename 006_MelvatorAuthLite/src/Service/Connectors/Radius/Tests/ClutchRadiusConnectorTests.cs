@@ -82,8 +82,8 @@ namespace Melvator.AuthLite.Service.Connectors.Radius.Tests
 			RadiusPacketBuffer reject = Pap(DOMAIN + @"\bob", Otp(1, 3, 0), null);
 			Assert.AreEqual(RadiusCodeType.AccessReject, reject.CodeType);
 			Assert.AreEqual("Authentication failed.", reject.Attributes.Find(RadiusAttributeType.ReplyMessage).TextValue);
-			// A VPN port type is left to the remote server, which does not answer here.
-			Assert.AreEqual(RadiusCodeType.AccessReject, Pap("alice", Otp(1, 4, 0), "Virtual-VPN").CodeType);
+			// A VPN's port type (Virtual) is left to the remote server, which does not answer here.
+			Assert.AreEqual(RadiusCodeType.AccessReject, Pap("alice", Otp(1, 4, 0), 5).CodeType);
 		}
 
 		[Test]
@@ -117,13 +117,34 @@ namespace Melvator.AuthLite.Service.Connectors.Radius.Tests
 			Thread server = new Thread(() => RemoteServer(2));
 			server.Start();
 
-			RadiusPacketBuffer accept = Pap("dave", "remote-pass", "vpn", "state-1");
+			// The local Message-Authenticator is not forwarded: the remote server would discard it.
+			RadiusPacketBuffer request = Request("dave", "remote-pass", 5, "state-1");
+			request.Attributes.Add(new RadiusAttribute(RadiusAttributeType.MessageAuthenticator, new byte[16]));
+			RadiusPacketBuffer accept = Exchange(request);
 			Assert.AreEqual(RadiusCodeType.AccessAccept, accept.CodeType);
 			Assert.AreEqual("state-1", accept.Attributes.Find(RadiusAttributeType.ProxyState).TextValue);
-			Assert.AreEqual(RadiusCodeType.AccessReject, Pap("dave", "other-pass", "vpn", null).CodeType);
+			Assert.AreEqual(RadiusCodeType.AccessReject, Pap("dave", "other-pass", 5, null).CodeType);
 			// The remote server accepts, but its response authenticator is forged.
-			Assert.AreEqual(RadiusCodeType.AccessReject, Pap("dave", "remote-pass", "vpn", null).CodeType);
+			Assert.AreEqual(RadiusCodeType.AccessReject, Pap("dave", "remote-pass", 5, null).CodeType);
 			server.Join();
+		}
+
+		[Test]
+		public void EachReplyCarriesItsOwnRequestsProxyState()
+		{
+			NewToken(1, "alice", false);
+			// Forwarded to the remote server, which does not answer: rejected after its timeout.
+			RadiusPacketBuffer first = Request("dave", "remote-pass", 5, "state-1");
+			first.Serialize();
+			using (UdpClient client = new UdpClient())
+			{
+				client.Client.ReceiveTimeout = 3000;
+				client.Send(first.Data, first.DataLength, new IPEndPoint(IPAddress.Loopback, port));
+				Thread.Sleep(100);
+
+				Assert.AreEqual("state-2", Exchange(Request("alice", Otp(1, 1, 0), null, "state-2")).Attributes.Find(RadiusAttributeType.ProxyState).TextValue);
+				Assert.AreEqual("state-1", Parse(client, first.Authenticator, Secret).Attributes.Find(RadiusAttributeType.ProxyState).TextValue);
+			}
 		}
 
 		[Test]
@@ -172,26 +193,26 @@ namespace Melvator.AuthLite.Service.Connectors.Radius.Tests
 			Assert.Throws<ArgumentException>(() => RadiusUtil.DecryptMppeKey(truncated, authenticator, Secret, -32000));
 		}
 
-		private RadiusPacketBuffer Pap(string user, byte[] otp, string nasPortType)
+		private RadiusPacketBuffer Pap(string user, byte[] otp, int? nasPortType)
 		{
 			return Exchange(Request(user, otp, nasPortType, null));
 		}
 
-		private RadiusPacketBuffer Pap(string user, string password, string nasPortType, string proxyState)
+		private RadiusPacketBuffer Pap(string user, string password, int? nasPortType, string proxyState)
 		{
 			return Exchange(Request(user, password, nasPortType, proxyState));
 		}
 
-		private static RadiusPacketBuffer Request(string user, string password, string nasPortType, string proxyState)
+		private static RadiusPacketBuffer Request(string user, string password, int? nasPortType, string proxyState)
 		{
 			RadiusPacketBuffer request = NewRequest(user);
 			request.Attributes.Add(new RadiusAttribute(RadiusAttributeType.UserPassword, RadiusUtil.EncryptPassword(password, request.Authenticator, Secret)));
-			if (nasPortType != null) request.Attributes.Add(new RadiusAttribute(RadiusAttributeType.NasPortType, nasPortType));
+			if (nasPortType != null) request.Attributes.Add(new RadiusAttribute(RadiusAttributeType.NasPortType, nasPortType.Value));
 			if (proxyState != null) request.Attributes.Add(new RadiusAttribute(RadiusAttributeType.ProxyState, proxyState));
 			return request;
 		}
 
-		private static RadiusPacketBuffer Request(string user, byte[] otp, string nasPortType, string proxyState)
+		private static RadiusPacketBuffer Request(string user, byte[] otp, int? nasPortType, string proxyState)
 		{
 			return Request(user, ModHex.Encode(otp), nasPortType, proxyState);
 		}
@@ -266,7 +287,8 @@ namespace Melvator.AuthLite.Service.Connectors.Radius.Tests
 
 		/// <summary>
 		/// Answers requests as a remote RADIUS server: Access-Accept for "remote-pass", else
-		/// Access-Reject; the last answer gets a forged response authenticator.
+		/// Access-Reject (also for a Message-Authenticator, which it can't verify); the last answer
+		/// gets a forged response authenticator.
 		/// </summary>
 		private void RemoteServer(int forgeAfter)
 		{
@@ -290,7 +312,8 @@ namespace Melvator.AuthLite.Service.Connectors.Radius.Tests
 				response.RemoteEndPoint = from;
 				byte[] secret = Encoding.ASCII.GetBytes("remote-secret");
 				string password = RadiusUtil.DecryptPassword(RadiusUtil.GetDataAttribute(request, RadiusAttributeType.UserPassword), request.Authenticator, secret);
-				response.CodeType = password == "remote-pass" ? RadiusCodeType.AccessAccept : RadiusCodeType.AccessReject;
+				bool verifiable = request.Attributes.Find(RadiusAttributeType.MessageAuthenticator) == null;
+				response.CodeType = password == "remote-pass" && verifiable ? RadiusCodeType.AccessAccept : RadiusCodeType.AccessReject;
 				response.Serialize(secret);
 				if (n == forgeAfter) response.Data[4] ^= 1;
 				remote.Send(response.Data, response.DataLength, from);
