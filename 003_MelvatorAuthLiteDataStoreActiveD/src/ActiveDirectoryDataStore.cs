@@ -128,11 +128,12 @@ namespace Melvator.AuthLite.DataStore.ActiveDirectory {
 		public virtual void CreateAuthLiteKey(string publicId, AuthLiteKey dataToStore, AuthLiteKey.Fields fieldsToStore) {
 			log.InfoFormat("Creating data with id: {0}", publicId);
 
+			publicId = YubiTokenDecoder.NormalizePublicId(publicId, true);
+
 			try {
 				using (DirectoryEntry rootEntry = GetAuthLiteKeyContainerEntry()) {
-					// The CN uses publicId as given, while StoreAuthLiteKey builds its CN from the
-					// normalized id. Both must name the same entry for the follow-up store to find
-					// it.
+					// The CN uses the normalized id, as StoreAuthLiteKey builds its CN. Both must
+					// name the same entry for the follow-up store to find it.
 					using (DirectoryEntry newEntry = rootEntry.Children.Add("CN=" + publicId, SCHEMA_KEY_CLASS)) {
 						newEntry.Properties[SCHEMA_PROP_OTPCOUNTER].Value = 0;
 						newEntry.Properties[SCHEMA_PROP_TIMESTAMP].Value = 0;
@@ -297,6 +298,8 @@ namespace Melvator.AuthLite.DataStore.ActiveDirectory {
 		public virtual void RemoveAuthLiteKey(string publicId) {
 			log.InfoFormat("Removing data with ID: {0}", publicId);
 
+			publicId = YubiTokenDecoder.NormalizePublicId(publicId, true);
+
 			try {
 				string rn = "CN=" + publicId;
 				string dnUri = MakeUri(MakeDistinguished(rn, KEY_CONTAINER_RN));
@@ -437,6 +440,7 @@ namespace Melvator.AuthLite.DataStore.ActiveDirectory {
 							hashEntry = child;
 							break;
 						}
+						child.Dispose();
 					}
 
 					if (null == hashEntry) {
@@ -582,10 +586,12 @@ namespace Melvator.AuthLite.DataStore.ActiveDirectory {
 				using (DirectorySearcher searcher = new DirectorySearcher(searchRoot, filter)) {
 					// Deletes every match. If nothing matches, nothing happens and no error is
 					// raised.
-					SearchResultCollection results = searcher.FindAll();
-
-					foreach (SearchResult result in results) {
-						result.GetDirectoryEntry().DeleteTree();
+					using (SearchResultCollection results = searcher.FindAll()) {
+						foreach (SearchResult result in results) {
+							using (DirectoryEntry entry = result.GetDirectoryEntry()) {
+								entry.DeleteTree();
+							}
+						}
 					}
 				}
 			}

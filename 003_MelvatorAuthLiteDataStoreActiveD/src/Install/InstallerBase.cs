@@ -56,7 +56,12 @@ namespace Melvator.AuthLite.DataStore.ActiveDirectory.Install
 		protected DirectoryContext GetNamingContext()
 		{
             // first retrieve IP address of the naming role owner on the local forest
-            string dcName = Domain.GetComputerDomain().Forest.NamingRoleOwner.IPAddress; 
+            string dcName;
+            using (Domain domain = Domain.GetComputerDomain())
+            using (Forest forest = domain.Forest)
+            {
+                dcName = forest.NamingRoleOwner.IPAddress;
+            }
 			string dcUsername = Context.Parameters[PARAM_DC_USERNAME];
 			string dcPassword = Context.Parameters[PARAM_DC_PASSWORD];
 			return GetDirectoryContext(dcName, dcUsername, dcPassword);
@@ -66,8 +71,13 @@ namespace Melvator.AuthLite.DataStore.ActiveDirectory.Install
 		/// parameter is ignored here.
 		/// </summary>
 		protected DirectoryContext GetSchemaContext() {
-            Context.LogMessage(String.Format("schema name: {0}", Domain.GetComputerDomain().Forest.SchemaRoleOwner.Name));
-            string dcName = Domain.GetComputerDomain().Forest.SchemaRoleOwner.Name; 
+            string dcName;
+            using (Domain domain = Domain.GetComputerDomain())
+            using (Forest forest = domain.Forest)
+            {
+                dcName = forest.SchemaRoleOwner.Name;
+            }
+            Context.LogMessage(String.Format("schema name: {0}", dcName));
 			string dcUsername = Context.Parameters[PARAM_DC_USERNAME];
 			string dcPassword = Context.Parameters[PARAM_DC_PASSWORD];
 			return GetDirectoryContext(dcName, dcUsername, dcPassword);

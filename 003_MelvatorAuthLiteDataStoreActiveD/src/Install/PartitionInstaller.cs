@@ -237,7 +237,10 @@ namespace Melvator.AuthLite.DataStore.ActiveDirectory.Install
             {
                 foreach (DirectoryEntry child in e.Children)
                 {
-                    RemoveAccess(child, sidlist, recursive);
+                    using (child)
+                    {
+                        RemoveAccess(child, sidlist, recursive);
+                    }
                 }
             }
         }

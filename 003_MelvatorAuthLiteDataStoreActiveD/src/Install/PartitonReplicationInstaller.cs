@@ -62,14 +62,24 @@ namespace Melvator.AuthLite.DataStore.ActiveDirectory.Install
                     DomainController targetDC = DomainController.GetDomainController(dc);
 
                     // Find the NTDS Settings directory entry.
-                    string ntdsDN = targetDC.GetDirectoryEntry().Children.Find("CN=NTDS Settings").Properties["distinguishedName"].Value.ToString();
+                    string ntdsDN;
+                    using (DirectoryEntry serverEntry = targetDC.GetDirectoryEntry())
+                    using (DirectoryEntry ntdsEntry = serverEntry.Children.Find("CN=NTDS Settings"))
+                    {
+                        ntdsDN = ntdsEntry.Properties["distinguishedName"].Value.ToString();
+                    }
                     // The replica list takes the DN of the NTDS Settings child, not the DN of the
                     // server object itself.
                     Context.LogMessage("NTDS: " + ntdsDN);
 
                     // Find the configuration directory entry.
                     DirectoryEntry configEntry = targetDC.GetDirectoryEntry();
-                    while (configEntry.Name != "CN=Configuration") configEntry = configEntry.Parent;
+                    while (configEntry.Name != "CN=Configuration")
+                    {
+                        DirectoryEntry parentEntry = configEntry.Parent;
+                        configEntry.Dispose();
+                        configEntry = parentEntry;
+                    }
                     // The walk climbs parent by parent from the server object until the entry
                     // named CN=Configuration.
                     Context.LogMessage("Config: " + configEntry.Properties["distinguishedName"].Value.ToString());
@@ -78,8 +88,9 @@ namespace Melvator.AuthLite.DataStore.ActiveDirectory.Install
                     DirectoryEntry partitionsEntry = configEntry.Children.Find("CN=Partitions");
 
                     // nCName is compared ignoring case, as distinguished names compare. A partition DN
-                    // that differs in spacing matches nothing, and the loop ends without adding a
-                    // replica or reporting an error.
+                    // that differs in spacing, or names no partition, matches nothing, and the install
+                    // fails with no replica added.
+                    bool found = false;
                     foreach (DirectoryEntry child in partitionsEntry.Children)
                     {
                         if (string.Equals(child.Properties["nCName"].Value.ToString(), partitionName, StringComparison.OrdinalIgnoreCase))
@@ -87,9 +98,19 @@ namespace Melvator.AuthLite.DataStore.ActiveDirectory.Install
                             // Add our ntds to the ms-DS-NC-Replica-Locations
                             child.Properties["msDS-NC-Replica-Locations"].Add(ntdsDN);
                             child.CommitChanges();
+                            child.Dispose();
                             // Only the first matching entry is updated.
+                            found = true;
                             break;
                         }
+                        child.Dispose();
+                    }
+                    partitionsEntry.Dispose();
+                    configEntry.Dispose();
+                    targetDC.Dispose();
+                    if (!found)
+                    {
+                        throw new InstallException("No partition named " + partitionName + " was found.");
                     }
                 }
             }
