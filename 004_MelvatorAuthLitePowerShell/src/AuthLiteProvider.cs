@@ -57,7 +57,12 @@ namespace Melvator.AuthLite.PowerShell
             if ((info.MachineRole == DomainConfigUtil.DSROLE_MACHINE_ROLE.DsRole_RoleBackupDomainController) ||
                 (info.MachineRole == DomainConfigUtil.DSROLE_MACHINE_ROLE.DsRole_RolePrimaryDomainController))
             {
-                string dn = System.DirectoryServices.ActiveDirectory.Domain.GetComputerDomain().GetDirectoryEntry().Properties["distinguishedName"].Value.ToString();
+                string dn;
+                using (System.DirectoryServices.ActiveDirectory.Domain domain = System.DirectoryServices.ActiveDirectory.Domain.GetComputerDomain())
+                using (System.DirectoryServices.DirectoryEntry domainEntry = domain.GetDirectoryEntry())
+                {
+                    dn = domainEntry.Properties["distinguishedName"].Value.ToString();
+                }
                 NameTranslateClass nt = new NameTranslateClass();
                 // Turns the domain's distinguished name into the domain\ form, then strips the
                 // backslash so only the domain name is left to match against a path segment.
@@ -345,9 +350,9 @@ namespace Melvator.AuthLite.PowerShell
             }
             else if (parent.ToUpper() == "HASHES")
             {
-                // A hash record name has the form daydate+domain. The store call takes domain
-                // first, then daydate. Names without exactly one '+' match nothing and return
-                // null.
+                // A hash record name has the form domain+username, as listed. The store call takes
+                // username first, then domain. Names without exactly one '+' match nothing and
+                // return null.
                 string[] hashKeys = item.Split('+');
                 if (hashKeys.Length == 2)
                 {
@@ -886,8 +891,9 @@ namespace Melvator.AuthLite.PowerShell
                         try
                         {
                             // An unknown name leaves fi null, so the call throws and the property
-                            // is tried next. If both lookups fail, an error record is written and
-                            // the loop moves on to the next name.
+                            // is tried next. If both lookups fail, an error record is written when
+                            // writing properties (ItemExists and Get-Content only read the result),
+                            // and the loop moves on to the next name.
                             values = op(s,
                                 PropertyText(fi.GetValue(item)),
                                 path);
@@ -903,7 +909,8 @@ namespace Melvator.AuthLite.PowerShell
                             catch (Exception e)
                             {
                                 //fieldinfo and propertyinfo are null
-                                WriteError(new ErrorRecord(new Exception(s + " not found"), e.Message, ErrorCategory.InvalidArgument, item));
+                                if (op == WriteProperty)
+                                    WriteError(new ErrorRecord(new Exception(s + " not found"), e.Message, ErrorCategory.InvalidArgument, item));
                                 continue;
                             }
                         }
