@@ -571,7 +571,7 @@ namespace Melvator.AuthLite.DataStore.WindowsRegistry
 					// PublicId is never stored as a value. It is the last segment of the key's
 					// full name, which is the subkey name used as the ID. The name's backslashes are
 					// made the platform's separator, which is '/' under Mono.
-					data.PublicId = Path.GetFileNameWithoutExtension(key.Name.Replace('\\', Path.DirectorySeparatorChar));
+					data.PublicId = Path.GetFileName(key.Name.Replace('\\', Path.DirectorySeparatorChar));
 					break;
 
 				case AuthLiteKey.Fields.SecretId:
