@@ -25,6 +25,8 @@ namespace AuthLiteManagementUI {
 
         string currentSearch;
 
+        bool searchAgain;
+
         List<AuthLiteKeyListViewItem> allItems = new List<AuthLiteKeyListViewItem>();
 
         List<TreeNode> domainNodes = new List<TreeNode>();
@@ -283,6 +285,9 @@ namespace AuthLiteManagementUI {
             } else {
                 if (e.Error != null) {
                     toolStripStatusLabel.Text = e.Error.Message;
+                    // Nothing was loaded from this store, so the keys of the one before are not shown.
+                    allItems.Clear();
+                    domainNodes.Clear();
                 } else {
                     toolStripStatusLabel.Text = String.Format("Loaded {0} keys.", allItems.Count);
                 }
@@ -360,11 +365,17 @@ namespace AuthLiteManagementUI {
         }
 
         void searchWorker_DoWork(object sender, DoWorkEventArgs e) {
-            e.Result = Filter(allItems, currentSearch, currentSearchField, false);
+            // Filters the copy of allItems handed over by the UI thread, which may sort or delete meanwhile.
+            e.Result = Filter((List<AuthLiteKeyListViewItem>)e.Argument, currentSearch, currentSearchField, false);
+            e.Cancel = searchWorker.CancellationPending;
         }
 
         void searchWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e) {
-            if (!e.Cancelled) {
+            if (searchAgain) {
+                // DoSearch asked for a newer search while this one ran.
+                searchAgain = false;
+                searchWorker.RunWorkerAsync(new List<AuthLiteKeyListViewItem>(allItems));
+            } else if (!e.Cancelled) {
                 List<AuthLiteKeyListViewItem> results = e.Result as List<AuthLiteKeyListViewItem>;
                 usersListView.BeginUpdate();
                 try {
@@ -399,7 +410,11 @@ namespace AuthLiteManagementUI {
                 currentSearch = quickSearchTextBox.Text;
                 toolStripSearchButton.ImageIndex = 8;//clear search icon
                 toolStripSearchButton.Text = "Clear Search";
-                searchWorker.RunWorkerAsync();
+                // A busy worker runs the new search when it completes.
+                searchAgain = searchWorker.IsBusy;
+                if (!searchAgain) {
+                    searchWorker.RunWorkerAsync(new List<AuthLiteKeyListViewItem>(allItems));
+                }
             }
         }
 
@@ -582,7 +597,7 @@ namespace AuthLiteManagementUI {
                 if (dialog.ShowDialog() == DialogResult.OK) {
                     Disconnect();
                     ConnectToActiveDirectory(dialog.Config);
-                    RefreshData();
+                    if (IsConnected) RefreshData();
                 }
             }
         }
@@ -594,7 +609,7 @@ namespace AuthLiteManagementUI {
         void connectCurrentPartitionToolStripMenuItem_Click(object sender, EventArgs e) {
             Disconnect();
             ConnectToActiveDirectoryWithDefaults();
-            RefreshData();
+            if (IsConnected) RefreshData();
         }
 
         void localRegistryToolStripMenuItem_Click(object sender, EventArgs e) {
@@ -793,15 +808,14 @@ namespace AuthLiteManagementUI {
                 return;
             }
 
+            if (currentSearch != null && currentSearch.Length > 0) {
+                itemsThatShouldBeVisible = Filter(itemsThatShouldBeVisible, currentSearch, currentSearchField, false);
+            }
+
             usersListView.BeginUpdate();
             usersListView.Items.Clear();
             usersListView.Items.AddRange(itemsThatShouldBeVisible.ToArray());
             usersListView.EndUpdate();
-
-            if (currentSearch != null && currentSearch.Length > 0) {
-                Filter(itemsThatShouldBeVisible, currentSearch, currentSearchField, false);
-            }
-
         }
 
         private void usersTreeView_NodeMouseClick(object sender, TreeNodeMouseClickEventArgs e) {

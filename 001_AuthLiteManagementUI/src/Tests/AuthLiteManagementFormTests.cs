@@ -127,6 +127,20 @@ namespace AuthLiteManagementUI.Tests {
         }
 
         [Test]
+        public void ASearchStartedWhileAnotherRunsListsItsOwnMatches() {
+            Get<ToolStripTextBox>("quickSearchTextBox").Text = "alice";
+            Call("DoSearch");
+            CollectionAssert.AreEquivalent(new[] { "k3" }, Search("bob", AuthLiteColumns.All));
+        }
+
+        [Test]
+        public void ADirectoryThatCannotBeReadShowsNoKeysOfTheStoreBefore() {
+            Call("connectCurrentPartitionToolStripMenuItem_Click", null, EventArgs.Empty);
+            WaitFor("dataStoreWorker");
+            CollectionAssert.IsEmpty(Listed());
+        }
+
+        [Test]
         public void OtpCounterColumnSortsByNumberAndClickedAgainReverses() {
             ColumnClickEventArgs counterColumn = new ColumnClickEventArgs((int)AuthLiteColumns.OtpCounter);
             Call("usersListView_ColumnClick", null, counterColumn);
