@@ -1564,7 +1564,7 @@ namespace Melvator.AuthLite.SimpleSetup.UI.View.WinForms
             // again only on failure or a wrong password. After success, the page keeps showing the
             // result.
             csaClient.KeyStateChanged -= OnKeyStateChanged;
-            programBackgroundWorker.RunWorkerAsync();
+            programBackgroundWorker.RunWorkerAsync(programPasswordTextBox.Text);
         }
 
         /// <summary>
@@ -1582,13 +1582,12 @@ namespace Melvator.AuthLite.SimpleSetup.UI.View.WinForms
 
                 string errorMessage, extendedErrorMessage;
 
-                // The password is read from the text box on the worker thread. This works only
-                // because ProgramKey disables the credentials panel first, so the text cannot
-                // change while the call runs.
+                // The password comes from ProgramKey, which reads the text box on the UI thread.
+                string password = (string)args.Argument;
                 csaClient.PasswordManagement(PasswordManagementOperation.PROGRAM_UNINTEGRATED,
                                              "", Environment.UserDomainName,
-                                             Environment.UserName, programPasswordTextBox.Text,
-                                             programPasswordTextBox.Text,
+                                             Environment.UserName, password,
+                                             password,
                                              out provisionStatus, out validationStatus,
                                              out passwordStatus, out programStatus, out errorStatus,
                                              out errorMessage, out extendedErrorMessage, out status);
@@ -1661,6 +1660,7 @@ namespace Melvator.AuthLite.SimpleSetup.UI.View.WinForms
                 programTryAgainButton.Visible = true;
                 programProgressBar.Value = programProgressBar.Minimum;
                 programKeyPage.HasCancelButton = true;
+                programSkipButton.Visible = true;
                 
                 // Failure subscribes again, so inserting a different key can move the page on from
                 // the error display.
@@ -1669,6 +1669,7 @@ namespace Melvator.AuthLite.SimpleSetup.UI.View.WinForms
             else if (args.Result.Equals(false))
             {
                 programInvalidPasswordLabel.Visible = true;
+                programSkipButton.Visible = true;
 
                 csaClient.KeyStateChanged += OnKeyStateChanged;
                 GatherCredentials();
