@@ -131,10 +131,9 @@ namespace AuthLiteManagementUI {
 
         private void changeViewToolStripSplitButton_DropDownItemClicked(object sender, ToolStripItemClickedEventArgs e) {
             foreach (ToolStripMenuItem item in changeViewToolStripSplitButton.DropDownItems) {
-                item.Checked = ((object)e.ClickedItem == (object)item);
+                item.Checked = (e.ClickedItem == item);
             }
-            View viewName = (View)Enum.Parse(typeof(View), e.ClickedItem.Tag.ToString());
-            usersListView.View = viewName;
+            usersListView.View = (View)Enum.Parse(typeof(View), e.ClickedItem.Tag.ToString());
         }
 
         public void RefreshView() {
@@ -208,7 +207,7 @@ namespace AuthLiteManagementUI {
                 if (key.Username != null && key.Domain != null) {
                     hash = dataStore.RetrieveHash(key.Username, key.Domain);
                 }
-                dataStoreWorker.ReportProgress((int)(((double)(i + 1) / (double)publicIds.Count) * 100), String.Format("Loaded {0} of {1}.", i + 1, publicIds.Count));
+                dataStoreWorker.ReportProgress((int)(((double)(i + 1) / publicIds.Count) * 100), String.Format("Loaded {0} of {1}.", i + 1, publicIds.Count));
 
                 AuthLiteKeyListViewItem item = new AuthLiteKeyListViewItem(
                     key,
@@ -330,7 +329,7 @@ namespace AuthLiteManagementUI {
 
         void quickSearchField_DropDownItemClicked(object sender, ToolStripItemClickedEventArgs e) {
             foreach (ToolStripMenuItem item in quickSearchFieldDropdown.DropDownItems) {
-                item.Checked = (item == (object)e.ClickedItem);
+                item.Checked = (item == e.ClickedItem);
             }
             currentSearchField = (AuthLiteColumns)Enum.Parse(typeof(AuthLiteColumns), e.ClickedItem.Tag.ToString());
             quickSearchFieldDropdown.Text = e.ClickedItem.Text;
@@ -663,8 +662,8 @@ namespace AuthLiteManagementUI {
             usersTreeView.Nodes["AuthLite"].Expand();
             using (System.Drawing.Graphics g = this.CreateGraphics()) {
                 System.Drawing.SizeF sizeOfText = g.MeasureString("5cf465d99a80c4aaa4c84b867df97bc4", usersListView.Font);
-                int width = (int)sizeOfText.Width + (int)largeUserImages.ImageSize.Width + 20;
-                int height = (int)((double)sizeOfText.Height * 6.5);
+                int width = (int)sizeOfText.Width + largeUserImages.ImageSize.Width + 20;
+                int height = (int)(sizeOfText.Height * 6.5);
                 usersListView.TileSize = new System.Drawing.Size(width, height);
             }
             RefreshData();
