@@ -702,17 +702,16 @@ namespace AuthLiteManagementUI {
         }
         void FindOtp() {
             try {
-                byte[] PublicId = ModHex.Decode(findOtpTextBox.Text);
-                if (PublicId.Length > 16) {
+                byte[] publicId = ModHex.Decode(findOtpTextBox.Text);
+                if (publicId.Length > 16) {
                     byte[] temp = new byte[16];
-                    Buffer.BlockCopy(PublicId, 0, temp, 0, 16);
-                    PublicId = temp;
+                    Buffer.BlockCopy(publicId, 0, temp, 0, 16);
+                    publicId = temp;
                 }
                 using (MD5 md5 = new MD5CryptoServiceProvider()) {
-                    PublicId = md5.ComputeHash(PublicId);//Convert to a lookup-able id
+                    publicId = md5.ComputeHash(publicId);//Convert to a lookup-able id
                 }
-                string pubIdHex = Hex.Encode(PublicId);//This hex should be 32 chars long
-                quickSearchTextBox.Text = pubIdHex;
+                quickSearchTextBox.Text = Hex.Encode(publicId);//This hex should be 32 chars long
                 DoSearch();
             } catch (Exception ex) {
                 toolStripStatusLabel.Text = ex.Message;
@@ -735,7 +734,7 @@ namespace AuthLiteManagementUI {
             string publicId = e.Node.Tag as string;
             if (publicId != null) {
                 foreach (ListViewItem item in usersListView.Items) {
-                    if (item.SubItems[2].Text == publicId) {
+                    if (item.SubItems[(int)AuthLiteColumns.PublicId].Text == publicId) {
                         item.Selected = true;
                         item.EnsureVisible();
                         break;
