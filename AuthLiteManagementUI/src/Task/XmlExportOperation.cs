@@ -66,19 +66,19 @@ namespace AuthLiteManagementUI.Task
                         // Several keys can belong to one user; for example, two keys for
                         // CORP\alice give a single entry, so each hash is retrieved and written
                         // once.
-                        string k = string.Format("{0}\\{1}", key.Domain, key.Username);
+                        string hashId = string.Format("{0}\\{1}", key.Domain, key.Username);
 
-                        if (!keyHashMap.ContainsKey(k))
+                        if (!keyHashMap.ContainsKey(hashId))
                         {
-                            keyHashMap[k] = DataStore.RetrieveHash(key.Username, key.Domain);
+                            keyHashMap[hashId] = DataStore.RetrieveHash(key.Username, key.Domain);
                         }
                     }
                 }
             }
 
-            AuthLiteHash[] a = new AuthLiteHash[keyHashMap.Count];
-            keyHashMap.Values.CopyTo(a, 0);
-            return a;
+            AuthLiteHash[] foundHashes = new AuthLiteHash[keyHashMap.Count];
+            keyHashMap.Values.CopyTo(foundHashes, 0);
+            return foundHashes;
         }
     }
 }
