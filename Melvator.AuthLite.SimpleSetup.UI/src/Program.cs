@@ -22,8 +22,7 @@ namespace Melvator.AuthLite.SimpleSetup.UI
 			{
 				if (e.IsTerminating)
 				{
-					object exception = e.ExceptionObject;
-					MessageBox.Show(exception.ToString());
+					MessageBox.Show(e.ExceptionObject.ToString());
 				}
 			};
 			
