@@ -59,7 +59,7 @@ namespace Melvator.AuthLite.SimpleSetup.UI.View.WinForms
             this.label3 = new System.Windows.Forms.Label();
             this.finishPageLoseKeyLinkLabel = new System.Windows.Forms.LinkLabel();
             this.label4 = new System.Windows.Forms.Label();
-            this.finishPageUnintigrateHelpLinkLabel = new System.Windows.Forms.LinkLabel();
+            this.finishPageUnintegrateHelpLinkLabel = new System.Windows.Forms.LinkLabel();
             this.label6 = new System.Windows.Forms.Label();
             this.tabPage2 = new System.Windows.Forms.TabPage();
             this.finishNoKeyProgrammedTabPage = new System.Windows.Forms.TabPage();
@@ -218,7 +218,7 @@ namespace Melvator.AuthLite.SimpleSetup.UI.View.WinForms
             this.finishKeyProgrammedTabPage.Controls.Add(this.label3);
             this.finishKeyProgrammedTabPage.Controls.Add(this.finishPageLoseKeyLinkLabel);
             this.finishKeyProgrammedTabPage.Controls.Add(this.label4);
-            this.finishKeyProgrammedTabPage.Controls.Add(this.finishPageUnintigrateHelpLinkLabel);
+            this.finishKeyProgrammedTabPage.Controls.Add(this.finishPageUnintegrateHelpLinkLabel);
             this.finishKeyProgrammedTabPage.Controls.Add(this.label6);
             this.finishKeyProgrammedTabPage.Location = new System.Drawing.Point(4, 5);
             this.finishKeyProgrammedTabPage.Name = "finishKeyProgrammedTabPage";
@@ -268,16 +268,16 @@ namespace Melvator.AuthLite.SimpleSetup.UI.View.WinForms
             this.label4.TabIndex = 3;
             this.label4.Text = "Your key has been programmed, and your account is set up to use AuthLite for strong two-factor authentication.";
             // 
-            // finishPageUnintigrateHelpLinkLabel
+            // finishPageUnintegrateHelpLinkLabel
             // 
-            this.finishPageUnintigrateHelpLinkLabel.AutoSize = true;
-            this.finishPageUnintigrateHelpLinkLabel.Location = new System.Drawing.Point(188, 175);
-            this.finishPageUnintigrateHelpLinkLabel.Name = "finishPageUnintigrateHelpLinkLabel";
-            this.finishPageUnintigrateHelpLinkLabel.Size = new System.Drawing.Size(149, 13);
-            this.finishPageUnintigrateHelpLinkLabel.TabIndex = 7;
-            this.finishPageUnintigrateHelpLinkLabel.TabStop = true;
-            this.finishPageUnintigrateHelpLinkLabel.Text = "How do I stop using AuthLite?";
-            this.finishPageUnintigrateHelpLinkLabel.LinkClicked += new System.Windows.Forms.LinkLabelLinkClickedEventHandler(this.finishPageUnintigrateHelpLinkLabel_LinkClicked);
+            this.finishPageUnintegrateHelpLinkLabel.AutoSize = true;
+            this.finishPageUnintegrateHelpLinkLabel.Location = new System.Drawing.Point(188, 175);
+            this.finishPageUnintegrateHelpLinkLabel.Name = "finishPageUnintegrateHelpLinkLabel";
+            this.finishPageUnintegrateHelpLinkLabel.Size = new System.Drawing.Size(149, 13);
+            this.finishPageUnintegrateHelpLinkLabel.TabIndex = 7;
+            this.finishPageUnintegrateHelpLinkLabel.TabStop = true;
+            this.finishPageUnintegrateHelpLinkLabel.Text = "How do I stop using AuthLite?";
+            this.finishPageUnintegrateHelpLinkLabel.LinkClicked += new System.Windows.Forms.LinkLabelLinkClickedEventHandler(this.finishPageUnintegrateHelpLinkLabel_LinkClicked);
             // 
             // label6
             // 
@@ -1121,7 +1121,7 @@ namespace Melvator.AuthLite.SimpleSetup.UI.View.WinForms
         private System.Windows.Forms.Label programResultLabel;
         private System.Windows.Forms.LinkLabel programUnintegrateHelpLink;
         private System.Windows.Forms.Label label1;
-        private System.Windows.Forms.LinkLabel finishPageUnintigrateHelpLinkLabel;
+        private System.Windows.Forms.LinkLabel finishPageUnintegrateHelpLinkLabel;
         private System.Windows.Forms.Label label6;
         private System.Windows.Forms.LinkLabel finishPageProgramMoreKeysLinkLabel;
         private System.Windows.Forms.LinkLabel finishPageLoseKeyLinkLabel;
@@ -1748,7 +1748,7 @@ namespace Melvator.AuthLite.SimpleSetup.UI.View.WinForms
 
 
 
-        private void finishPageUnintigrateHelpLinkLabel_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
+        private void finishPageUnintegrateHelpLinkLabel_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
         {
             ShowHelp(2030);
         }
