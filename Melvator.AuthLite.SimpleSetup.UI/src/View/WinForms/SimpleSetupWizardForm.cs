@@ -789,7 +789,7 @@ namespace Melvator.AuthLite.SimpleSetup.UI.View.WinForms
             this.programErrorDetailsButton.Text = "&Details";
             this.programErrorDetailsButton.UseVisualStyleBackColor = true;
             this.programErrorDetailsButton.Visible = false;
-            this.programErrorDetailsButton.Click += new System.EventHandler(this.programFailureDetailsButton_Click);
+            this.programErrorDetailsButton.Click += new System.EventHandler(this.programErrorDetailsButton_Click);
             // 
             // programTryAgainButton
             // 
@@ -1689,7 +1689,7 @@ namespace Melvator.AuthLite.SimpleSetup.UI.View.WinForms
             }
         }
 
-        private void programFailureDetailsButton_Click(object sender, System.EventArgs e)
+        private void programErrorDetailsButton_Click(object sender, System.EventArgs e)
         {
             using (var frm = new ErrorDetailsForm())
             {
