@@ -118,7 +118,7 @@ namespace Melvator.AuthLite.SimpleSetup.UI.View.WinForms
             this.programKeyAlreadyProgrammedPanel = new System.Windows.Forms.Panel();
             this.programUnintegrateHelpLink = new System.Windows.Forms.LinkLabel();
             this.programReprogramHelpLinkLabel = new System.Windows.Forms.LinkLabel();
-            this.label2 = new System.Windows.Forms.Label();
+            this.programKeyAlreadyProgrammedLabel = new System.Windows.Forms.Label();
             this.programConfirmReprogramButton = new System.Windows.Forms.Button();
             this.programReprogramConfirmCheckBox = new System.Windows.Forms.CheckBox();
             this.pictureBox4 = new System.Windows.Forms.PictureBox();
@@ -870,7 +870,7 @@ namespace Melvator.AuthLite.SimpleSetup.UI.View.WinForms
             // 
             this.programKeyAlreadyProgrammedPanel.Controls.Add(this.programUnintegrateHelpLink);
             this.programKeyAlreadyProgrammedPanel.Controls.Add(this.programReprogramHelpLinkLabel);
-            this.programKeyAlreadyProgrammedPanel.Controls.Add(this.label2);
+            this.programKeyAlreadyProgrammedPanel.Controls.Add(this.programKeyAlreadyProgrammedLabel);
             this.programKeyAlreadyProgrammedPanel.Controls.Add(this.programConfirmReprogramButton);
             this.programKeyAlreadyProgrammedPanel.Controls.Add(this.programReprogramConfirmCheckBox);
             this.programKeyAlreadyProgrammedPanel.Controls.Add(this.pictureBox4);
@@ -902,13 +902,13 @@ namespace Melvator.AuthLite.SimpleSetup.UI.View.WinForms
             this.programReprogramHelpLinkLabel.Text = "What does this mean?";
             this.programReprogramHelpLinkLabel.LinkClicked += new System.Windows.Forms.LinkLabelLinkClickedEventHandler(this.programReprogramHelpLinkLabel_LinkClicked);
             // 
-            // label2
+            // programKeyAlreadyProgrammedLabel
             // 
-            this.label2.Location = new System.Drawing.Point(11, 0);
-            this.label2.Name = "label2";
-            this.label2.Size = new System.Drawing.Size(393, 60);
-            this.label2.TabIndex = 5;
-            this.label2.Text = "This AuthLite Key has already been programmed for another account.\r\nIf you erase and re-program this key before you un-integrate it with that account, you will be unable to log in to that account.";
+            this.programKeyAlreadyProgrammedLabel.Location = new System.Drawing.Point(11, 0);
+            this.programKeyAlreadyProgrammedLabel.Name = "programKeyAlreadyProgrammedLabel";
+            this.programKeyAlreadyProgrammedLabel.Size = new System.Drawing.Size(393, 60);
+            this.programKeyAlreadyProgrammedLabel.TabIndex = 5;
+            this.programKeyAlreadyProgrammedLabel.Text = "This AuthLite Key has already been programmed for another account.\r\nIf you erase and re-program this key before you un-integrate it with that account, you will be unable to log in to that account.";
             // 
             // programConfirmReprogramButton
             // 
@@ -1117,7 +1117,7 @@ namespace Melvator.AuthLite.SimpleSetup.UI.View.WinForms
         private System.Windows.Forms.Panel panel2;
         private System.Windows.Forms.Label label5;
         private System.Windows.Forms.LinkLabel welcomeWhatIsTwoFactorHelpLink;
-        private System.Windows.Forms.Label label2;
+        private System.Windows.Forms.Label programKeyAlreadyProgrammedLabel;
         private System.Windows.Forms.Label programResultLabel;
         private System.Windows.Forms.LinkLabel programUnintegrateHelpLink;
         private System.Windows.Forms.Label label1;
@@ -1476,14 +1476,14 @@ namespace Melvator.AuthLite.SimpleSetup.UI.View.WinForms
 
             if (keyState == KeyState.DIFFERENT_AUTHLITE_USER)
             {
-                label2.Text = "This AuthLite Key has already been programmed for another account.\r\n" +
+                programKeyAlreadyProgrammedLabel.Text = "This AuthLite Key has already been programmed for another account.\r\n" +
                                "If you erase and re-program this key before you un-integrate it with that " +
                                "account, you will be unable to log in to that account.";
             }
             
             if (keyState == KeyState.OLD_KEY)
             {
-                label2.Text = "This AuthLite Key may already be programmed for another account\r\n" +
+                programKeyAlreadyProgrammedLabel.Text = "This AuthLite Key may already be programmed for another account\r\n" +
                               "(the key version is too old to tell)\r\n" +
                               "If you erase and re-program this key before you un-integrate it with that " +
                               "account, you will be unable to log in to that account.";
