@@ -185,15 +185,15 @@ namespace Melvator.AuthLite.SSPI
             // Blob layout: byte 0 version, byte 1 high version, 2..7 zero, 8..15 timestamp, 16..23
             // client challenge, 24..27 zero, then the target data from 28, then 4 trailing zeros.
             // For example, 20 bytes of target data give a 52-byte blob.
-            byte[] temp = new byte[32 + targetData.Length];
-            temp[0] = responseVersion;
-            temp[1] = highResponseVersion;
+            byte[] blob = new byte[32 + targetData.Length];
+            blob[0] = responseVersion;
+            blob[1] = highResponseVersion;
 
-            Buffer.BlockCopy(timestamp, 0, temp, 8, 8);
-            Buffer.BlockCopy(clientChallenge, 0, temp, 16, 8);
-            Buffer.BlockCopy(targetData, 0, temp, 28, targetData.Length);
+            Buffer.BlockCopy(timestamp, 0, blob, 8, 8);
+            Buffer.BlockCopy(clientChallenge, 0, blob, 16, 8);
+            Buffer.BlockCopy(targetData, 0, blob, 28, targetData.Length);
 
-            log4net.LogManager.GetLogger(typeof(Common)).DebugFormat("Blob: {0}", ByteUtil.ToSafeHexString(temp));
+            log4net.LogManager.GetLogger(typeof(Common)).DebugFormat("Blob: {0}", ByteUtil.ToSafeHexString(blob));
 
             byte[] ntProofString;
             using (HMACMD5 hmac = new HMACMD5(responseKeyNt))
@@ -201,7 +201,7 @@ namespace Melvator.AuthLite.SSPI
                 hmac.TransformBlock(serverChallenge, 0, serverChallenge.Length, null, 0);
                 // NTProofStr = HMAC-MD5(responseKeyNt, serverChallenge followed by the blob),
                 // which is 16 bytes.
-                hmac.TransformFinalBlock(temp, 0, temp.Length);
+                hmac.TransformFinalBlock(blob, 0, blob.Length);
                 ntProofString = hmac.Hash;
 
                 // Reset and re-keyed with the same key, so sessionBaseKey =
@@ -213,9 +213,9 @@ namespace Melvator.AuthLite.SSPI
             }
 
             // ntResponse is the 16-byte proof followed by the blob.
-            ntResponse = new byte[ntProofString.Length + temp.Length];
+            ntResponse = new byte[ntProofString.Length + blob.Length];
             Buffer.BlockCopy(ntProofString, 0, ntResponse, 0, ntProofString.Length);
-            Buffer.BlockCopy(temp, 0, ntResponse, ntProofString.Length, temp.Length);
+            Buffer.BlockCopy(blob, 0, ntResponse, ntProofString.Length, blob.Length);
         }
     }
 }
