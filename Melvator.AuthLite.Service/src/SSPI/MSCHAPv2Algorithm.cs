@@ -131,8 +131,8 @@ namespace Melvator.AuthLite.SSPI
         {
             // The username is encoded as ASCII, so characters outside ASCII become '?'. The result
             // is "S=" followed by the 20-byte digest as upper-case hex.
-            byte[] md5Hash = GenerateAuthenticatorResponse(passwordHashHash, ntResponse, peerChallenge, authenticatorChallenge, Encoding.ASCII.GetBytes(username));
-            return  "S="+Hex.Encode(md5Hash).ToUpperInvariant();
+            byte[] digest = GenerateAuthenticatorResponse(passwordHashHash, ntResponse, peerChallenge, authenticatorChallenge, Encoding.ASCII.GetBytes(username));
+            return  "S="+Hex.Encode(digest).ToUpperInvariant();
         }
 
         /// <summary>
