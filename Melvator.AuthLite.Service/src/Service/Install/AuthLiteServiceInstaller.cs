@@ -313,7 +313,7 @@ namespace Melvator.AuthLite.Service.Install
             failureActions.dwResetPeriod = 0; // Infinite
             // Windows repeats the last action for failures beyond the list, so this single restart
             // action covers every failure.
-            failureActions.cActions = (uint) 1;
+            failureActions.cActions = 1;
             failureActions.lpsaActions = actionsPtr;
 
             IntPtr buffer = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(SERVICE_FAILURE_ACTIONS)));
