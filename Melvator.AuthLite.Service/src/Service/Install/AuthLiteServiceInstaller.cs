@@ -245,7 +245,7 @@ namespace Melvator.AuthLite.Service.Install
         }
       }
 
-      using (RegistryKey swKey = Microsoft.Win32.Registry.LocalMachine.CreateSubKey("Software\\Melvator Software\\AuthLite\\Settings", RegistryKeyPermissionCheck.ReadWriteSubTree))
+      using (RegistryKey swKey = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(AuthLiteServiceCore.SETTINGS_REGISTRY_PATH, RegistryKeyPermissionCheck.ReadWriteSubTree))
       {
         string strongProtectionForLocalAccounts = swKey.GetValue("StrongProtectionForLocalAccounts") as string;
 
