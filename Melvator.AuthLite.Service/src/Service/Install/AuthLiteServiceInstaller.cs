@@ -245,9 +245,9 @@ namespace Melvator.AuthLite.Service.Install
         }
       }
 
-      using (RegistryKey swKey = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(AuthLiteServiceCore.SETTINGS_REGISTRY_PATH, RegistryKeyPermissionCheck.ReadWriteSubTree))
+      using (RegistryKey settingsKey = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(AuthLiteServiceCore.SETTINGS_REGISTRY_PATH, RegistryKeyPermissionCheck.ReadWriteSubTree))
       {
-        string strongProtectionForLocalAccounts = swKey.GetValue("StrongProtectionForLocalAccounts") as string;
+        string strongProtectionForLocalAccounts = settingsKey.GetValue("StrongProtectionForLocalAccounts") as string;
 
         // Convert.ToBoolean(null) is false, so a missing value counts as false, while a
         // non-boolean string throws FormatException. A value already true is never lowered to
@@ -260,7 +260,7 @@ namespace Melvator.AuthLite.Service.Install
         {
           Context.LogMessage(string.Format("Setting StrongProtectionForLocalAccounts: {0}", strongProtect));
           // Stored as the string "true" or "false" to match the read above.
-          swKey.SetValue("StrongProtectionForLocalAccounts", strongProtect.ToString().ToLowerInvariant(), RegistryValueKind.String);
+          settingsKey.SetValue("StrongProtectionForLocalAccounts", strongProtect.ToString().ToLowerInvariant(), RegistryValueKind.String);
         }
       }
     }
