@@ -293,7 +293,7 @@ namespace Melvator.AuthLite.Service
                 string errorInstanceId = Melvator.AuthLite.Logging.LogContext.ConnectionId;
                 response = new AuthLiteMessage();
                 response.ErrorMessage = new AuthLiteErrorMessage();
-                response.ErrorMessage.Code = 1L;
+                response.ErrorMessage.Code = (long)AuthLiteProtocolCodes.GeneralFailure;
                 response.ErrorMessage.Message = String.Format("An unexpected error occurred.  See the server logs for more information. (Error instance ID: {0})",
                     errorInstanceId);
                 log.Error("An unexpected exception occurred: " + errorInstanceId, e);
