@@ -59,7 +59,7 @@ namespace Melvator.AuthLite.Service.AccessControl
         {
             // A timeout of -1 is Timeout.Infinite, which stops the timer before the security it
             // refreshes is disposed. The writer lock waits for a refresh that is still running.
-            SetTimeout(-1);
+            SetTimeout(Timeout.Infinite);
             cacheTimer.Dispose();
             securityLock.AcquireWriterLock(Timeout.Infinite);
             try
