@@ -195,14 +195,13 @@ namespace Melvator.AuthLite.Service.AccessControl
                 log.Debug("No setting returned.  No change to access control will be made.");
                 return;
             }
-            string settingValue = setting.Value;
 
             // Update the setting
             log.Debug("Acquiring writer lock and updating security setting.");
             securityLock.AcquireWriterLock(Timeout.Infinite);
             try
             {
-                security.ReinitializeDacl(settingValue);
+                security.ReinitializeDacl(setting.Value);
             }
             finally
             {
