@@ -353,11 +353,11 @@ namespace Melvator.AuthLite.Service.Connectors
         private AuthLiteMessage CreateErrorMessage(AuthLiteProtocolCodes errorCode, string message)
         {
             // Only ErrorMessage is set; every other field of the message keeps its default.
-            AuthLiteMessage generalFailureResponse = new AuthLiteMessage();
-            generalFailureResponse.ErrorMessage = new AuthLiteErrorMessage();
-            generalFailureResponse.ErrorMessage.Code = (long)errorCode;
-            generalFailureResponse.ErrorMessage.Message = message;
-            return generalFailureResponse;
+            AuthLiteMessage errorResponse = new AuthLiteMessage();
+            errorResponse.ErrorMessage = new AuthLiteErrorMessage();
+            errorResponse.ErrorMessage.Code = (long)errorCode;
+            errorResponse.ErrorMessage.Message = message;
+            return errorResponse;
         }
         
         /// <summary>
