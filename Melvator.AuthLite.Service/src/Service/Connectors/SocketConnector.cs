@@ -205,13 +205,13 @@ namespace Melvator.AuthLite.Service.Connectors
             {
                 try
                 {
-                    Socket readSocket = listenSocket.EndAccept(async);
-                    ClientConnection clientConnection = new ClientConnection(readSocket);
+                    Socket clientSocket = listenSocket.EndAccept(async);
+                    ClientConnection clientConnection = new ClientConnection(clientSocket);
 
                     // The connection id is set only for the accept log line and cleared in
                     // finally, because this thread goes back to the pool.
                     LogContext.EnterConnection(clientConnection.Id);
-                    log.InfoFormat("Accepted connection from {0}", readSocket.RemoteEndPoint);
+                    log.InfoFormat("Accepted connection from {0}", clientSocket.RemoteEndPoint);
 
                     // Handled on the thread pool so that a slow client does not hold up the next
                     // accept.
@@ -253,10 +253,10 @@ namespace Melvator.AuthLite.Service.Connectors
                 try
                 {
                     log.DebugFormat("Handling connection from {0}", clientConnection.Socket.RemoteEndPoint);
-                    NetworkStream readStream = new NetworkStream(clientConnection.Socket, FileAccess.ReadWrite, false);
+                    NetworkStream networkStream = new NetworkStream(clientConnection.Socket, FileAccess.ReadWrite, false);
 
-                    BinaryReader reader = new BinaryReader(readStream);
-                    BinaryWriter writer = new BinaryWriter(readStream);
+                    BinaryReader reader = new BinaryReader(networkStream);
+                    BinaryWriter writer = new BinaryWriter(networkStream);
 
                     AuthLiteMessage responseMessage;
                     try
