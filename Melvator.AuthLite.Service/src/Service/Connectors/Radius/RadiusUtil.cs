@@ -33,7 +33,7 @@ namespace Melvator.AuthLite.Service.Connectors.Radius
             return attr == null ? null : attr.TextValue;
         }
 
-        public static RadiusAttribute GetRequredAttribute(RadiusPacketBuffer packet, RadiusAttributeType type)
+        public static RadiusAttribute GetRequiredAttribute(RadiusPacketBuffer packet, RadiusAttributeType type)
         {
             var attr = packet.Attributes.Find(type);
             if (attr == null)
@@ -43,7 +43,7 @@ namespace Melvator.AuthLite.Service.Connectors.Radius
         
         public static string GetRequiredTextAttribute(RadiusPacketBuffer packet, RadiusAttributeType type)
         {
-            return GetRequredAttribute(packet, type).TextValue;
+            return GetRequiredAttribute(packet, type).TextValue;
         }
 
         public static byte[] EncryptPassword(string password, byte[] authenticator, byte[] sharedSecret)
