@@ -64,7 +64,7 @@ namespace Melvator.AuthLite.Service.Connectors.Radius
 		public void Configure(IConfiguration config)
 		{
 			serverName = ConfigUtil.GetRequiredValue(config, "ServerName");
-			serverPort = ConfigUtil.GetInt(config, "ServerPort", 1812);
+			serverPort = ConfigUtil.GetInt(config, "ServerPort", AuthLiteRadiusServer.DEFAULT_RADIUS_PORT);
 			sendTimeout = ConfigUtil.GetInt(config, "SendTimeout", DEFAULT_SEND_TIMEOUT);
 			receiveTimeout = ConfigUtil.GetInt(config, "ReceiveTimeout", DEFAULT_RECEIVE_TIMEOUT);
 			presharedKey = config["PresharedKey"];
