@@ -159,10 +159,10 @@ namespace Melvator.AuthLite.Service.Connectors.Radius
             // The challenge and parsed response go to the core, so the password itself never
             // crosses the connector.
             byte[] challenge = msChapChallenge.VendorSpecificStringValue;
-            byte ident, msChap2Ident;
+            byte ident, flags;
             byte[] peerChallenge, ntResponse;
             alg.ParseMsChap2Response(msChapResponse.VendorSpecificStringValue,
-                out ident, out msChap2Ident, out peerChallenge, out ntResponse);
+                out ident, out flags, out peerChallenge, out ntResponse);
 
 
             if (log.IsDebugEnabled)
