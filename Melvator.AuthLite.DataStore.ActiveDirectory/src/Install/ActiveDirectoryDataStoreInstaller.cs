@@ -52,7 +52,7 @@ specifying over and over.
 		
 		private PartitionInstaller partitionInstaller;
 		private SchemaInstaller schemaInstaller;
-		private PartitonReplicationInstaller replicationInstaller;
+		private PartitionReplicationInstaller replicationInstaller;
 		
 		
 		/// <summary>
@@ -61,7 +61,7 @@ specifying over and over.
 		public ActiveDirectoryDataStoreInstaller() {
 			partitionInstaller = new PartitionInstaller();
 			schemaInstaller = new SchemaInstaller();
-			replicationInstaller = new PartitonReplicationInstaller();
+			replicationInstaller = new PartitionReplicationInstaller();
 			
 			// The order added here is the run order: schema first, then partition, then
 			// replication.

@@ -11,9 +11,9 @@ namespace Melvator.AuthLite.DataStore.ActiveDirectory.Install
     /// Makes the target DC a replica of the partition by adding that DC's NTDS Settings DN to
     /// msDS-NC-Replica-Locations on the partition's entry under CN=Partitions.
     /// </summary>
-    public class PartitonReplicationInstaller : InstallerBase
+    public class PartitionReplicationInstaller : InstallerBase
     {
-        public PartitonReplicationInstaller()
+        public PartitionReplicationInstaller()
             : base()
         {
         }
