@@ -85,7 +85,7 @@ namespace Melvator.AuthLite.DataStore.ActiveDirectory.Install
                     }
 
                     // Create a DirectoryContext to the domain controller
-                    DirectoryContext dc = GetDirectoryContext();
+                    DirectoryContext directoryContext = GetDirectoryContext();
 
 
                     // Create the partition.
@@ -94,7 +94,7 @@ namespace Melvator.AuthLite.DataStore.ActiveDirectory.Install
                     try // Create partition
                     {
                         Context.LogMessage("Creating application partition: " + partitionName);
-                        using (ApplicationPartition ap = new ApplicationPartition(dc, partitionName))
+                        using (ApplicationPartition ap = new ApplicationPartition(directoryContext, partitionName))
                         {
                             ap.Save();
                         }
@@ -117,7 +117,7 @@ namespace Melvator.AuthLite.DataStore.ActiveDirectory.Install
                         // This runs for both new and existing partitions. FindByName throws
                         // ActiveDirectoryObjectNotFoundException when the partition is not found
                         // through this context, which is handled below.
-                        using (ApplicationPartition ap = ApplicationPartition.FindByName(dc, partitionName))
+                        using (ApplicationPartition ap = ApplicationPartition.FindByName(directoryContext, partitionName))
                         {
                             using (DirectoryEntry de = ap.GetDirectoryEntry())
                             {
@@ -131,12 +131,12 @@ namespace Melvator.AuthLite.DataStore.ActiveDirectory.Install
                                 de.CommitChanges();
 
                                 Context.LogMessage("Setting access rules on partition.");
-                                SecurityIdentifier interactiveSID = new SecurityIdentifier(WellKnownSidType.EnterpriseControllersSid, null);
-                                ActiveDirectoryAccessRule newRule = new ActiveDirectoryAccessRule(interactiveSID, ActiveDirectoryRights.GenericAll, System.Security.AccessControl.AccessControlType.Allow, ActiveDirectorySecurityInheritance.All);
+                                SecurityIdentifier sid = new SecurityIdentifier(WellKnownSidType.EnterpriseControllersSid, null);
+                                ActiveDirectoryAccessRule newRule = new ActiveDirectoryAccessRule(sid, ActiveDirectoryRights.GenericAll, System.Security.AccessControl.AccessControlType.Allow, ActiveDirectorySecurityInheritance.All);
                                 de.ObjectSecurity.AddAccessRule(newRule);
 
-                                interactiveSID = new SecurityIdentifier(WellKnownSidType.NetworkServiceSid, null);
-                                newRule = new ActiveDirectoryAccessRule(interactiveSID, ActiveDirectoryRights.GenericAll, System.Security.AccessControl.AccessControlType.Allow, ActiveDirectorySecurityInheritance.All);
+                                sid = new SecurityIdentifier(WellKnownSidType.NetworkServiceSid, null);
+                                newRule = new ActiveDirectoryAccessRule(sid, ActiveDirectoryRights.GenericAll, System.Security.AccessControl.AccessControlType.Allow, ActiveDirectorySecurityInheritance.All);
                                 de.ObjectSecurity.AddAccessRule(newRule);
 
                                 // Committed before RemoveAccess, which strips only Allow entries
@@ -171,13 +171,13 @@ namespace Melvator.AuthLite.DataStore.ActiveDirectory.Install
                                 // that call removes every Allow entry for Authenticated Users.
                                 // Inheritance None limits this read grant to the root object, so
                                 // the containers do not inherit it.
-                                ActiveDirectoryAccessRule ownerRule = new ActiveDirectoryAccessRule(
+                                ActiveDirectoryAccessRule readRule = new ActiveDirectoryAccessRule(
                                   new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null),
                                   ActiveDirectoryRights.GenericRead,
                                   System.Security.AccessControl.AccessControlType.Allow,
                                   ActiveDirectorySecurityInheritance.None);
 
-                                de.ObjectSecurity.AddAccessRule(ownerRule);
+                                de.ObjectSecurity.AddAccessRule(readRule);
 
                                 de.CommitChanges();
                             }

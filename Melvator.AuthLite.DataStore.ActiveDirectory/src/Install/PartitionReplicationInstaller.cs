@@ -56,10 +56,10 @@ namespace Melvator.AuthLite.DataStore.ActiveDirectory.Install
                     }
 
                     // Create a DirectoryContext to the domain controller
-                    DirectoryContext dc = GetDirectoryContext();
+                    DirectoryContext directoryContext = GetDirectoryContext();
 
                     // Find the target DC and its directory entry.
-                    DomainController targetDC = DomainController.GetDomainController(dc);
+                    DomainController targetDC = DomainController.GetDomainController(directoryContext);
 
                     // Find the NTDS Settings directory entry.
                     string ntdsDN;

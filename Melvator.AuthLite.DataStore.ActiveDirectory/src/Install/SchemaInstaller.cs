@@ -62,29 +62,29 @@ namespace Melvator.AuthLite.DataStore.ActiveDirectory.Install
 				if (!Skip)
 				{
 					// setup configuration
-					DirectoryContext dc = GetSchemaContext();
+					DirectoryContext directoryContext = GetSchemaContext();
 					// The attribute template is imported before the class template because the
 					// classes refer to those attributes. The cached schema is refreshed after each
 					// import.
 					using (StreamReader schemaAttributesLdif = new StreamReader(this.GetType().Assembly.GetManifestResourceStream("Melvator.AuthLite.DataStore.ActiveDirectory.Ldif.AuthLiteSchemaTemplate-Attributes.ldif")))
-					using (StreamReader schemaLdif = new StreamReader(this.GetType().Assembly.GetManifestResourceStream("Melvator.AuthLite.DataStore.ActiveDirectory.Ldif.AuthLiteSchemaTemplate.ldif")))
-					using (ActiveDirectorySchema schema = ActiveDirectorySchema.GetSchema(dc))
+					using (StreamReader schemaClassesLdif = new StreamReader(this.GetType().Assembly.GetManifestResourceStream("Melvator.AuthLite.DataStore.ActiveDirectory.Ldif.AuthLiteSchemaTemplate.ldif")))
+					using (ActiveDirectorySchema schema = ActiveDirectorySchema.GetSchema(directoryContext))
 					using (DirectoryEntry schemaEntry = schema.GetDirectoryEntry())
 					{
-						LdifBuilder attributeScriptBuilder = new LdifBuilder();
+						LdifBuilder ldifBuilder = new LdifBuilder();
 						// "{BaseDN}" in both templates becomes the schema container DN, e.g.
 						// "CN=Schema,CN=Configuration,DC=corp,DC=example".
-						attributeScriptBuilder.BaseDn = schemaEntry.Properties["distinguishedName"].Value.ToString();
+						ldifBuilder.BaseDn = schemaEntry.Properties["distinguishedName"].Value.ToString();
 						// The same builder, with the same ignore flag, imports both templates.
-						attributeScriptBuilder.IgnoreObjectAlreadyExists =
+						ldifBuilder.IgnoreObjectAlreadyExists =
 							Convert.ToBoolean(Context.Parameters[PARAM_IGNORE_EXISTING_SCHEMA_OBJECTS]);
 						
-						Context.LogMessage(String.Format("Building attributes schema under: {0}", attributeScriptBuilder.BaseDn));
-						attributeScriptBuilder.ImportLdif(schemaAttributesLdif, schemaEntry);
+						Context.LogMessage(String.Format("Building attributes schema under: {0}", ldifBuilder.BaseDn));
+						ldifBuilder.ImportLdif(schemaAttributesLdif, schemaEntry);
 						schema.RefreshSchema();
 						
-						Context.LogMessage(String.Format("Building class schema under: {0}", attributeScriptBuilder.BaseDn));
-						attributeScriptBuilder.ImportLdif(schemaLdif, schemaEntry);
+						Context.LogMessage(String.Format("Building class schema under: {0}", ldifBuilder.BaseDn));
+						ldifBuilder.ImportLdif(schemaClassesLdif, schemaEntry);
 						schema.RefreshSchema();
 						
 						// normal schema install operations were successful, so record
