@@ -206,7 +206,7 @@ namespace Melvator.AuthLite.DataStore.ActiveDirectory.Install
                 // The error is logged and then rethrown, so the install fails instead of
                 // continuing.
                 Context.LogMessage(e.Message);
-                Context.LogMessage(e.StackTrace.ToString());
+                Context.LogMessage(e.StackTrace);
                 throw;
             }
         }

@@ -117,7 +117,7 @@ namespace Melvator.AuthLite.DataStore.ActiveDirectory.Install
             catch (Exception e)
             {
                 Context.LogMessage(e.Message);
-                Context.LogMessage(e.StackTrace.ToString());
+                Context.LogMessage(e.StackTrace);
                 throw;
             }
         }

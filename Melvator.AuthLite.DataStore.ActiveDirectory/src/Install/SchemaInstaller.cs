@@ -98,7 +98,7 @@ namespace Melvator.AuthLite.DataStore.ActiveDirectory.Install
 				// The error is written to the install log, and then rethrown so the install still
 				// fails.
 				Context.LogMessage(x.Message);
-				Context.LogMessage(x.StackTrace.ToString());
+				Context.LogMessage(x.StackTrace);
 				throw;
 			}
 		}
