@@ -20,7 +20,7 @@ namespace Melvator.AuthLite.DataStore.ActiveDirectory
 		#region Fields
 		private static readonly ILog log = LogManager.GetLogger(typeof(LdifBuilder));
 
-		private static readonly char[] LDIF_PART_SEPERATOR = new char[] { ':' };
+		private static readonly char[] LDIF_PART_SEPARATOR = new char[] { ':' };
 		private const string VAR_BASE_DN = "{BaseDN}";
 
 		private string baseDn;
@@ -72,7 +72,7 @@ namespace Melvator.AuthLite.DataStore.ActiveDirectory
 					line = line.Replace(VAR_BASE_DN, baseDn);
 					// Splits at the first colon only, so a value that itself contains ':' stays
 					// whole. A line with no colon maps its name to a null value.
-					string[] lineParts = line.Split(LDIF_PART_SEPERATOR, 2);
+					string[] lineParts = line.Split(LDIF_PART_SEPARATOR, 2);
 
 					string name = lineParts[0].Trim();
 					string value = (lineParts.Length == 1) ? null : lineParts[1].Trim();
@@ -190,13 +190,13 @@ namespace Melvator.AuthLite.DataStore.ActiveDirectory
 				{
 					foreach (string name in attributes["replace"])
 					{
-						PropertyValueCollection appPolicyColl = e.Properties[name];
+						PropertyValueCollection propertyValues = e.Properties[name];
 						// Existing values are cleared, so the attribute ends up holding only the
 						// values from the LDIF.
-						appPolicyColl.Clear();
+						propertyValues.Clear();
 						foreach (string v in attributes[name])
 						{
-							appPolicyColl.Add(v);
+							propertyValues.Add(v);
 						}
 					}
 				}
