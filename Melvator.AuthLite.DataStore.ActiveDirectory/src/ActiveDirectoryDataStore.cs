@@ -484,8 +484,6 @@ namespace Melvator.AuthLite.DataStore.ActiveDirectory {
 			// compares them; an entry with no domain attribute is listed under "".
 			Dictionary<String, IList<string>> settingNames = new Dictionary<string, IList<string>>(StringComparer.OrdinalIgnoreCase);
 
-			const string SCHEMA_HASH_CLASS = "melvatorAuthLiteHash";
-
 			using (DirectoryEntry searchRoot = GetAuthLiteHashContainerEntry())
 			using (DirectorySearcher searcher =
 				new DirectorySearcher(searchRoot, "(objectClass=" + SCHEMA_HASH_CLASS + ")",
@@ -518,8 +516,6 @@ namespace Melvator.AuthLite.DataStore.ActiveDirectory {
 			}
 
 			AuthLiteHash foundHash;
-
-			const string SCHEMA_HASH_CLASS = "melvatorAuthLiteHash";
 
 			string filter;
 			// An empty domain searches by username alone and returns the first match in any
@@ -575,8 +571,6 @@ namespace Melvator.AuthLite.DataStore.ActiveDirectory {
 
 		public virtual void RemoveHash(string username, string domain) {
 			log.InfoFormat("Removing hash for: {0}\\{1}", domain, username);
-
-			const string SCHEMA_HASH_CLASS = "melvatorAuthLiteHash";
 
 			using (DirectoryEntry searchRoot = GetAuthLiteHashContainerEntry()) {
 				string filter = string.Format("(&(objectClass={0})({1}={2})({3}={4}))",
