@@ -165,7 +165,7 @@ namespace Melvator.AuthLite.DataStore.ActiveDirectory {
 				throw new DataStoreException(msg, ex);
 			}
 
-			// Trigger update logic now that the data authLiteKeyContainerEntry exists.
+			// Trigger update logic now that the data entry exists.
 			StoreAuthLiteKey(publicId, dataToStore, fieldsToStore);
 		}
 
@@ -173,19 +173,16 @@ namespace Melvator.AuthLite.DataStore.ActiveDirectory {
 			AuthLiteKey.Fields requestedFields) {
 			log.InfoFormat("Retrieving data with ID: {0}", publicId);
 
-			AuthLiteKey AuthLiteKey = null;
-
 			// Lookup is by the public id attribute, not by CN, across the key container subtree.
 			publicId = YubiTokenDecoder.NormalizePublicId(publicId, true);
 
 			string filter = string.Format("({0}={1})", SCHEMA_PROP_PUBLICID, EscapeFilterValue(publicId));
 
-			AuthLiteKey = RetrieveAuthLiteKeyByFilter(filter, requestedFields);
-			return AuthLiteKey;
+			return RetrieveAuthLiteKeyByFilter(filter, requestedFields);
 		}
 
 		private AuthLiteKey RetrieveAuthLiteKeyByFilter(string filter, AuthLiteKey.Fields requestedFields) {
-			AuthLiteKey AuthLiteKey = null;
+			AuthLiteKey key = null;
 
 			string dnUri = MakeUri(MakeDistinguished(KEY_CONTAINER_RN));
 
@@ -201,11 +198,11 @@ namespace Melvator.AuthLite.DataStore.ActiveDirectory {
 					if (result != null) {
 						// Fields not requested come back as null, and LastModified comes back as
 						// DateTime.MinValue if its attribute is absent.
-						AuthLiteKey = SearchResult2Key(result);
+						key = SearchResult2Key(result);
 					}
 				}
 			}
-			return AuthLiteKey;
+			return key;
 		}
 
 		/// <summary>
@@ -308,9 +305,9 @@ namespace Melvator.AuthLite.DataStore.ActiveDirectory {
 					// DeleteTree removes the entry together with any children.
 					target.DeleteTree();
 				}
-			} catch (DirectoryServicesCOMException fse) {
-				string msg = string.Format("Could not remove data for ID: {0} ({1})", publicId, fse.ExtendedErrorMessage);
-				throw new DataStoreException(msg, fse);
+			} catch (DirectoryServicesCOMException ex) {
+				string msg = string.Format("Could not remove data for ID: {0} ({1})", publicId, ex.ExtendedErrorMessage);
+				throw new DataStoreException(msg, ex);
 			}
 		}
 
@@ -411,9 +408,9 @@ namespace Melvator.AuthLite.DataStore.ActiveDirectory {
 				using (DirectoryEntry target = GetAuthLiteDirectoryEntry(dnUri)) {
 					target.DeleteTree();
 				}
-			} catch (DirectoryServicesCOMException fse) {
-				string msg = string.Format("Could not remove setting for name: {0} ({1})", name, fse.ExtendedErrorMessage);
-				throw new DataStoreException(msg, fse);
+			} catch (DirectoryServicesCOMException ex) {
+				string msg = string.Format("Could not remove setting for name: {0} ({1})", name, ex.ExtendedErrorMessage);
+				throw new DataStoreException(msg, ex);
 			}
 		}
 
@@ -482,7 +479,7 @@ namespace Melvator.AuthLite.DataStore.ActiveDirectory {
 
 			// Maps each domain to its usernames. Domains compare ignoring case, as CreateHash
 			// compares them; an entry with no domain attribute is listed under "".
-			Dictionary<String, IList<string>> settingNames = new Dictionary<string, IList<string>>(StringComparer.OrdinalIgnoreCase);
+			Dictionary<String, IList<string>> usernamesByDomain = new Dictionary<string, IList<string>>(StringComparer.OrdinalIgnoreCase);
 
 			using (DirectoryEntry searchRoot = GetAuthLiteHashContainerEntry())
 			using (DirectorySearcher searcher =
@@ -494,17 +491,17 @@ namespace Melvator.AuthLite.DataStore.ActiveDirectory {
 					hash.Username = GetPropertyString(result, SCHEMA_PROP_USERNAME);
 					hash.Domain = GetPropertyString(result, SCHEMA_PROP_DOMAIN) ?? "";
 					hash.PasswordHash = GetPropertyString(result, SCHEMA_PROP_PASSWORDHASH);
-					if (settingNames.ContainsKey(hash.Domain)) {
-						settingNames[hash.Domain].Add(hash.Username);
+					if (usernamesByDomain.ContainsKey(hash.Domain)) {
+						usernamesByDomain[hash.Domain].Add(hash.Username);
 					}
 					else {
-						settingNames[hash.Domain] = new List<string>();
-						settingNames[hash.Domain].Add(hash.Username);
+						usernamesByDomain[hash.Domain] = new List<string>();
+						usernamesByDomain[hash.Domain].Add(hash.Username);
 					}
 				}
 			}
 
-			return settingNames;
+			return usernamesByDomain;
 		}
 
 		public virtual AuthLiteHash RetrieveHash(string username, string domain) {
@@ -562,9 +559,9 @@ namespace Melvator.AuthLite.DataStore.ActiveDirectory {
 					hashEntry.Properties[SCHEMA_PROP_PASSWORDHASH].Value = hash.PasswordHash;
 					hashEntry.CommitChanges();
 				}
-			} catch (DirectoryServicesCOMException fse) {
-				string msg = string.Format("Could not store hash: {0} ({1})", hash, fse.ExtendedErrorMessage);
-				throw new DataStoreException(msg, fse);
+			} catch (DirectoryServicesCOMException ex) {
+				string msg = string.Format("Could not store hash: {0} ({1})", hash, ex.ExtendedErrorMessage);
+				throw new DataStoreException(msg, ex);
 			}
 		}
 
