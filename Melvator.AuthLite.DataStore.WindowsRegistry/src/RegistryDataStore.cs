@@ -139,7 +139,7 @@ namespace Melvator.AuthLite.DataStore.WindowsRegistry
 			this.settingsKey = null;
 		}
 
-		#region AuthFileKey
+		#region AuthLiteKey
 
 		/// <summary>
 		/// Used for creating a new key with the specified <paramref name="publicId"/>, containing
