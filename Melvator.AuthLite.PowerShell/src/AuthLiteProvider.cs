@@ -548,12 +548,12 @@ namespace Melvator.AuthLite.PowerShell
             else if (item.ToUpper() == "HASHES")
             {
                 System.Collections.Generic.IDictionary<string, System.Collections.Generic.IList<string>> hashItems = (this.PSDriveInfo as AuthLiteDriveInfo).Store.ListHashes();
-                foreach (string daydate in hashItems.Keys)
+                foreach (string domain in hashItems.Keys)
                 {
-                    foreach (string domain in hashItems[daydate])
+                    foreach (string username in hashItems[domain])
                     {
-                        DataStore.AuthLiteHash hash = (this.PSDriveInfo as AuthLiteDriveInfo).Store.RetrieveHash(domain, daydate);
-                        string hpath = path + "\\" + daydate + "+" + domain;
+                        DataStore.AuthLiteHash hash = (this.PSDriveInfo as AuthLiteDriveInfo).Store.RetrieveHash(username, domain);
+                        string hpath = path + "\\" + domain + "+" + username;
                         if (NameIncluded(hash.Domain + "\\" + hash.Username))
                         {
                             ret.Add(op(hash, hpath, false));
