@@ -123,7 +123,7 @@ namespace Melvator.AuthLite.PowerShell
 
         public System.Collections.IList Read(long readCount)
         {
-            System.Collections.IList tmp = new System.Collections.ArrayList();
+            System.Collections.IList items = new System.Collections.ArrayList();
 
             // A count of zero or less drains everything that remains. Because the loop below then
             // runs no times, nothing is read twice.
@@ -131,7 +131,7 @@ namespace Melvator.AuthLite.PowerShell
             {
                 while (_position != null)
                 {
-                    tmp.Add(_position.Current);
+                    items.Add(_position.Current);
                     if (!_position.MoveNext()) _position = null;
                 }
             }
@@ -140,12 +140,12 @@ namespace Melvator.AuthLite.PowerShell
             {
                 if (_position != null)
                 {
-                    tmp.Add(_position.Current);
+                    items.Add(_position.Current);
                     if (!_position.MoveNext()) _position = null;
                 }
             }
 
-            return tmp;
+            return items;
         }
 
         public void Seek(long offset, System.IO.SeekOrigin origin)
@@ -424,22 +424,22 @@ namespace Melvator.AuthLite.PowerShell
         /// whole name. Any other filter is a case-insensitive substring match, so "adm" matches
         /// "CORP\admin".
         /// </summary>
-        protected bool NameIncluded(string path)
+        protected bool NameIncluded(string name)
         {
-            WriteVerbose(String.Format("{0} path [{1}]", MethodInfo.GetCurrentMethod().Name, path));
+            WriteVerbose(String.Format("{0} path [{1}]", MethodInfo.GetCurrentMethod().Name, name));
 
             if (Filter != null && Filter != "")
             {
                 if (System.Management.Automation.WildcardPattern.ContainsWildcardCharacters(Filter))
                 {
                     System.Management.Automation.WildcardPattern pattern = new System.Management.Automation.WildcardPattern(this.Filter);
-                    if (pattern.IsMatch(path))
+                    if (pattern.IsMatch(name))
                     {
                         WriteVerbose("yes.");
                         return true;
                     }
                 }
-                else if (path.ToLower().IndexOf(this.Filter.ToLower()) != -1)
+                else if (name.ToLower().IndexOf(this.Filter.ToLower()) != -1)
                 {
                     this.WriteVerbose("yes.");
                     return true;
@@ -520,11 +520,11 @@ namespace Melvator.AuthLite.PowerShell
                         string strOtp = (dp["OTP"].Value as string).Substring(0, 32);
                         byte[] otp = YubiAuth.ModHex.Decode(strOtp);
                         string id = Melvator.Security.CryptoUtil.ComputeMd5HashString(otp);
-                        DataStore.AuthLiteKey kvp = (this.PSDriveInfo as AuthLiteDriveInfo).Store.RetrieveAuthLiteKey(id, DataStore.AuthLiteKey.Fields.PublicId | DataStore.AuthLiteKey.Fields.Domain | DataStore.AuthLiteKey.Fields.Username);
+                        DataStore.AuthLiteKey keyEntry = (this.PSDriveInfo as AuthLiteDriveInfo).Store.RetrieveAuthLiteKey(id, DataStore.AuthLiteKey.Fields.PublicId | DataStore.AuthLiteKey.Fields.Domain | DataStore.AuthLiteKey.Fields.Username);
                         string kpath = path + "\\" + id;
-                        if (NameIncluded(kvp.PublicId) || NameIncluded(kvp.Domain + "\\" + kvp.Username))
+                        if (NameIncluded(keyEntry.PublicId) || NameIncluded(keyEntry.Domain + "\\" + keyEntry.Username))
                         {
-                            ret.Add(op(kvp, kpath, false));
+                            ret.Add(op(keyEntry, kpath, false));
                         }
                     }
                     catch (Exception)
@@ -536,11 +536,11 @@ namespace Melvator.AuthLite.PowerShell
                     System.Collections.Generic.IList<string> keyItems = (this.PSDriveInfo as AuthLiteDriveInfo).Store.ListAuthLiteKeys();
                     foreach (string key in keyItems)
                     {
-                        DataStore.AuthLiteKey kvp = (this.PSDriveInfo as AuthLiteDriveInfo).Store.RetrieveAuthLiteKey(key, DataStore.AuthLiteKey.Fields.PublicId | DataStore.AuthLiteKey.Fields.Domain | DataStore.AuthLiteKey.Fields.Username);
+                        DataStore.AuthLiteKey keyEntry = (this.PSDriveInfo as AuthLiteDriveInfo).Store.RetrieveAuthLiteKey(key, DataStore.AuthLiteKey.Fields.PublicId | DataStore.AuthLiteKey.Fields.Domain | DataStore.AuthLiteKey.Fields.Username);
                         string kpath = path + "\\" + key;
-                        if (NameIncluded(kvp.PublicId) || NameIncluded(kvp.Domain + "\\" + kvp.Username))
+                        if (NameIncluded(keyEntry.PublicId) || NameIncluded(keyEntry.Domain + "\\" + keyEntry.Username))
                         {
-                            ret.Add(op(kvp, kpath, false));
+                            ret.Add(op(keyEntry, kpath, false));
                         }
                     }
                 }                
