@@ -717,9 +717,7 @@ namespace Melvator.AuthLite.PowerShell
         {
             WriteVerbose(String.Format("{0}: parent [{1}] child [{2}]", MethodInfo.GetCurrentMethod().Name, parent, child));
 
-            string ret = base.MakePath(parent, child);
-
-            return ret;
+            return base.MakePath(parent, child);
         }
 
         protected override string GetParentPath(string path, string root)
