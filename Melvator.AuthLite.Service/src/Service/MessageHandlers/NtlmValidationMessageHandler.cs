@@ -53,7 +53,7 @@ namespace Melvator.AuthLite.Service.MessageHandlers {
 				}
 			} finally {
 				if(lsa != null) {
-					((IDisposable)lsa).Dispose();
+					lsa.Dispose();
 				}
 			}
 			log.DebugFormat("LmCompatibilityLevel: {0}", lmCompatibilityLevel);

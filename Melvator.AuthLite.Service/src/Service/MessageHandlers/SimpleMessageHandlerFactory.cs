@@ -26,7 +26,7 @@ namespace Melvator.AuthLite.Service.MessageHandlers
             // Derived factories override the hook to set up each handler before it is returned.
             InitializeNewMessageHandler(messageHandler);
 
-            return (IMessageHandler)messageHandler;
+            return messageHandler;
         }
 
         /// <summary>

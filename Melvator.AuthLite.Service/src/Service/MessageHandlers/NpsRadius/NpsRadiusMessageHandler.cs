@@ -25,29 +25,29 @@ namespace Melvator.AuthLite.Service.MessageHandlers.NpsRadius
 
 		public static readonly VendorSpecificAttributeType MS_CHAP_DOMAIN = new VendorSpecificAttributeType(
 			311,
-			(byte)10,
+			10,
 			"MS-CHAP-Domain");
 		public static readonly VendorSpecificAttributeType MS_CHAP_CHALLENGE = new VendorSpecificAttributeType(
 			311,
-			(byte)11,
+			11,
 			"MS-CHAP-Challenge");
 		public static readonly VendorSpecificAttributeType MS_CHAP2_RESPONSE = new VendorSpecificAttributeType(
 			311,
-			(byte)25,
+			25,
 			"MS-CHAP2-Response");
 		public static readonly VendorSpecificAttributeType MS_CHAP2_SUCCESS = new VendorSpecificAttributeType(
 			311, 
-			(byte)26,
+			26,
 			"MS-CHAP2-Success");
 		public static readonly VendorSpecificAttributeType MS_MPPE_ENCRYPTION_POLICY = new VendorSpecificAttributeType(
 			311, 
-			(byte)7,
+			7,
 			"MS-MPPE-Encryption-Policy");
 		public const int MS_MPPE_ENCRYPTION_POLICY_ENCRYPTION_ALLOWED = 1;
 		public const int MS_MPPE_ENCRYPTION_POLICY_ENCRYPTION_REQUIRED = 2;
 		public static readonly VendorSpecificAttributeType MS_MPPE_ENCRYPTION_TYPES = new VendorSpecificAttributeType(
 			311, 
-			(byte)8,
+			8,
 			"MS-MPPE-Encryption-Type");
 		/// <summary>
 		/// This evaluates to 4 + 8 = 12.
@@ -55,11 +55,11 @@ namespace Melvator.AuthLite.Service.MessageHandlers.NpsRadius
 		public const int MS_MPPE_ENCRYPTION_TYPES_128BIT_STATELESS = (1 << 2) +(1 << 3);
 		public static readonly VendorSpecificAttributeType MS_MPPE_SEND_KEY = new VendorSpecificAttributeType(
 			311,
-			(byte)16,
+			16,
 			"MS-MPPE-Send-Key");
 		public static readonly VendorSpecificAttributeType MS_MPPE_RECV_KEY = new VendorSpecificAttributeType(
 			311,
-			(byte)17,
+			17,
 			"MS-MPPE-Recv-Key");
 
 		#endregion
