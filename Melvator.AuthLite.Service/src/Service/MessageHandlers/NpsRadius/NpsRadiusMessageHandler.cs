@@ -662,13 +662,13 @@ namespace Melvator.AuthLite.Service.MessageHandlers.NpsRadius
 
 		private void ValidateOtp(string otp, AuthLiteValidationStrategy strategy)
 		{
-			string inputusername;
+			string inputDomain;
 			// Any domain prefix is split off the OTP text. Only the remainder is checked and
 			// decoded.
-			AuthUtil.ParseUsername(otp, out inputusername, out otp);
-			if (inputusername != null)
+			AuthUtil.ParseUsername(otp, out inputDomain, out otp);
+			if (inputDomain != null)
 			{
-				inputusername = inputusername.ToUpperInvariant();
+				inputDomain = inputDomain.ToUpperInvariant();
 			}
 
 			// When CheckAccess returns false, otpStatus is not updated here, and the response
@@ -687,7 +687,7 @@ namespace Melvator.AuthLite.Service.MessageHandlers.NpsRadius
 				}
 				catch (ModHexEncodingException ex)
 				{
-					AuditLog.Failure(AUDIT_SUBSYSTEM, otp, inputusername, "Invalid OTP.  (Was the username entered instead of the OTP?): " + ex.Message);
+					AuditLog.Failure(AUDIT_SUBSYSTEM, otp, inputDomain, "Invalid OTP.  (Was the username entered instead of the OTP?): " + ex.Message);
 					// Rethrown after auditing, so ProcessRadiusMessage turns it into a discard
 					// response.
 					throw;
@@ -704,11 +704,11 @@ namespace Melvator.AuthLite.Service.MessageHandlers.NpsRadius
 				{
 					// A domain typed in front of the OTP that differs from the account's domain is
 					// only logged. The OTP's own domain wins.
-					if (inputusername != null && String.Compare(liteMessage.ValidationResponseMessage.Domain, inputusername, StringComparison.InvariantCultureIgnoreCase) != 0) 
+					if (inputDomain != null && String.Compare(liteMessage.ValidationResponseMessage.Domain, inputDomain, StringComparison.InvariantCultureIgnoreCase) != 0) 
 					{
-						log.WarnFormat("Received domain is not the user's actual domain.  Validation will be successful anyway.  Received: {0} Actual: {1}", liteMessage.ValidationResponseMessage.Domain, inputusername);
+						log.WarnFormat("Received domain is not the user's actual domain.  Validation will be successful anyway.  Received: {0} Actual: {1}", liteMessage.ValidationResponseMessage.Domain, inputDomain);
 					}
-					inputusername = liteMessage.ValidationResponseMessage.Domain;
+					inputDomain = liteMessage.ValidationResponseMessage.Domain;
 					realUsername = liteMessage.ValidationResponseMessage.Username;
 					realDomain = liteMessage.ValidationResponseMessage.Domain;
 					userType = liteMessage.ValidationResponseMessage.UserType;
