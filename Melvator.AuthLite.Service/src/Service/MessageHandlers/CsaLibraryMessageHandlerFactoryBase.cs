@@ -54,7 +54,7 @@ namespace Melvator.AuthLite.Service.MessageHandlers
         public virtual void Dispose()
         {
             // The null checks and resets make Dispose safe to call more than once, including from
-            // the finalizer. Only COM objects are released; the stand-in's objects under Mono are not.
+            // the finalizer. Only COM objects are released.
             if (lsaHandle != null)
             {
                 if (Marshal.IsComObject(lsaHandle)) Marshal.ReleaseComObject(lsaHandle);

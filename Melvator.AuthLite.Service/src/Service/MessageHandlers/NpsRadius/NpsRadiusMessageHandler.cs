@@ -107,7 +107,7 @@ namespace Melvator.AuthLite.Service.MessageHandlers.NpsRadius
 		/// <summary>
 		/// Work area for a single ProcessRadiusMessage call. ValidateOtp fills otpStatus,
 		/// realUsername, realDomain and userType, and later steps read them. These fields are only
-		/// assigned, never cleared, within the shown code.
+		/// assigned, never cleared.
 		/// </summary>
 		AuthLiteNpsRadiusMessage request;
 		AuthLiteNpsRadiusMessage response;
