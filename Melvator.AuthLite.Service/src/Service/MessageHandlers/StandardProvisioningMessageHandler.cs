@@ -223,7 +223,7 @@ namespace Melvator.AuthLite.Service.MessageHandlers
 			log.DebugFormat("Creating new user data for public ID: {0}", userData.PublicId);
 
 			Context.DataStore.CreateAuthLiteKey(userData.PublicId, userData,
-				unchecked((AuthLiteKey.Fields)(~0)));
+				AuthLiteKey.Fields.All);
 		}
 
 		/// <summary>

@@ -18,7 +18,7 @@ namespace Melvator.AuthLite.Service.MessageHandlers {
 	public class StandardValidationHandler : MessageHandlerBase, IMessageHandler {
 
 		private static readonly ILog log = LogManager.GetLogger(typeof(StandardValidationHandler));
-		private static AuthLiteKey.Fields RETRIEVE_FIELDS = (AuthLiteKey.Fields) 0xF;
+		private static AuthLiteKey.Fields RETRIEVE_FIELDS = AuthLiteKey.Fields.AesKey | AuthLiteKey.Fields.Username | AuthLiteKey.Fields.Domain | AuthLiteKey.Fields.OtpCounter;
 		private static AuthLiteKey.Fields STORE_FIELDS = AuthLiteKey.Fields.OtpCounter;
 		private const string AUDIT_SUBSYSTEM = "OtpValidation";
 		
@@ -153,7 +153,7 @@ namespace Melvator.AuthLite.Service.MessageHandlers {
 				log.DebugFormat("Opening replay window for ID hash: {0} Expires: {1}", this.publicIdHash, expires.ToString("F"));
 			}
 
-			this.replayWindowsLock.AcquireWriterLock(-1);
+			this.replayWindowsLock.AcquireWriterLock(Timeout.Infinite);
 			try {
 				this.replayWindows[this.publicIdHash] = window;
 			} finally {
@@ -163,10 +163,10 @@ namespace Melvator.AuthLite.Service.MessageHandlers {
 
 		private void CloseReplayWindow()
 		{
-			this.replayWindowsLock.AcquireReaderLock(-1);
+			this.replayWindowsLock.AcquireReaderLock(Timeout.Infinite);
 			try {
 				if(replayWindows.ContainsKey(this.publicIdHash)) {
-					this.replayWindowsLock.UpgradeToWriterLock(-1);
+					this.replayWindowsLock.UpgradeToWriterLock(Timeout.Infinite);
 					if(replayWindows.ContainsKey(this.publicIdHash)) {
 						this.replayWindows.Remove(this.publicIdHash);
 					}
@@ -179,7 +179,7 @@ namespace Melvator.AuthLite.Service.MessageHandlers {
 		private bool CheckWithinReplayWindow()
 		{
 			ReplayWindow window;
-			this.replayWindowsLock.AcquireReaderLock(-1);
+			this.replayWindowsLock.AcquireReaderLock(Timeout.Infinite);
 			try {
 				if(replayWindows.ContainsKey(this.publicIdHash)) {
 					window = this.replayWindows[this.publicIdHash];
