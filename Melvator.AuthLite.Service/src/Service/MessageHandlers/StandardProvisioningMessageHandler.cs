@@ -142,10 +142,10 @@ namespace Melvator.AuthLite.Service.MessageHandlers
 						hashData.Domain = request.Domain;
 						hashData.PasswordHash = Hex.Encode(request.PasswordHash);
 
-						ProtectedBytes otp;
-						byte[] privateId;
+						ProtectedBytes publicId;
+						byte[] encryptedToken;
 
-						YubiTokenDecoder.SplitYubiString(new ProtectedBytes(request.Otp, false), out otp, out privateId);
+						YubiTokenDecoder.SplitYubiString(new ProtectedBytes(request.Otp, false), out publicId, out encryptedToken);
 
 						log.DebugFormat("Decrypting user AES key.");
 						byte[] storedEncryptedAesKey = Hex.Decode(userData.AesKey);
@@ -157,7 +157,7 @@ namespace Melvator.AuthLite.Service.MessageHandlers
 
 						log.DebugFormat("Decrypting and decoding OTP.");
 						YubiTokenDecoder decoder = new YubiTokenDecoder(aesKey, true);
-						using (YubiToken yubiToken = decoder.Decode(publicIdHash, privateId))
+						using (YubiToken yubiToken = decoder.Decode(publicIdHash, encryptedToken))
 						{
 							// Extract a deterministic piece of data from the decrypted token.
 							UnprotectedYubiToken workingYubiToken;
@@ -485,14 +485,14 @@ namespace Melvator.AuthLite.Service.MessageHandlers
 					userData = new AuthLiteKey();
 
 					// Validate the OTP with the provided AES key
-					ProtectedBytes otp;
-					byte[] privateId;
+					ProtectedBytes publicId;
+					byte[] encryptedToken;
 					
-					YubiTokenDecoder.SplitYubiString(new ProtectedBytes(request.Otp, false), out otp, out privateId);
+					YubiTokenDecoder.SplitYubiString(new ProtectedBytes(request.Otp, false), out publicId, out encryptedToken);
 
 					YubiTokenDecoder decoder = new YubiTokenDecoder(
 						new ProtectedAesKey(request.AesKey, false), true);
-					using (YubiToken yubiToken = decoder.Decode(publicIdHash, privateId))
+					using (YubiToken yubiToken = decoder.Decode(publicIdHash, encryptedToken))
 					{
 						// Stash the counters
 						UnprotectedYubiToken workingYubiToken;
