@@ -239,15 +239,15 @@ namespace Melvator.AuthLite.Service.MessageHandlers
         /// <returns></returns>
         private byte[] GenerateAuthenticatorResponse(byte[] passwordHashHash, byte[] ntResponse, byte[] peerChallenge, byte[] authenticatorChallenge, string username)
         {
-            var interop = new MsChapV2Algorithm();
+            var msChapV2 = new MsChapV2Algorithm();
             var usernameBytes = System.Text.Encoding.ASCII.GetBytes(username);
-            return interop.GenerateAuthenticatorResponse(passwordHashHash, ntResponse, peerChallenge, authenticatorChallenge, usernameBytes);
+            return msChapV2.GenerateAuthenticatorResponse(passwordHashHash, ntResponse, peerChallenge, authenticatorChallenge, usernameBytes);
         }
 
         private void DeriveMppeKeys(byte[] passwordHashHash, byte[] ntResponse, out byte[] sendingKey, out byte[] receivingKey)
         {
-            var interop = new MsChapV2Algorithm();
-            var keys = interop.DeriveKeys(passwordHashHash, ntResponse);
+            var msChapV2 = new MsChapV2Algorithm();
+            var keys = msChapV2.DeriveKeys(passwordHashHash, ntResponse);
             sendingKey = keys.SendingKey;
             receivingKey = keys.ReceivingKey;
         }
