@@ -137,8 +137,8 @@ namespace Melvator.AuthLite.Service.MessageHandlers
             // Missing keys keep zero, which means no replay check, and 37000 ms.
             long otpReplayWindow = ConfigUtil.GetLong(config, "OtpReplayWindow", (long)DEFAULT_OTP_REPLAY_WINDOW.TotalMilliseconds);
             this.otpReplayWindow = TimeSpan.FromMilliseconds(otpReplayWindow);
-            long cleanupWindow = ConfigUtil.GetLong(config, "OtpReplayWindowCleanupInterval", (long)DEFAULT_CLEANUP_THREAD_POLLING_INTERVAL.TotalMilliseconds);
-            this.cleanupThreadPollingInterval = TimeSpan.FromMilliseconds(cleanupWindow);
+            long cleanupInterval = ConfigUtil.GetLong(config, "OtpReplayWindowCleanupInterval", (long)DEFAULT_CLEANUP_THREAD_POLLING_INTERVAL.TotalMilliseconds);
+            this.cleanupThreadPollingInterval = TimeSpan.FromMilliseconds(cleanupInterval);
         }
 
         /// <summary>
